@@ -291,7 +291,7 @@ namespace Norns
             if (!string.IsNullOrEmpty(statusEffect)) hit.m_statusEffectHash = StringExtensionMethods.GetStableHashCode(statusEffect);
             // The multipliers and riders apply before Damage. OnAbilityDamage gets hit.m_damage
             // after all of them.
-            hit.m_damage.Modify(NecromancerClass.AmplifyForCurse(caster, target));
+            hit.m_damage.Modify(NecromancerClass.AmplifyForCurse(caster, target, 1f));
             hit.m_damage.Modify(BerserkerSpecializationEffects.RendMultiplier(caster, target));
             hit.m_damage.Modify(BerserkerSpecializationEffects.CommandMultiplier(caster));
             RuneEffects.ApplyAbilityRiders(caster, ref hit.m_damage);

@@ -153,7 +153,7 @@ namespace Norns
             float damage = Progression.Dmg(TremorDamage, level);
             foreach (Character enemy in Effects.EnemiesInRange(center, TremorRadius, player))
             {
-                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, stagger: 18f, force: 2.4f);
+                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, staggerMultiplier: 18f, pushForce: 2.4f);
             }
         }
 
@@ -178,7 +178,7 @@ namespace Norns
                 // distance is measured from the enemy's centre point.
                 if (DistanceToSegment(enemy.GetCenterPoint(), start, end) <= SlamWidth)
                 {
-                    Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, stagger: 48f, force: 2f);
+                    Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, staggerMultiplier: 48f, pushForce: 2f);
                 }
             }
         }
@@ -192,7 +192,7 @@ namespace Norns
             float damage = Progression.Dmg(GraspDamage, level);
             foreach (Character enemy in Effects.EnemiesInRange(center, GraspRadius, player))
             {
-                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, status: "SE_Norns_TitansGrasp");
+                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, statusEffect: "SE_Norns_TitansGrasp");
             }
 
             // The pull runs locally for characters this client owns. The center is then broadcast,
@@ -262,7 +262,7 @@ namespace Norns
                 if (enemy == struck)
                     continue;
 
-                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, stagger: 16f, force: 1.6f);
+                Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, staggerMultiplier: 16f, pushForce: 1.6f);
             }
         }
 

@@ -371,8 +371,8 @@ namespace Norns
 
         private static string SelectedLanguage()
         {
-            NornsLanguage explicitLanguage = NornsConfig.Language != null ? NornsConfig.Language.Value : NornsLanguage.Game;
-            if (explicitLanguage != NornsLanguage.Game)
+            NornsLanguage explicitLanguage = NornsConfig.Language != null ? NornsConfig.Language.Value : NornsLanguage.Auto;
+            if (explicitLanguage != NornsLanguage.Auto)
             {
                 // The enum name is used as the language name, so it must match a Loaded key such
                 // as "Italian".

@@ -213,7 +213,7 @@ public static class MageSpecializationEffects
 
         // Only eitr costs grow under Dark. A 60 eitr cost becomes 69, and other resource types are
         // unchanged.
-        return spell.Resource == ResourceType.Eitr
+        return spell.Resource == AbilityResource.Eitr
             && IsSpecialized(player, MageSpecialization.Dark)
                 ? spell.ResourceCost * DarkEitrCostMultiplier
                 : spell.ResourceCost;

@@ -193,7 +193,7 @@ namespace Norns
 
             // Verifica prima di rimuovere qualunque cosa: una forgiatura riesce
             // del tutto oppure non consuma nulla.
-            int count = rune.Requirements.Count;
+            int count = rune.Requirements.Length;
             for (int i = 0; i < count; i++)
             {
                 RuneRequirement req = rune.Requirements[i];

@@ -1,0 +1,8 @@
+namespace Norns
+{
+    public enum AbilityResource
+    {
+        Eitr = 0,
+        Fury
+    }
+}

@@ -1,0 +1,10 @@
+namespace Norns
+{
+    public enum BerserkerSpecialization
+    {
+        None = 0,
+        Ravager,
+        Jotunn,
+        Warlord
+    }
+}

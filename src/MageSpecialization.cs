@@ -1,0 +1,10 @@
+namespace Norns
+{
+    public enum MageSpecialization
+    {
+        None = 0,
+        Void,
+        Blood,
+        Dark
+    }
+}

@@ -1,0 +1,10 @@
+namespace Norns
+{
+    public enum PlayerClass
+    {
+        None = 0,
+        Mage,
+        Berserker,
+        RetiredArcher
+    }
+}

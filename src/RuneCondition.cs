@@ -1,0 +1,10 @@
+namespace Norns
+{
+    public enum RuneCondition
+    {
+        Always = 0,
+        LowHealth,
+        HighHealth,
+        HighFury
+    }
+}

@@ -1,0 +1,12 @@
+namespace Norns
+{
+    public enum RuneElement
+    {
+        None = 0,
+        Blunt,
+        Fire,
+        Frost,
+        Lightning,
+        Poison
+    }
+}

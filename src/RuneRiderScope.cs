@@ -1,0 +1,9 @@
+namespace Norns
+{
+    public enum RuneRiderScope
+    {
+        None = 0,
+        Melee,
+        Ability
+    }
+}
