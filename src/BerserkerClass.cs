@@ -496,6 +496,11 @@ namespace Norns
             BerserkerFury.FillForRageUnbound();
             SpellFx.PlayShared(FxKind.RageUnbound,
                 player.transform.position, player.transform.position);
+            float burst = Progression.Dmg(RageBurstDamage, level);
+            foreach (Character c in Effects.EnemiesInRange(player.transform.position, RageBurstRadius, player))
+            {
+                Effects.DealDamage(player, c, new HitData.DamageTypes { m_slash = burst });
+            }
         }
     }
 

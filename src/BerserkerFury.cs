@@ -324,4 +324,35 @@ namespace Norns
             RuneEffects.OnDamageTaken(__state.Player, applied);
         }
     }
+    // On the target's owner, measure the health a player's hit really took and credit it to the
+    // attacking Berserker as dealt damage.
+    [HarmonyPatch(typeof(Character), "RPC_Damage")]
+    public static class BerserkerOutgoingDamageWitnessPatch
+    {
+        private struct HitState
+        {
+            public Character Target;
+            public float HealthBefore;
+            public long PlayerId;
+            public Skills.SkillType Skill;
+        }
+
+        static void Prefix(Character __instance, HitData hit, out HitState __state)
+        {
+            __state = default;
+            if (__instance == null || hit == null || __instance.m_nview == null || !__instance.m_nview.IsOwner()) { return; }
+            if (!(hit.GetAttacker() is Player attacker) || !BerserkerFury.IsValidCombatTarget(__instance, attacker)) { return; }
+            __state.Target = __instance;
+            __state.HealthBefore = __instance.GetHealth();
+            __state.PlayerId = attacker.GetPlayerID();
+            __state.Skill = hit.m_skill;
+        }
+
+        static void Postfix(HitState __state)
+        {
+            if (__state.PlayerId == 0L || (object)__state.Target == null) { return; }
+            float applied = Mathf.Max(0f, __state.HealthBefore - __state.Target.GetHealth());
+            BerserkerFury.AwardDealtDamageFromWitness(__state.PlayerId, applied, __state.Skill);
+        }
+    }
 }

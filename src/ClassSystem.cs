@@ -118,7 +118,10 @@ namespace Norns
             PlayerClass previous = GetClass(player);
             // Runs whenever the previous class was Mage, including re-picking Mage.
             if (previous == PlayerClass.Mage)
+            {
                 SanguineFamiliar.DismissOwned(player);
+                RisenThrall.DismissOwned(player);
+            }
 
             // Before the active class changes, preserve any old unmigrated legacy
             // progression for the selected class. This prevents the first class choice
@@ -170,6 +173,9 @@ namespace Norns
             // Leaving the Blood branch dismisses the familiar.
             if (GetMageSpecialization(player) == MageSpecialization.Blood && specialization != MageSpecialization.Blood)
                 SanguineFamiliar.DismissOwned(player);
+            // Leaving the Dark branch dismisses the thralls.
+            if (GetMageSpecialization(player) == MageSpecialization.Dark && specialization != MageSpecialization.Dark)
+                RisenThrall.DismissOwned(player);
 
             PassiveEffects.ClearTemporary(player);
             Set(player, KeyMageSpecialization, ((int)specialization).ToString());

@@ -266,7 +266,7 @@ namespace Norns
                         continue;
                     }
 
-                    Vector3 deathPoint = c != null && lastSeen.ContainsKey(c) ? lastSeen[c] : Vector3.zero;
+                    Vector3 deathPoint = (object)c != null && lastSeen.TryGetValue(c, out Vector3 seen) ? seen : Vector3.zero;
                     condemned.RemoveAt(i);
                     if (deathPoint == Vector3.zero) continue;
 

@@ -79,6 +79,7 @@ namespace Norns
                 BerserkerSpecializationEffects.Update(null);
                 HudOverlay.UpdateInput(null);
                 ClassSelectionGui.Close();
+                ClassCodexGui.Close();
                 RunesmithGui.Close();
                 return;
             }

@@ -30,7 +30,10 @@ public static class SpellAudio
                 kind == FxKind.BloodHarvestChargeCancel || kind == FxKind.VoidRiftChargeCancel ||
                 kind == FxKind.TimeDilationChargeCancel || kind == FxKind.VoidPortalChargeCancel ||
                 kind == FxKind.SanguineChainsChargeCancel || kind == FxKind.RuptureChargeCancel ||
-                kind == FxKind.HemorrhageChargeCancel || kind == FxKind.CrimsonBulwarkChargeCancel)
+                kind == FxKind.HemorrhageChargeCancel || kind == FxKind.CrimsonBulwarkChargeCancel ||
+                kind == FxKind.WitherBoltChargeCancel || kind == FxKind.RaiseDeadChargeCancel ||
+                kind == FxKind.CorpseBloomChargeCancel || kind == FxKind.GraveChillChargeCancel ||
+                kind == FxKind.DeathSentenceChargeCancel || kind == FxKind.ArmyOfTheDeadChargeCancel)
             {
                 return;
             }
