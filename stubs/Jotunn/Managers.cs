@@ -195,6 +195,7 @@ namespace Jotunn.Managers
             Localization loc = Localization.instance;
             if (loc == null) return;
             foreach (var word in _localization.Words(loc.GetSelectedLanguage())) loc.AddWord(word.Key, word.Value);
+            loc.m_cache.EvictAll();
         }
     }
 

@@ -14,7 +14,6 @@ namespace UnityEngine
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float realtimeSinceStartup { get; internal set; }
-        public static float fixedTime { get; internal set; }
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
@@ -41,6 +40,7 @@ namespace UnityEngine
         internal readonly Stack<IEnumerator> stack = new();
         internal Func<bool> wait;
         internal bool done;
+        internal int frame = -1;
         internal Coroutine(MonoBehaviour owner, IEnumerator routine) { this.owner = owner; root = routine; stack.Push(routine); }
     }
 
@@ -48,7 +48,7 @@ namespace UnityEngine
     {
         private static readonly List<Coroutine> Coroutines = new();
         private static readonly List<(Object obj, float due)> PendingDestroys = new();
-        private static readonly Dictionary<(Type, string), MethodInfo> Methods = new();
+        private static readonly Dictionary<(Type, string, int), MethodInfo> Methods = new();
 
         // Runs one frame: time, input, Start/Update, coroutines, LateUpdate, the GUI passes, then due destroys.
         public static void Step(float dt)
@@ -58,7 +58,6 @@ namespace UnityEngine
             Time.unscaledTime += dt;
             Time.realtimeSinceStartup += dt;
             Time.time += Time.deltaTime;
-            Time.fixedTime = Time.time;
             Time.frameCount++;
             Input.BeginFrame();
 
@@ -67,7 +66,7 @@ namespace UnityEngine
             if (Time.deltaTime > 0f) foreach (MonoBehaviour b in live) if (Running(b)) Send(b, "FixedUpdate");
             Physics.RunTriggers();
             foreach (MonoBehaviour b in live) if (Running(b)) Send(b, "Update");
-            foreach (Coroutine c in Coroutines.ToArray()) if (!c.done && (c.wait == null || c.wait())) Advance(c);
+            foreach (Coroutine c in Coroutines.ToArray()) if (!c.done && c.frame != Time.frameCount && (c.wait == null || c.wait())) Advance(c);
             foreach (MonoBehaviour b in live) if (Running(b)) Send(b, "LateUpdate");
             GUIUtility.RunPasses(InvokeOnGui);
 
@@ -92,12 +91,12 @@ namespace UnityEngine
         {
             Type type = target.GetType();
             int arity = arg == null ? 0 : 1;
-            if (!Methods.TryGetValue((type, message + arity), out MethodInfo m))
+            if (!Methods.TryGetValue((type, message, arity), out MethodInfo m))
             {
                 for (Type t = type; t != null && m == null; t = t.BaseType)
                     m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
                         .FirstOrDefault(x => x.Name == message && x.GetParameters().Length == arity);
-                Methods[(type, message + arity)] = m;
+                Methods[(type, message, arity)] = m;
             }
             if (m == null) return;
             try
@@ -123,6 +122,7 @@ namespace UnityEngine
         private static void Advance(Coroutine c)
         {
             c.wait = null;
+            c.frame = Time.frameCount;
             while (!c.done && c.stack.Count > 0)
             {
                 if (!Object.Alive(c.owner)) { Finish(c); return; }

@@ -99,7 +99,7 @@ namespace UnityEngine
 
         private static GameObject CloneTree(GameObject src, Dictionary<Object, Object> map)
         {
-            var go = new GameObject(src.name, false) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
+            var go = new GameObject(src.name) { layer = src.layer, tag = src.tag, hideFlags = src.hideFlags };
             go.activeSelfRaw = src.activeSelf;
             map[src] = go;
             Transform t = go.transform, s = src.transform;
@@ -148,9 +148,6 @@ namespace UnityEngine
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object => FindAll<T>(false).ToArray();
         public static T[] FindObjectsByType<T>(FindObjectsInactive inactive, FindObjectsSortMode sortMode) where T : Object =>
             FindAll<T>(inactive == FindObjectsInactive.Include).ToArray();
-        public static T[] FindObjectsOfType<T>() where T : Object => FindAll<T>(false).ToArray();
-        public static T FindObjectOfType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
-        public static T FindFirstObjectByType<T>() where T : Object => FindAll<T>(false).FirstOrDefault();
 
         private static IEnumerable<T> FindAll<T>(bool includeInactive) where T : Object
         {
@@ -159,7 +156,7 @@ namespace UnityEngine
                 if (!Alive(go) || (!includeInactive && !go.activeInHierarchy)) continue;
                 if (go is T g) yield return g;
                 foreach (Component c in go.components.ToArray())
-                    if (c is T t && (includeInactive || c is not Behaviour b || b.enabled)) yield return t;
+                    if (c is T t && Alive(c)) yield return t;
             }
         }
     }
@@ -170,7 +167,6 @@ namespace UnityEngine
         public static ScriptableObject CreateInstance(Type type)
         {
             var so = (ScriptableObject)Activator.CreateInstance(type, true);
-            so.name = "";
             EngineLoop.Send(so, "Awake");
             EngineLoop.Send(so, "OnEnable");
             return so;

@@ -7,17 +7,15 @@ namespace UnityEngine
     {
         public struct MinMaxCurve
         {
-            public float constant, constantMin, constantMax;
-            public MinMaxCurve(float constant) { this.constant = constantMin = constantMax = constant; }
-            public MinMaxCurve(float min, float max) { constant = max; constantMin = min; constantMax = max; }
+            public float constant;
+            public MinMaxCurve(float constant) { this.constant = constant; }
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
 
         public struct MinMaxGradient
         {
-            public Color color, colorMin, colorMax;
-            public MinMaxGradient(Color color) { this.color = colorMin = colorMax = color; }
-            public MinMaxGradient(Color min, Color max) { color = max; colorMin = min; colorMax = max; }
+            public Color color;
+            public MinMaxGradient(Color color) { this.color = color; }
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
 
@@ -26,12 +24,8 @@ namespace UnityEngine
         {
             private readonly ParticleSystem _ps;
             internal MainModule(ParticleSystem ps) { _ps = ps; }
-            public float duration { get => _ps._duration; set => _ps._duration = value; }
-            public bool loop { get => _ps._loop; set => _ps._loop = value; }
             public bool playOnAwake { get => _ps._playOnAwake; set => _ps._playOnAwake = value; }
             public MinMaxCurve startLifetime { get => _ps._startLifetime; set => _ps._startLifetime = value; }
-            public MinMaxCurve startSpeed { get => _ps._startSpeed; set => _ps._startSpeed = value; }
-            public MinMaxCurve startSize { get => _ps._startSize; set => _ps._startSize = value; }
             public MinMaxGradient startColor { get => _ps._startColor; set => _ps._startColor = value; }
         }
 
@@ -40,23 +34,18 @@ namespace UnityEngine
             private readonly ParticleSystem _ps;
             internal EmissionModule(ParticleSystem ps) { _ps = ps; }
             public bool enabled { get => _ps._emissionEnabled; set => _ps._emissionEnabled = value; }
-            public MinMaxCurve rateOverTime { get => _ps._rateOverTime; set => _ps._rateOverTime = value; }
         }
 
         public struct ShapeModule
         {
             private readonly ParticleSystem _ps;
             internal ShapeModule(ParticleSystem ps) { _ps = ps; }
-            public bool enabled { get => _ps._shapeEnabled; set => _ps._shapeEnabled = value; }
-            public float radius { get => _ps._shapeRadius; set => _ps._shapeRadius = value; }
             public Vector3 scale { get => _ps._shapeScale; set => _ps._shapeScale = value; }
         }
 
-        private float _duration = 5f;
-        private bool _loop = true, _playOnAwake = true, _emissionEnabled = true, _shapeEnabled = true;
-        private MinMaxCurve _startLifetime = 5f, _startSpeed = 5f, _startSize = 1f, _rateOverTime = 10f;
+        private bool _playOnAwake = true, _emissionEnabled = true;
+        private MinMaxCurve _startLifetime = 5f;
         private MinMaxGradient _startColor = Color.white;
-        private float _shapeRadius = 1f;
         private Vector3 _shapeScale = Vector3.one;
         [NoClone] private bool _playing;
 

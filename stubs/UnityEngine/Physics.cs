@@ -6,7 +6,6 @@ using System.Linq;
 namespace UnityEngine
 {
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum ForceMode { Force, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
 
     public struct LayerMask
     {
@@ -26,7 +25,6 @@ namespace UnityEngine
         public static implicit operator int(LayerMask m) => m.value;
         public static implicit operator LayerMask(int v) => new LayerMask { value = v };
         public static int NameToLayer(string name) => Array.IndexOf(Names, name);
-        public static string LayerToName(int layer) => layer >= 0 && layer < 32 ? Names[layer] ?? "" : "";
         public static int GetMask(params string[] names)
         {
             int mask = 0;
@@ -48,20 +46,9 @@ namespace UnityEngine
     {
         public Vector3 linearVelocity { get; set; }
         public float mass { get; set; } = 1f;
-        public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public Vector3 position { get => transform.position; set => transform.position = value; }
-        public Quaternion rotation { get => transform.rotation; set => transform.rotation = value; }
         public void MovePosition(Vector3 p) => transform.position = p;
         public void WakeUp() { }
-        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) =>
-            linearVelocity += mode switch
-            {
-                ForceMode.Impulse => force / mass,
-                ForceMode.VelocityChange => force,
-                ForceMode.Acceleration => force * Time.fixedDeltaTime,
-                _ => force / mass * Time.fixedDeltaTime,
-            };
     }
 
     // Colliders answer queries through a signed distance in world space.
@@ -164,7 +151,6 @@ namespace UnityEngine
     {
         public const int DefaultRaycastLayers = ~(1 << 2);
         public const int AllLayers = ~0;
-        public static bool queriesHitTriggers { get; set; } = true;
         internal static readonly List<Collider> All = new();
         private static BoxCollider _ground;
 
@@ -187,7 +173,7 @@ namespace UnityEngine
         private static IEnumerable<Collider> Candidates(int layerMask, QueryTriggerInteraction q)
         {
             _ = Ground;
-            bool triggers = q == QueryTriggerInteraction.Collide || (q == QueryTriggerInteraction.UseGlobal && queriesHitTriggers);
+            bool triggers = q != QueryTriggerInteraction.Ignore;
             return All.ToArray().Where(c => c.Queryable && (layerMask & (1 << c.gameObject.layer)) != 0 && (triggers || !c.isTrigger));
         }
 

@@ -59,7 +59,6 @@ namespace UnityEngine
         public Texture mainTexture { get => GetTexture("_MainTex"); set => SetTexture("_MainTex", value); }
         public Vector2 mainTextureOffset { get => Get("_MainTex_ST_offset", Vector2.zero); set => _values["_MainTex_ST_offset"] = value; }
         public Vector2 mainTextureScale { get => Get("_MainTex_ST_scale", Vector2.one); set => _values["_MainTex_ST_scale"] = value; }
-        public string[] shaderKeywords { get => _keywords.ToArray(); set => _keywords = new HashSet<string>(value); }
 
         private T Get<T>(string key, T fallback) => _values.TryGetValue(key, out object v) && v is T t ? t : fallback;
         // Every property a shader might have is reported as present, so the plug-in's set-up paths all run.
@@ -68,21 +67,16 @@ namespace UnityEngine
         public void SetColor(string name, Color value) => _values[name] = value;
         public void SetColor(int id, Color value) => SetColor(Shader.IdToName(id), value);
         public Color GetColor(string name) => Get(name, Color.white);
-        public Color GetColor(int id) => GetColor(Shader.IdToName(id));
         public void SetFloat(string name, float value) => _values[name] = value;
         public void SetFloat(int id, float value) => SetFloat(Shader.IdToName(id), value);
         public float GetFloat(string name) => Get(name, 0f);
-        public float GetFloat(int id) => GetFloat(Shader.IdToName(id));
         public void SetInt(string name, int value) => _values[name] = (float)value;
         public void SetInt(int id, int value) => SetInt(Shader.IdToName(id), value);
-        public int GetInt(string name) => (int)GetFloat(name);
         public void SetVector(string name, Vector4 value) => _values[name] = value;
         public void SetVector(int id, Vector4 value) => SetVector(Shader.IdToName(id), value);
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
         public void SetTexture(string name, Texture value) => _values[name] = value;
         public void SetTexture(int id, Texture value) => SetTexture(Shader.IdToName(id), value);
         public Texture GetTexture(string name) => Get<Texture>(name, null);
-        public Texture GetTexture(int id) => GetTexture(Shader.IdToName(id));
         public void SetTextureScale(string name, Vector2 value) => _values[name + "_ST_scale"] = value;
         public void EnableKeyword(string keyword) => _keywords.Add(keyword);
         public void DisableKeyword(string keyword) => _keywords.Remove(keyword);
@@ -101,7 +95,6 @@ namespace UnityEngine
         public void SetTexture(int id, Texture value) => values[Shader.IdToName(id)] = value;
         public Color GetColor(string name) => values.TryGetValue(name, out object v) && v is Color c ? c : Color.clear;
         public float GetFloat(string name) => values.TryGetValue(name, out object v) && v is float f ? f : 0f;
-        public void Clear() => values.Clear();
     }
 
     public partial class Renderer : Component
@@ -113,7 +106,6 @@ namespace UnityEngine
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public int sortingOrder { get; set; }
         public Material sharedMaterial { get => _materials.Length > 0 ? _materials[0] : null; set => _materials = new[] { value }; }
         public Material[] sharedMaterials { get => (Material[])_materials.Clone(); set => _materials = (Material[])value.Clone(); }
         // As in Unity, reading material(s) gives this renderer its own copies.
@@ -169,14 +161,12 @@ namespace UnityEngine
     {
         public Mesh sharedMesh { get; set; }
         public Transform[] bones { get; set; } = new Transform[0];
-        public Transform rootBone { get; set; }
     }
 
     public partial class LineRenderer : Renderer
     {
         private Vector3[] _positions = new Vector3[2];
         public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
         public float widthMultiplier { get; set; } = 1f;
@@ -202,30 +192,19 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float startWidth { get; set; } = 1f;
         public float endWidth { get; set; } = 1f;
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve();
         public Color startColor { get; set; } = Color.white;
         public Color endColor { get; set; } = Color.white;
-        public float minVertexDistance { get; set; } = 0.1f;
-        public bool emitting { get; set; } = true;
-        public bool autodestruct { get; set; }
-        public int numCapVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public void Clear() { }
     }
 
     public partial class Mesh : Object
     {
         private Vector3[] _vertices = new Vector3[0];
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set { _vertices = (Vector3[])value.Clone(); RecalculateBounds(); } }
-        public Vector3[] normals { get; set; } = new Vector3[0];
         public Vector2[] uv { get; set; } = new Vector2[0];
-        public Color[] colors { get; set; } = new Color[0];
         public int[] triangles { get; set; } = new int[0];
         public Bounds bounds { get; set; }
         public bool isReadable => true;
         public int vertexCount => _vertices.Length;
-        public void Clear() { _vertices = new Vector3[0]; normals = new Vector3[0]; uv = new Vector2[0]; colors = new Color[0]; triangles = new int[0]; bounds = default; }
         public void RecalculateBounds()
         {
             if (_vertices.Length == 0) { bounds = default; return; }
@@ -233,13 +212,12 @@ namespace UnityEngine
             foreach (Vector3 v in _vertices) b.Encapsulate(v);
             bounds = b;
         }
-        public void RecalculateNormals() => normals = _vertices.Select(_ => Vector3.up).ToArray();
+        public void RecalculateNormals() { }
     }
 
     public partial class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public partial class Light : Behaviour
@@ -248,21 +226,15 @@ namespace UnityEngine
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
         public LightShadows shadows { get; set; }
-        public float shadowStrength { get; set; } = 1f;
-        public int cullingMask { get; set; } = -1;
     }
 
     public partial class Camera : Behaviour
     {
         public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect => (float)Screen.width / Screen.height;
 
         public static Camera main =>
-            Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).OrderBy(c => c.tag == "MainCamera" ? 0 : 1).FirstOrDefault();
+            Object.FindObjectsByType<Camera>(FindObjectsSortMode.None).Where(c => c.enabled).OrderBy(c => c.tag == "MainCamera" ? 0 : 1).FirstOrDefault();
 
         // Plain perspective projection: x, y in pixels from the bottom left, z the depth along the view.
         public Vector3 WorldToScreenPoint(Vector3 p)
@@ -285,8 +257,6 @@ namespace UnityEngine
     public partial class Animator : Behaviour
     {
         private readonly Dictionary<string, object> _parameters = new();
-        public float speed { get; set; } = 1f;
-        public bool applyRootMotion { get; set; }
         public bool isHuman => GetBoneTransform(HumanBodyBones.Hips) != null || GetBoneTransform(HumanBodyBones.RightHand) != null;
         public Transform GetBoneTransform(HumanBodyBones bone)
         {

@@ -20,22 +20,20 @@ namespace UnityEngine
         public GameObject gameObject => this;
 
         public GameObject() : this("New Game Object") { }
-        public GameObject(string name) : this(name, true) { }
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type t in components) AddComponent(t);
-        }
-        internal GameObject(string name, bool live)
+        public GameObject(string name)
         {
             this.name = name;
             transform = new Transform();
             AttachRaw(transform);
             All.Add(this);
         }
+        public GameObject(string name, params Type[] components) : this(name)
+        {
+            foreach (Type t in components) AddComponent(t);
+        }
 
         public bool activeSelf => activeSelfRaw;
         public bool activeInHierarchy => activeSelfRaw && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public bool CompareTag(string t) => tag == t;
 
         public void SetActive(bool value)
         {
@@ -108,9 +106,7 @@ namespace UnityEngine
             foreach (Component c in components) if (type.IsInstanceOfType(c) && Alive(c)) return c;
             return null;
         }
-        public bool TryGetComponent<T>(out T component) { component = GetComponent<T>(); return component != null; }
         public T[] GetComponents<T>() => components.Where(c => c is T && Alive(c)).Cast<T>().ToArray();
-        public void GetComponents<T>(List<T> results) { results.Clear(); results.AddRange(GetComponents<T>()); }
 
         private IEnumerable<Component> InChildren(Type type, bool includeInactive)
         {
@@ -122,7 +118,6 @@ namespace UnityEngine
         public T GetComponentInChildren<T>(bool includeInactive = false) => (T)(object)InChildren(typeof(T), includeInactive).FirstOrDefault();
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => InChildren(type, includeInactive).FirstOrDefault();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => InChildren(typeof(T), includeInactive).Cast<T>().ToArray();
-        public void GetComponentsInChildren<T>(bool includeInactive, List<T> results) { results.Clear(); results.AddRange(GetComponentsInChildren<T>(includeInactive)); }
         public Component[] GetComponentsInChildren(Type type, bool includeInactive = false) => InChildren(type, includeInactive).ToArray();
 
         public T GetComponentInParent<T>(bool includeInactive = false) => (T)(object)GetComponentInParent(typeof(T), includeInactive);
@@ -136,9 +131,6 @@ namespace UnityEngine
                 }
             return null;
         }
-
-        public static GameObject Find(string name) =>
-            All.FirstOrDefault(g => Alive(g) && g.activeInHierarchy && g.name == name);
 
         public static GameObject CreatePrimitive(PrimitiveType type)
         {
@@ -164,7 +156,6 @@ namespace UnityEngine
         public Transform transform => _gameObject?.transform;
         public override string name { get => _gameObject?.name; set { if (_gameObject != null) _gameObject.name = value; } }
         public string tag { get => gameObject.tag; set => gameObject.tag = value; }
-        public bool CompareTag(string t) => gameObject.tag == t;
 
         // Called when the component becomes part of an active hierarchy: Awake once, then OnEnable.
         internal virtual void Activate() => awoken = true;
@@ -173,7 +164,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => gameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => gameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => gameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => gameObject.GetComponentsInChildren<T>(includeInactive);
@@ -185,7 +175,6 @@ namespace UnityEngine
     {
         private bool _enabled = true;
         [NoClone] internal bool enabledCalled;
-        public bool isActiveAndEnabled => Alive(this) && _enabled && gameObject.activeInHierarchy;
         public bool enabled
         {
             get => _enabled;

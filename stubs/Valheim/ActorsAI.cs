@@ -16,7 +16,6 @@ public partial class BaseAI : MonoBehaviour
     }
 
     public void SetAlerted(bool alert) => m_alerted = alert;
-    public bool IsAlerted() => m_alerted;
     public virtual void OnDamaged(Character attacker) => m_alerted = true;
 
     // Tamed creatures side with the players. Players are enemies of every other faction;
@@ -40,7 +39,7 @@ public partial class MonsterAI : BaseAI
     public Character m_targetCreature;
     public float m_attackDamage = 10f;
     public float m_attackRange = 1.5f;
-    public float m_attackInterval = 1f;
+    public float m_attackInterval = 2f;
     public float m_attackPushForce = 10f;
     public float m_followDistance = 3f;
     private GameObject m_follow;
@@ -48,7 +47,6 @@ public partial class MonsterAI : BaseAI
     private float m_scanTimer;
 
     public void SetFollowTarget(GameObject go) => m_follow = go;
-    public GameObject GetFollowTarget() => m_follow;
 
     public override void OnDamaged(Character attacker)
     {
@@ -148,8 +146,8 @@ public partial class Skills : MonoBehaviour
 {
     public enum SkillType
     {
-        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Blocking = 6, Axes = 7, Bows = 8,
-        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, Pickaxes = 12, WoodCutting = 13, Crossbows = 14, All = 999
+        None = 0, Swords = 1, Knives = 2, Clubs = 3, Polearms = 4, Spears = 5, Axes = 7,
+        ElementalMagic = 9, BloodMagic = 10, Unarmed = 11, All = 999
     }
 
     private Dictionary<SkillType, float> m_levels;

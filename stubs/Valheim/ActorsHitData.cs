@@ -11,8 +11,6 @@ public class HitData
         public float GetTotalDamage() =>
             m_damage + m_blunt + m_slash + m_pierce + m_chop + m_pickaxe + m_fire + m_frost + m_lightning + m_poison + m_spirit;
 
-        public DamageTypes Clone() => this;
-
         public void Modify(float multiplier)
         {
             m_damage *= multiplier; m_blunt *= multiplier; m_slash *= multiplier; m_pierce *= multiplier;

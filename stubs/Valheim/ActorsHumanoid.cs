@@ -23,8 +23,6 @@ public partial class Humanoid : Character
     }
 
     public Inventory GetInventory() => m_inventory;
-    public ItemDrop.ItemData GetRightItem() => m_rightItem;
-    public ItemDrop.ItemData GetLeftItem() => m_leftItem;
 
     // The weapon in the right hand, else a two-handed-left weapon or bow in the left.
     public ItemDrop.ItemData GetCurrentWeapon()

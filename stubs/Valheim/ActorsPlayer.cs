@@ -24,7 +24,6 @@ public partial class Player : Humanoid
     public Skills m_skills;
     public StatusEffect m_guardianSE;
     public float m_guardianPowerCooldown;
-    public string m_emote = "";
     public HashSet<Heightmap.Biome> m_knownBiome = new HashSet<Heightmap.Biome>();
 
     private static readonly KeyCode[] HotbarKeys =
@@ -122,7 +121,6 @@ public partial class Player : Humanoid
     public float GetEitr() => m_eitr;
     public float GetMaxEitr() => m_maxEitr;
     public override bool HaveEitr(float amount = 0f) => amount > 0f ? m_eitr >= amount : m_eitr > 0f;
-    public void AddEitr(float v) => m_eitr = Mathf.Clamp(m_eitr + v, 0f, m_maxEitr);
 
     public override void UseEitr(float eitr)
     {
@@ -204,12 +202,11 @@ public partial class Player : Humanoid
     public bool StartEmote(string emote, bool oneshot = true)
     {
         if (m_dead || InAttack()) return false;
-        m_emote = emote;
         m_zanim.SetTrigger("emote_" + emote);
         return true;
     }
 
-    public void StopEmote() => m_emote = "";
+    public void StopEmote() => m_zanim.SetTrigger("emote_stop");
 
     public Quaternion GetLookYaw() => Quaternion.Euler(0f, transform.rotation.eulerAngles.y, 0f);
     public bool InIntro() => false;
@@ -234,6 +231,5 @@ public partial class Player : Humanoid
         m_hp = 0f;
         m_currentAttack = null;
         m_seman.RemoveAllStatusEffects();
-        m_onDeath?.Invoke();
     }
 }

@@ -17,7 +17,6 @@ public partial class Character : MonoBehaviour
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
     public float m_health = 10f;
-    public float m_walkSpeed = 1.6f;
     public float m_runSpeed = 4f;
     public float m_staggerDamageFactor = 0.5f;
     public float m_height = 1.8f;
@@ -30,8 +29,6 @@ public partial class Character : MonoBehaviour
     public Transform m_eye;
     public Vector3 m_moveDir;
     public float m_maxAirAltitude;
-    public HitData m_lastHit;
-    public System.Action m_onDeath;
 
     protected float m_hp;
     protected float m_maxHealth;
@@ -82,7 +79,7 @@ public partial class Character : MonoBehaviour
     public virtual bool IsPlayer() => false;
     public bool IsDead() => m_dead;
     public bool IsBoss() => m_boss;
-    public virtual bool IsTamed() => m_tamed;
+    public bool IsTamed() => m_tamed;
     public void SetTamed(bool tamed) => m_tamed = tamed;
     public int GetLevel() => m_level;
 
@@ -94,11 +91,9 @@ public partial class Character : MonoBehaviour
         m_hp = m_maxHealth;
     }
 
-    public string GetHoverName() => Localization.instance != null ? Localization.instance.Localize(m_name) : m_name;
     public ZDOID GetZDOID() => m_nview != null && m_nview.IsValid() ? m_nview.GetZDO().m_uid : ZDOID.None;
     public Vector3 GetCenterPoint() => transform.position + Vector3.up * (m_height * 0.5f);
     public float GetRadius() => m_radius;
-    public float GetHeight() => m_height;
     public Vector3 GetLookDir() => transform.forward;
 
     // Creatures have endless stamina and eitr; Player keeps real pools.
@@ -109,7 +104,6 @@ public partial class Character : MonoBehaviour
 
     public float GetHealth() => m_hp;
     public float GetMaxHealth() => m_maxHealth;
-    public float GetHealthPercentage() => m_maxHealth > 0f ? m_hp / m_maxHealth : 0f;
 
     public void SetMaxHealth(float health)
     {
@@ -138,7 +132,6 @@ public partial class Character : MonoBehaviour
     public void RPC_Damage(long sender, HitData hit)
     {
         if (hit == null || m_dead || (m_nview != null && !m_nview.IsOwner())) return;
-        m_lastHit = hit;
         float damage = hit.GetTotalDamage();
         if (IsPlayer()) damage = ApplyArmor(damage, GetBodyArmor());
         if (damage > 0f) SetHealth(m_hp - damage);
@@ -152,9 +145,9 @@ public partial class Character : MonoBehaviour
     }
 
     // Armour takes a share off: 100 armour halves the damage.
-    public static float ApplyArmor(float damage, float armor) => armor > 0f ? damage * 100f / (100f + armor) : damage;
+    private static float ApplyArmor(float damage, float armor) => armor > 0f ? damage * 100f / (100f + armor) : damage;
 
-    public virtual float GetBodyArmor()
+    public float GetBodyArmor()
     {
         float armor = 0f;
         m_seman.ModifyArmor(ref armor);
@@ -201,7 +194,6 @@ public partial class Character : MonoBehaviour
         m_dead = true;
         m_hp = 0f;
         m_seman.RemoveAllStatusEffects();
-        m_onDeath?.Invoke();
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }
