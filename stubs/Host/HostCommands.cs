@@ -100,25 +100,10 @@ namespace Norns.Host
             for (int i = 0; i < names.Length; i++)
                 if (!Enum.TryParse(names[i], true, out keys[i]) || int.TryParse(names[i], out _))
                     throw new HostError($"unknown key '{names[i]}'");
-            EventModifiers mods = EventModifiers.None;
-            for (int i = 0; i < keys.Length - 1; i++)
-                mods |= Modifier(keys[i]);
             Input.PressForFrame(keys);
-            Event.Enqueue(new Event { type = EventType.KeyDown, keyCode = keys[keys.Length - 1], modifiers = mods });
+            Event.Enqueue(new Event { type = EventType.KeyDown, keyCode = keys[keys.Length - 1] });
             Frame();
             Print($"pressed {string.Join("+", keys)}");
-        }
-
-        private static EventModifiers Modifier(KeyCode k)
-        {
-            switch (k)
-            {
-                case KeyCode.LeftShift: case KeyCode.RightShift: return EventModifiers.Shift;
-                case KeyCode.LeftControl: case KeyCode.RightControl: return EventModifiers.Control;
-                case KeyCode.LeftAlt: case KeyCode.RightAlt: return EventModifiers.Alt;
-                case KeyCode.LeftCommand: case KeyCode.RightCommand: return EventModifiers.Command;
-                default: return EventModifiers.None;
-            }
         }
 
         private void Screen()
@@ -300,7 +285,7 @@ namespace Norns.Host
         private void Use(string[] a)
         {
             string name = Arg(a, 1, "PIECE");
-            Piece piece = All<Piece>().Where(p => string.Equals(PrefabName(p.gameObject), name, StringComparison.OrdinalIgnoreCase))
+            Piece piece = Piece.s_allPieces.Where(p => string.Equals(PrefabName(p.gameObject), name, StringComparison.OrdinalIgnoreCase))
                               .OrderBy(p => Dist(p.transform.position)).FirstOrDefault()
                           ?? throw new HostError($"no {name} has been built");
             Interactable target = piece.GetComponentInChildren<Interactable>()
@@ -378,12 +363,20 @@ namespace Norns.Host
         private void Attack()
         {
             ItemDrop.ItemData weapon = Player.GetCurrentWeapon();
+            var before = Creatures().Where(c => Dist(c.transform.position) <= 10f).ToDictionary(c => c, c => c.GetHealth());
             if (!Player.StartAttack(null, false))
-                throw new HostError("the attack did not start");
+                throw new HostError("the attack did not start (no weapon, busy or out of stamina)");
             Frame();
             for (int i = 0; i < 150 && Player.InAttack(); i++)
                 Frame();
             Print($"attacked with {(weapon != null ? ItemName(weapon) : "bare hands")}");
+            foreach (KeyValuePair<Character, float> kv in before)
+            {
+                if (kv.Key == null || kv.Key.IsDead())
+                    Print($"  it killed {PrefabName(kv.Key.gameObject)}");
+                else if (kv.Key.GetHealth() < kv.Value)
+                    Print($"  hit {PrefabName(kv.Key.gameObject)}: health {Fmt(kv.Value)} -> {Fmt(kv.Key.GetHealth())}");
+            }
         }
 
         private void Hit(string[] a)
@@ -531,7 +524,7 @@ namespace Norns.Host
             foreach (Character c in Creatures().Where(c => Dist(c.transform.position) <= NearbyRange))
                 sb.AppendLine($"  {Describe(c)} at {Fmt(c.transform.position)}, {Fmt(Dist(c.transform.position))} m");
             sb.AppendLine("pieces nearby:");
-            foreach (Piece piece in All<Piece>().Where(x => Dist(x.transform.position) <= NearbyRange).OrderBy(x => Dist(x.transform.position)))
+            foreach (Piece piece in Piece.s_allPieces.Where(x => Dist(x.transform.position) <= NearbyRange).OrderBy(x => Dist(x.transform.position)))
                 sb.AppendLine($"  {PrefabName(piece.gameObject)} at {Fmt(piece.transform.position)}, {Fmt(Dist(piece.transform.position))} m");
             _out.Write(sb.ToString());
             Frame();
