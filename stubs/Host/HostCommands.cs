@@ -363,19 +363,20 @@ namespace Norns.Host
         private void Attack()
         {
             ItemDrop.ItemData weapon = Player.GetCurrentWeapon();
-            var before = Creatures().Where(c => Dist(c.transform.position) <= 10f).ToDictionary(c => c, c => c.GetHealth());
+            var before = Creatures().Where(c => Dist(c.transform.position) <= 10f)
+                .Select(c => (c, name: PrefabName(c.gameObject), hp: c.GetHealth())).ToList();
             if (!Player.StartAttack(null, false))
                 throw new HostError("the attack did not start (no weapon, busy or out of stamina)");
             Frame();
             for (int i = 0; i < 150 && Player.InAttack(); i++)
                 Frame();
             Print($"attacked with {(weapon != null ? ItemName(weapon) : "bare hands")}");
-            foreach (KeyValuePair<Character, float> kv in before)
+            foreach (var (c, name, hp) in before)
             {
-                if (kv.Key == null || kv.Key.IsDead())
-                    Print($"  it killed {PrefabName(kv.Key.gameObject)}");
-                else if (kv.Key.GetHealth() < kv.Value)
-                    Print($"  hit {PrefabName(kv.Key.gameObject)}: health {Fmt(kv.Value)} -> {Fmt(kv.Key.GetHealth())}");
+                if (c == null || c.IsDead())
+                    Print($"  killed {name}");
+                else if (c.GetHealth() < hp)
+                    Print($"  hit {name}: health {Fmt(hp)} -> {Fmt(c.GetHealth())}");
             }
         }
 
