@@ -28,7 +28,6 @@ namespace BepInEx.Configuration
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
 
         public ConfigEntryBase this[string section, string key] => _entries[new ConfigDefinition(section, key)];
 
@@ -42,7 +41,7 @@ namespace BepInEx.Configuration
             var entry = new ConfigEntry<T>(this, definition, defaultValue, configDescription ?? ConfigDescription.Empty);
             _entries[definition] = entry;
             if (_orphans.Remove(definition, out string saved)) entry.SetSerializedValue(saved);
-            if (SaveOnConfigSet) Save();
+            Save();
             return entry;
         }
 
@@ -84,10 +83,7 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged()
-        {
-            if (SaveOnConfigSet) Save();
-        }
+        internal void OnSettingChanged() => Save();
     }
 
     public sealed class ConfigDefinition : IEquatable<ConfigDefinition>

@@ -505,13 +505,14 @@ namespace Norns.Host
             PlayerClass cls = ClassSystem.GetClass(p);
             ClassSystem.GetLevelProgress(p, out int into, out int needed);
             var sb = new StringBuilder();
-            sb.AppendLine($"class {cls} ({ClassSystem.NameOf(cls)}), level {ClassSystem.GetLevel(p)}, XP {ClassSystem.GetXp(p)}"
+            string shown = ClassSystem.NameOf(cls);
+            sb.AppendLine($"class {cls}{(shown != cls.ToString() ? $" ({shown})" : "")}, level {ClassSystem.GetLevel(p)}, XP {ClassSystem.GetXp(p)}"
                           + (needed > 0 ? $" ({into}/{needed} to next level)" : " (max level)"));
             if (cls == PlayerClass.Mage && ClassSystem.GetMageSpecialization(p) != MageSpecialization.None)
                 sb.AppendLine($"specialization {ClassSystem.GetMageSpecialization(p)}");
             if (cls == PlayerClass.Berserker && ClassSystem.GetBerserkerSpecialization(p) != BerserkerSpecialization.None)
                 sb.AppendLine($"specialization {ClassSystem.GetBerserkerSpecialization(p)}");
-            sb.AppendLine($"health {Fmt(p.GetHealth())}/{Fmt(p.GetMaxHealth())}, eitr {Fmt(p.GetEitr())}/{Fmt(p.GetMaxEitr())}, "
+            sb.AppendLine((p.IsDead() ? "dead, " : "") + $"health {Fmt(p.GetHealth())}/{Fmt(p.GetMaxHealth())}, eitr {Fmt(p.GetEitr())}/{Fmt(p.GetMaxEitr())}, "
                           + $"stamina {Fmt(p.GetStamina())}/{Fmt(p.GetMaxStamina())}, fury {Fmt(BerserkerFury.Value)}/{Fmt(BerserkerFury.Maximum)}");
             List<StatusEffect> effects = p.m_seman.GetStatusEffects();
             sb.AppendLine("effects: " + (effects.Count == 0 ? "none"
