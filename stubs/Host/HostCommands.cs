@@ -115,7 +115,7 @@ namespace Norns.Host
                 return;
             }
             foreach (GUIRecorder.Control c in pass)
-                Print($"  {c.Kind,-8} \"{Oneline(c.Text)}\" {Fmt(c.ScreenRect)}");
+                Print($"  {c.Kind,-8} \"{Oneline(c.Text)}\" {Fmt(c.ScreenRect)}{(c.Enabled ? "" : " (disabled)")}");
         }
 
         private static string Oneline(string s) => (s ?? "").Replace("\r", "").Replace("\n", " | ");

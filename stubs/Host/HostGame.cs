@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.Json;
 using System.Threading;
@@ -22,9 +23,6 @@ namespace Norns.Host
 
         private static HostGame _shared;
 
-        /// <summary>The one game of this process, started on first use (the tests share it).</summary>
-        public static HostGame Shared => _shared ?? throw new InvalidOperationException("HostGame.Start has not run");
-
         public bool HasQuit { get; private set; }
         public Player Player => Player.m_localPlayer;
 
@@ -39,8 +37,8 @@ namespace Norns.Host
         }
 
         /// <summary>
-        /// Starts the game once per process: plug-ins, world, local player. Everything the game and
-        /// the plug-in print goes to <paramref name="output"/>.
+        /// Starts the game, once per process (static singletons): plug-ins, world, local player; a later
+        /// call returns the same game. Everything the game and the plug-in print goes to <paramref name="output"/>.
         /// </summary>
         public static HostGame Start(TextWriter output)
         {
@@ -110,7 +108,7 @@ namespace Norns.Host
         /// <summary>Runs one command line and returns what was printed while it ran.</summary>
         public string Run(string line, bool echo = false)
         {
-            int mark = _out.Length;
+            _out.Clear();
             string text = line;
             int hash = text.IndexOf('#');
             if (hash >= 0)
@@ -137,7 +135,7 @@ namespace Norns.Host
                     Print("error: " + e);
                 }
             }
-            return _out.Since(mark);
+            return _out.Text;
         }
 
         /// <summary>Runs the lines in order and returns everything they printed.</summary>
@@ -174,13 +172,19 @@ namespace Norns.Host
         }
 
         /// <summary>
-        /// For tests: removes the local player and spawns a fresh one from <paramref name="customData"/>
-        /// (an empty profile when null), as a respawn with another character does.
+        /// For tests, a fresh start in the same game: creatures, placed pieces and the player go, world
+        /// keys are cleared, the profile (bed point, stats) is new, the game runs unpaused, and a new local player spawns
+        /// from <paramref name="customData"/> (an empty profile when null).
         /// </summary>
-        public void Respawn(Dictionary<string, string> customData = null)
+        public void Reset(Dictionary<string, string> customData = null)
         {
-            if (Player != null)
-                Object.Destroy(Player.gameObject);
+            foreach (Character c in Character.GetAllCharacters().ToArray())
+                ZNetScene.instance.Destroy(c.gameObject);
+            foreach (Piece piece in Piece.s_allPieces.ToArray())
+                ZNetScene.instance.Destroy(piece.gameObject);
+            ZoneSystem.instance.m_globalKeysValues.Clear();
+            Game.instance.m_playerProfile = new PlayerProfile();
+            Game.Unpause();
             Frame();
             SpawnPlayer(customData ?? new Dictionary<string, string>());
             Frame();
@@ -235,7 +239,7 @@ namespace Norns.Host
             public HostError(string message) : base(message) { }
         }
 
-        /// <summary>Forwards to the real output and keeps the text so a command's output can be returned.</summary>
+        /// <summary>Forwards to the real output and keeps the current command's text so Run can return it.</summary>
         private sealed class Recorder : TextWriter
         {
             private readonly TextWriter _inner;
@@ -243,8 +247,8 @@ namespace Norns.Host
 
             public Recorder(TextWriter inner) => _inner = inner;
             public override Encoding Encoding => _inner.Encoding;
-            public int Length { get { lock (_all) return _all.Length; } }
-            public string Since(int mark) { lock (_all) return _all.ToString(mark, _all.Length - mark); }
+            public string Text { get { lock (_all) return _all.ToString(); } }
+            public void Clear() { lock (_all) _all.Clear(); }
 
             public override void Write(char value)
             {

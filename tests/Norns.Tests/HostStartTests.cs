@@ -13,7 +13,7 @@ namespace Norns.Tests
         [Fact]
         public void ClassSelectionOpensAndMageCanBeChosen()
         {
-            _game.Respawn();
+            _game.Reset();
             _game.Run("wait 1.5");
             string screen = _game.Run("screen");
             Assert.Contains("\"Mage\"", screen);
