@@ -390,6 +390,7 @@ namespace Norns.Host
             hit.m_point = c.GetCenterPoint();
             hit.m_dir = (c.transform.position - Player.transform.position).normalized;
             hit.SetAttacker(Player);
+            hit.m_skill = Player.GetCurrentWeapon()?.m_shared.m_skillType ?? Skills.SkillType.Unarmed;
             string name = PrefabName(c.gameObject);
             c.Damage(hit);
             Frame();
@@ -508,6 +509,9 @@ namespace Norns.Host
             string shown = ClassSystem.NameOf(cls);
             sb.AppendLine($"class {cls}{(shown != cls.ToString() ? $" ({shown})" : "")}, level {ClassSystem.GetLevel(p)}, XP {ClassSystem.GetXp(p)}"
                           + (needed > 0 ? $" ({into}/{needed} to next level)" : " (max level)"));
+            foreach (PlayerClass other in new[] { PlayerClass.Mage, PlayerClass.Berserker })
+                if (other != cls && cls != PlayerClass.None)
+                    sb.AppendLine($"other class {other}: level {ClassSystem.GetLevelForClass(p, other)}, XP {ClassSystem.GetXpForClass(p, other)}");
             if (cls == PlayerClass.Mage && ClassSystem.GetMageSpecialization(p) != MageSpecialization.None)
                 sb.AppendLine($"specialization {ClassSystem.GetMageSpecialization(p)}");
             if (cls == PlayerClass.Berserker && ClassSystem.GetBerserkerSpecialization(p) != BerserkerSpecialization.None)
