@@ -528,7 +528,8 @@ namespace Norns.Host
                 : string.Join(", ", items.Select(it => $"{ItemName(it)} x{it.m_stack}{(it.m_equipped ? " (equipped)" : "")}"))));
             sb.AppendLine("creatures nearby:");
             foreach (Character c in Creatures().Where(c => Dist(c.transform.position) <= NearbyRange))
-                sb.AppendLine($"  {Describe(c)} at {Fmt(c.transform.position)}, {Fmt(Dist(c.transform.position))} m");
+                sb.AppendLine($"  {Describe(c)} at {Fmt(c.transform.position)}, {Fmt(Dist(c.transform.position))} m"
+                              + string.Concat(c.m_seman.GetStatusEffects().Select(se => ", " + se.name)));
             sb.AppendLine("pieces nearby:");
             foreach (Piece piece in Piece.s_allPieces.Where(x => Dist(x.transform.position) <= NearbyRange).OrderBy(x => Dist(x.transform.position)))
                 sb.AppendLine($"  {PrefabName(piece.gameObject)} at {Fmt(piece.transform.position)}, {Fmt(Dist(piece.transform.position))} m");
