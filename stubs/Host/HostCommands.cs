@@ -507,6 +507,7 @@ namespace Norns.Host
             ClassSystem.GetLevelProgress(p, out int into, out int needed);
             var sb = new StringBuilder();
             string shown = ClassSystem.NameOf(cls);
+            sb.AppendLine($"player {p.GetPlayerName()}, id {p.GetPlayerID()}, object {p.GetZDOID()}");
             sb.AppendLine($"class {cls}{(shown != cls.ToString() ? $" ({shown})" : "")}, level {ClassSystem.GetLevel(p)}, XP {ClassSystem.GetXp(p)}"
                           + (needed > 0 ? $" ({into}/{needed} to next level)" : " (max level)"));
             foreach (PlayerClass other in new[] { PlayerClass.Mage, PlayerClass.Berserker })

@@ -186,6 +186,7 @@ namespace Norns.Host
             Game.instance.m_playerProfile = new PlayerProfile();
             Game.Unpause();
             Frame();
+            Frame(); // a frame without a local player, as between two characters
             SpawnPlayer(customData ?? new Dictionary<string, string>());
             Frame();
         }

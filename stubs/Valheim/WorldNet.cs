@@ -189,7 +189,7 @@ public partial class ZPackage
     public ZDOID ReadZDOID() => new ZDOID(m_reader.ReadInt64(), m_reader.ReadUInt32());
 }
 
-// Routed RPCs between peers. This process is one peer (id ZNet.GetUID()); a call to Everybody or to
+// Routed RPCs between peers. This process is one peer (id ZNet.GetUID()); a call prints "[rpc] name sent", and one to Everybody or to
 // that id reaches its handler at once, with the sender's id first. HandleRoutedRPC is the host's way in
 // for calls from other peers.
 public class ZRoutedRpc
@@ -214,6 +214,7 @@ public class ZRoutedRpc
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {
+        Console.WriteLine($"[rpc] {methodName} sent to {(targetPeerID == Everybody ? "everybody" : targetPeerID.ToString())}");
         if (targetPeerID == Everybody || targetPeerID == m_id)
             HandleRoutedRPC(m_id, methodName, parameters);
     }

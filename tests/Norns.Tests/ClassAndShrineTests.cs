@@ -31,7 +31,7 @@ namespace Norns.Tests
         [Fact]
         public void FirstSpawnOpensTheSelectionAfterTheWorldSettlesAndBerserkerIsChosen()
         {
-            _game.Respawn();
+            _game.Reset();
             Assert.False(ClassSelectionGui.IsOpen);
             _game.Run("wait 1");
             Assert.True(ClassSelectionGui.IsOpen);
@@ -51,7 +51,7 @@ namespace Norns.Tests
         public void ClassChangeAtTheShrineKeepsEachClassProgressApart()
         {
             // Legacy shared progress, not yet claimed: the active Berserker claims it once.
-            _game.Respawn(new Dictionary<string, string>
+            _game.Reset(new Dictionary<string, string>
             {
                 ["norns_class"] = "2", ["norns_xp"] = "300", ["norns_milestones"] = AllMilestones,
                 ["norns_mage_milestones"] = AllMilestones,
@@ -79,7 +79,7 @@ namespace Norns.Tests
         [Fact]
         public void SpecializationIsRefusedBelow50AndSetAt50ChangingTheBar()
         {
-            _game.Respawn(new Dictionary<string, string>
+            _game.Reset(new Dictionary<string, string>
             {
                 ["norns_class"] = "1", ["norns_mage_xp"] = (ClassSystem.TotalXpForLevel(50) - 1).ToString(),
                 ["norns_mage_milestones"] = AllMilestones,
@@ -91,13 +91,13 @@ namespace Norns.Tests
             Assert.DoesNotContain(GUIRecorder.LastPass, c => c.Kind == "Button" && c.Text == voidButton);
             Assert.Null(Spell.Slot(P, 5));
 
-            _game.Respawn(new Dictionary<string, string>
+            _game.Reset(new Dictionary<string, string>
             {
                 ["norns_class"] = "1", ["norns_mage_xp"] = ClassSystem.TotalXpForLevel(50).ToString(),
                 ["norns_mage_milestones"] = AllMilestones,
             });
             Spell core = Spell.Slot(P, 0);
-            _game.Run("move 600 4");
+            BuildShrineAt(600);
             _game.Run("use piece_norns_shrine");
             _game.Run("click " + voidButton);
             Assert.Equal(MageSpecialization.Void, ClassSystem.GetMageSpecialization(P));

@@ -96,8 +96,9 @@ namespace Norns.Tests
                 foreach (float power in new[] { 1f, 2f })
                 {
                     _game.Run($"config Balance RunePowerMultiplier {power}");
-                    _game.Reset(Mage("mage_algiz,mage_fehu", "", "mage_fehu", "mage_algiz"));
+                    _game.Reset(Mage("mage_algiz,mage_fehu", "", "mage_fehu"));
                     Player player = Player.m_localPlayer;
+                    Assert.True(RuneSystem.TrySocket(player, RuneCatalog.ById("mage_algiz"), 2, out _));
                     _game.Execute(new[] { "give NornsStaffApprentice", "equip NornsStaffApprentice", "wait 1.1" });
                     Assert.Equal(12f * power, player.GetBodyArmor(), 2);
 
