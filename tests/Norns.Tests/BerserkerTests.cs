@@ -92,7 +92,7 @@ namespace Norns.Tests
             _game.Run("key LeftAlt+Alpha1");
             Assert.Equal(fury - rending.ResourceCost, BerserkerFury.Value, 1);
             Assert.InRange(Casting.CooldownRemaining(0), rending.Cooldown - 0.5f, rending.Cooldown);
-            Assert.True(P.GetSEMan().GetStatusEffects().Any(se => se.name == "SE_Norns_RendingBlow"));
+            Assert.Contains(P.GetSEMan().GetStatusEffects(), se => se.name == "SE_Norns_RendingBlow");
         }
 
         [Fact]

@@ -114,7 +114,7 @@ namespace Norns.Tests
             Assert.False(ClassCodexGui.IsOpen);
 
             _game.Run("key K");
-            _game.Reset();
+            SpawnMage50();
             Assert.False(ClassCodexGui.IsOpen);
             Assert.False(GUIManager.IsInputBlocked);
         }
