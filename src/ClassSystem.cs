@@ -211,7 +211,7 @@ namespace Norns
             Set(player, KeyBerserkerSpecialization, ((int)specialization).ToString());
             BerserkerSpecializationEffects.ResetState(player);
             RavagerClass.ClearWounds();
-            WarlordClass.ResetState(player);
+            BerserkerSpecializations.ResetState(player);
             PassiveEffects.ClearTemporary(player);
             Plugin.Log.LogInfo($"Specializzazione del Berserker impostata: {specialization} per {player.GetPlayerName()}");
             return true;

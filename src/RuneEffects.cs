@@ -80,6 +80,8 @@ namespace Norns
         // ---- Cached state ----
 
         private static int _cachedRevision = -1;
+        private static float _cachedPower = -1f;
+        private static int _cacheBuild;
         private static PlayerClass _cachedClass = PlayerClass.None;
         private static Player _cachedPlayer;
 
@@ -124,19 +126,24 @@ namespace Norns
         private static int _passiveRevision = -1;
         private static int _passiveLocaleRevision = -1;
 
-        // Rebuilt only when the runes, the class or the player change. Never
+        // Rebuilt only when the runes, the class, the player or RunePowerMultiplier change. Never
         // per frame: RunePowerMultiplier is applied once, here.
         private static void Ensure(Player player)
         {
             PlayerClass cls = ClassSystem.GetClass(player);
+            float power = NornsConfig.RunePowerMultiplier != null
+                ? NornsConfig.RunePowerMultiplier.Value
+                : 1.0f;
             if (_cachedRevision == RuneSystem.Revision && _cachedClass == cls
-                && ReferenceEquals(_cachedPlayer, player))
+                && ReferenceEquals(_cachedPlayer, player) && _cachedPower == power)
             {
                 // Nothing changed: the cache is reused.
                 return;
             }
 
             _cachedRevision = RuneSystem.Revision;
+            _cachedPower = power;
+            _cacheBuild++;
             _cachedClass = cls;
             _cachedPlayer = player;
             _cached = default(RuneModifiers);
@@ -153,9 +160,6 @@ namespace Norns
                 return;
             }
 
-            float power = NornsConfig.RunePowerMultiplier != null
-                ? NornsConfig.RunePowerMultiplier.Value
-                : 1.0f;
 
             // Each slot adds at most one rider and at most one conditional entry. Three slots
             // therefore never overflow the three-element Riders and Conditionals arrays.
@@ -926,12 +930,12 @@ namespace Norns
                 return;
             }
 
-            // A rune or language change rebuilds the template. The old effect is removed so the
-            // add below installs the new one.
-            if (_passiveRevision != RuneSystem.Revision
+            // A rune, player, power or language change rebuilds the template. The old effect is
+            // removed so the add below installs the new one.
+            if (_passiveRevision != _cacheBuild
                 || _passiveLocaleRevision != Loc.Revision)
             {
-                _passiveRevision = RuneSystem.Revision;
+                _passiveRevision = _cacheBuild;
                 _passiveLocaleRevision = Loc.Revision;
                 _passiveTemplate = BuildPassiveTemplate(player);
                 if (player.m_seman.HaveStatusEffect(hash))
