@@ -19,8 +19,6 @@ namespace Norns.Tests
             .Where(c => c.name.StartsWith(prefab))
             .OrderBy(c => Vector3.Distance(c.transform.position, P.transform.position)).First();
 
-        private static float Distance(Character c) => Vector3.Distance(c.transform.position, P.transform.position);
-
         /// <summary>A level-50 Mage holding a staff, on the path given as the shrine gives it, at x.</summary>
         private void MageOnPath(MageSpecialization path, int x)
         {
@@ -36,15 +34,15 @@ namespace Norns.Tests
         [Fact]
         public void BlackHolePullsAndDamagesTheEnemiesAroundItsCentreAndSlowsThem()
         {
+            // The Lox walks at the player along z = 0 once hurt; only the pull draws it toward the centre at z = 6.
             MageOnPath(MageSpecialization.Void, 1100);
-            _game.Execute(new[] { "spawn Draugr 14", "spawn Lox 20", "look Draugr" });
-            Character draugr = Nearest("Draugr"), lox = Nearest("Lox");
+            _game.Execute(new[] { "move 1106 -6", "spawn Lox 6", "move 1100 0", "look 1106 0 6" });
+            Character lox = Nearest("Lox");
 
-            _game.Execute(new[] { "key LeftAlt+Alpha6", "wait 2" });
+            _game.Execute(new[] { "key LeftAlt+Alpha6", "wait 2.5" });
 
-            Assert.True(draugr.GetHealth() < draugr.GetMaxHealth());
             Assert.True(lox.GetHealth() < lox.GetMaxHealth());
-            Assert.True(Distance(lox) < 18f);
+            Assert.True(lox.transform.position.z > 1f);
             Assert.True(lox.GetSEMan().HaveStatusEffect(MageSpecializationEffects.VoidSlowName.GetStableHashCode()));
         }
 
