@@ -152,7 +152,7 @@ public class ZNetView : MonoBehaviour
     }
 }
 
-public partial class ZPackage
+public class ZPackage
 {
     private readonly MemoryStream m_stream;
     private readonly BinaryWriter m_writer;

@@ -1,2 +1,0 @@
-// Stand-in for the game (Valheim): skeleton types, filled in by their owners.
-public partial class ZPackage { }
