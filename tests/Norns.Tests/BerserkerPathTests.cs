@@ -3,6 +3,7 @@ using System.Linq;
 using Norns.Host;
 using UnityEngine;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -12,12 +13,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public BerserkerPathTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
-
-        private static List<Character> All(string prefab) => Character.GetAllCharacters()
-            .Where(c => c.name.StartsWith(prefab))
-            .OrderBy(c => Vector3.Distance(c.transform.position, P.transform.position)).ToList();
 
         /// <summary>A level-50 Berserker of that path at a spot of its own, holding the Uruz Cleaver.</summary>
         private void Path(BerserkerSpecialization path, float x)
@@ -30,12 +25,6 @@ namespace Norns.Tests
             _game.Execute(new[] { $"move {x} 400", "give " + BerserkerWeapons.UruzCleaverPrefab, "equip " + BerserkerWeapons.UruzCleaverPrefab });
         }
 
-        private void GainFury(int hurts)
-        {
-            for (int i = 0; i < hurts; i++)
-                _game.Run("hurt 1");
-        }
-
         [Fact]
         public void ExecutionersWakeStrikesAheadAndDoublesOnWoundedEnemies()
         {
@@ -43,7 +32,7 @@ namespace Norns.Tests
             _game.Execute(new[] { "spawn Deer 3 49", "spawn Deer 5 49", "look Deer" });
             List<Character> deer = All("Deer");
             _game.Run("hit Deer 250");
-            GainFury(6);
+            _game.GainFury(6);
             float fury = BerserkerFury.Value;
 
             _game.Execute(new[] { "key LeftAlt+Alpha6", "wait 0.3" });
@@ -62,7 +51,7 @@ namespace Norns.Tests
             _game.Execute(new[] { "spawn Deer 12 49", "look Deer" });
             Character deer = All("Deer")[0];
             Vector3 start = P.transform.position;
-            GainFury(8);
+            _game.GainFury(8);
 
             _game.Execute(new[] { "key LeftAlt+Alpha6", "wait 2.2" });
 
@@ -76,7 +65,7 @@ namespace Norns.Tests
             Path(BerserkerSpecialization.Warlord, 440);
             _game.Run("spawn Deer 4 49");
             Character deer = All("Deer")[0];
-            GainFury(6);
+            _game.GainFury(6);
 
             _game.Run("key LeftAlt+Alpha6");
 

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Norns.Host;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -11,12 +12,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public BerserkerTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
-
-        private static Character Nearest(string prefab) => Character.GetAllCharacters()
-            .Where(c => c.name.StartsWith(prefab))
-            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, P.transform.position)).First();
 
         /// <summary>A level-50 Berserker at a spot of its own, holding the Uruz Cleaver when asked.</summary>
         private void Berserker(float x, bool cleaver = true)
@@ -28,12 +23,6 @@ namespace Norns.Tests
             _game.Run($"move {x} 200");
             if (cleaver)
                 _game.Execute(new[] { "give " + BerserkerWeapons.UruzCleaverPrefab, "equip " + BerserkerWeapons.UruzCleaverPrefab });
-        }
-
-        private void GainFury(int hurts)
-        {
-            for (int i = 0; i < hurts; i++)
-                _game.Run("hurt 1");
         }
 
         [Fact]
@@ -79,7 +68,7 @@ namespace Norns.Tests
         {
             Berserker(240, cleaver: false);
             _game.Run("spawn Deer 5 9");
-            GainFury(2);
+            _game.GainFury(2);
             Assert.Contains("[msg] " + Loc.T("msg_require_berserker_weapon"), _game.Run("key LeftAlt+Alpha1"));
 
             _game.Execute(new[] { "give " + BerserkerWeapons.UruzCleaverPrefab, "equip " + BerserkerWeapons.UruzCleaverPrefab });
@@ -102,7 +91,7 @@ namespace Norns.Tests
             _game.Execute(new[] { "spawn Deer 3 49", "spawn Deer 9 49" });
             Character near = Nearest("Deer");
             Character far = Character.GetAllCharacters().First(c => c.name.StartsWith("Deer") && c != near);
-            GainFury(10);
+            _game.GainFury(10);
             Assert.Equal(BerserkerFury.Maximum, BerserkerFury.Value);
 
             _game.Run("key LeftAlt+Alpha5");

@@ -3,6 +3,7 @@ using Jotunn.Managers;
 using Norns.Host;
 using UnityEngine;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -15,8 +16,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public ClassAndShrineTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
 
         private void BuildShrineAt(int x)
         {

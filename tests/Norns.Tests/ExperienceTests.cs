@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Norns.Host;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -11,8 +12,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public ExperienceTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
 
         private void Mage(int level, int x)
         {

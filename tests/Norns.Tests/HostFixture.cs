@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.IO;
 using Norns.Host;
 using Xunit;
@@ -29,5 +31,25 @@ namespace Norns.Tests
     public sealed class HostCollection : ICollectionFixture<HostFixture>
     {
         public const string Name = "Host";
+    }
+
+    /// <summary>What the tests read of the shared game: the local player and the creatures around it.</summary>
+    public static class TestWorld
+    {
+        public static Player P => Player.m_localPlayer;
+
+        /// <summary>The live creatures of a prefab, nearest to the player first.</summary>
+        public static List<Character> All(string prefab) => Character.GetAllCharacters()
+            .Where(c => c.name.StartsWith(prefab))
+            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, P.transform.position)).ToList();
+
+        public static Character Nearest(string prefab) => All(prefab).First();
+
+        /// <summary>Each blow a Berserker takes gives at least 10 Fury.</summary>
+        public static void GainFury(this HostGame game, int hurts)
+        {
+            for (int i = 0; i < hurts; i++)
+                game.Run("hurt 1");
+        }
     }
 }

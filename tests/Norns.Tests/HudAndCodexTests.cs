@@ -5,6 +5,7 @@ using Jotunn.Managers;
 using Norns.Host;
 using UnityEngine;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -14,8 +15,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public HudAndCodexTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
 
         private void SpawnMage50() => _game.Reset(new Dictionary<string, string>
         {

@@ -3,6 +3,7 @@ using System.Linq;
 using Norns.Host;
 using UnityEngine;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -12,12 +13,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public MagePathTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
-
-        private static Character Nearest(string prefab) => Character.GetAllCharacters()
-            .Where(c => c.name.StartsWith(prefab))
-            .OrderBy(c => Vector3.Distance(c.transform.position, P.transform.position)).First();
 
         /// <summary>A level-50 Mage holding a staff, on the path given as the shrine gives it, at x.</summary>
         private void MageOnPath(MageSpecialization path, int x)

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using Norns.Host;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -12,12 +13,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public MageSpellTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
-
-        private static Character Nearest(string prefab) => Character.GetAllCharacters()
-            .Where(c => c.name.StartsWith(prefab))
-            .OrderBy(c => UnityEngine.Vector3.Distance(c.transform.position, P.transform.position)).First();
 
         /// <summary>A Mage of that level (the Meadows already granted), holding a staff when asked.</summary>
         private void Mage(int level, bool staff = true)

@@ -3,6 +3,7 @@ using System.Linq;
 using Norns.Host;
 using UnityEngine;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -12,8 +13,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public NetworkTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
 
         [Fact]
         public void WardPulseFromAnotherPeerPushesACreatureButOwnCopyIsIgnored()

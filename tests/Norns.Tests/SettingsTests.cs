@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using Norns.Host;
 using Xunit;
+using static Norns.Tests.TestWorld;
 
 namespace Norns.Tests
 {
@@ -13,8 +14,6 @@ namespace Norns.Tests
         private readonly HostGame _game;
 
         public SettingsTests(HostFixture fixture) => _game = fixture.Game;
-
-        private static Player P => Player.m_localPlayer;
 
         private void Mage()
         {
