@@ -654,6 +654,7 @@ public static class BerserkerSpecializations
         WarbandSpirit.DismissOwned(player);
         var attack = Progression.Dmg(WarbandSpiritDamage, level);
         WarbandSpirit.Summon(player, WarbandSpiritCount, attack, WarbandDuration);
+        PassiveEffects.ApplyWarband(player);
         XpSystem.Message(player, "Warband's Oath — the fallen answer");
     }
 }

@@ -88,6 +88,10 @@ namespace Norns
         {
             ClassSystem.SaveMilestones(player, done);
             int xp = Mathf.Max(1, Mathf.RoundToInt(baseXp * NornsConfig.MilestoneXpMultiplier.Value));
+            // Only what the level cap lets in is announced and given.
+            xp = Mathf.Min(xp, ClassSystem.TotalXpForLevel(ClassSystem.MaxLevel) - ClassSystem.GetXp(player));
+            if (xp <= 0)
+                return;
             Message(player, Loc.F(messageKey, Loc.T(nameKey), xp));
             Gain(player, xp);
         }

@@ -73,6 +73,7 @@ namespace Norns.Tests
             Assert.Equal(BerserkerSpecializations.WarbandSpiritCount, spirits.Count);
             Assert.All(spirits, s => Assert.True(s.IsTamed()));
             Assert.All(spirits, s => Assert.Equal(P.GetPlayerID(), s.GetComponent<WarbandSpiritBehaviour>().OwnerId));
+            Assert.Contains(P.GetSEMan().GetStatusEffects(), se => se.name == "SE_Norns_WarbandsOath");
             _game.Run("wait 3");
             Assert.True(deer.GetHealth() < deer.GetMaxHealth());
             _game.Run("wait 10");
