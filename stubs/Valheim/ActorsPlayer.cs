@@ -29,7 +29,9 @@ public partial class Player : Humanoid
     private static readonly KeyCode[] HotbarKeys =
         { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4, KeyCode.Alpha5, KeyCode.Alpha6, KeyCode.Alpha7, KeyCode.Alpha8 };
     private float m_stamina, m_maxStamina, m_eitr, m_maxEitr;
-    private float m_staminaRegenTimer, m_eitrRegenTimer;
+    private float m_staminaRegenTimer, m_eitrRegenTimer, m_foodUpdateTimer;
+    // The run speed after status effects, worked out each frame as the game does while the player moves.
+    public float m_currentRunSpeed;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -37,6 +39,7 @@ public partial class Player : Humanoid
     {
         base.Awake();
         m_faction = Faction.Players;
+        m_runSpeed = 7f;
         m_customData = new Dictionary<string, string>();
         m_knownBiome = new HashSet<Heightmap.Biome>();
         m_skills = GetComponent<Skills>();
@@ -71,6 +74,9 @@ public partial class Player : Humanoid
         if (m_dead || this != m_localPlayer) return;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= Time.deltaTime;
         m_knownBiome.Add(Heightmap.FindBiome(transform.position));
+        float speed = m_runSpeed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed);
+        m_currentRunSpeed = speed;
         for (int i = 0; i < HotbarKeys.Length; i++)
             if (Input.GetKeyDown(HotbarKeys[i])) UseHotbarItem(i + 1);
         if (Input.GetKeyDown(KeyCode.F)) ActivateGuardianPower();
@@ -85,6 +91,13 @@ public partial class Player : Humanoid
         if (m_hp < GetMaxHealth()) m_hp = Mathf.Min(GetMaxHealth(), m_hp + m_healthRegen * healthMul * dt);
         if ((m_staminaRegenTimer -= dt) <= 0f) m_stamina = Mathf.Min(m_maxStamina, m_stamina + m_staminaRegen * staminaMul * dt);
         if ((m_eitrRegenTimer -= dt) <= 0f) m_eitr = Mathf.Min(m_maxEitr, m_eitr + m_eitrRegen * eitrMul * dt);
+        // As the game's food update: once a second the pools' maxima are set again from food.
+        if ((m_foodUpdateTimer += dt) < 1f) return;
+        m_foodUpdateTimer -= 1f;
+        GetTotalFoodValue(out float hp, out float stamina, out float eitr);
+        SetMaxHealth(hp);
+        SetMaxStamina(stamina, true);
+        SetMaxEitr(eitr, true);
     }
 
     public void SetLocalPlayer() => m_localPlayer = this;

@@ -16,6 +16,8 @@ public partial class Character : MonoBehaviour
     public string m_name = "";
     public Faction m_faction = Faction.ForestMonsters;
     public bool m_boss;
+    // A boss sets this world key when it dies ("defeated_eikthyr").
+    public string m_defeatSetGlobalKey = "";
     public float m_health = 10f;
     public float m_runSpeed = 4f;
     public float m_staggerDamageFactor = 0.5f;
@@ -194,6 +196,7 @@ public partial class Character : MonoBehaviour
         m_dead = true;
         m_hp = 0f;
         m_seman.RemoveAllStatusEffects();
+        if (m_defeatSetGlobalKey.Length > 0 && ZoneSystem.instance != null) ZoneSystem.instance.SetGlobalKey(m_defeatSetGlobalKey);
         if (ZNetScene.instance != null) ZNetScene.instance.Destroy(gameObject);
         else Destroy(gameObject);
     }

@@ -296,6 +296,7 @@ public static class VanillaPrefabs
         Creature("Seeker", "Seeker", Character.Faction.MistlandsMonsters, 200f, 60f, "Carapace", "TrophySeeker");
         MonsterAI eikthyr = Creature("Eikthyr", "Eikthyr", Character.Faction.Boss, 500f, 20f, "HardAntler", "TrophyEikthyr");
         eikthyr.GetComponent<Character>().m_boss = true;
+        eikthyr.GetComponent<Character>().m_defeatSetGlobalKey = "defeated_eikthyr";
     }
 
     private static MonsterAI Creature(string name, string display, Character.Faction faction, float health, float damage, string drop, string trophy)

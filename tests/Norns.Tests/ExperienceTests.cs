@@ -36,6 +36,7 @@ namespace Norns.Tests
 
             _game.Run("hit Greyling 5000");
             Assert.Equal((greyling, 1), (ClassSystem.GetXp(P), ClassSystem.GetLevel(P)));
+            float eitr = P.GetMaxEitr();
 
             string killed = _game.Run("hit Troll 5000");
             Assert.Equal((greyling + troll, 3), (ClassSystem.GetXp(P), ClassSystem.GetLevel(P)));
@@ -45,20 +46,24 @@ namespace Norns.Tests
             string screen = _game.Run("screen");
             Assert.Contains($"\"{Loc.F("ui_xp_popup_gain", troll)}\"", screen);
             Assert.Contains($"\"{Loc.F("ui_xp_popup_level", 3)}\"", screen);
+            _game.Run("wait 1.1");
+            Assert.Equal(eitr + MageClass.EitrReserve(3) - MageClass.EitrReserve(1), P.GetMaxEitr(), 2);
         }
 
         [Fact]
-        public void BossMilestoneIsGrantedOncePerClassAndNotWhenDisabled()
+        public void BossMilestoneIsGrantedOncePerClassAndNotWhenDisabledNorPastTheCap()
         {
             Mage(1, 4100);
             int eikthyr = ClassSystem.XpToNext(EnemyXpCatalog.FullXpLevel(Heightmap.Biome.Meadows));
             try
             {
                 _game.Execute(new[] { "config Balance MilestoneXpEnabled true", "config Balance MilestoneXpMultiplier 1",
-                    "globalkey defeated_eikthyr", "wait 1.1" });
-                Assert.Equal(eikthyr, ClassSystem.GetXp(P));
+                    "config Balance KillXpMultiplier 1", "spawn Eikthyr 3" });
+                int kill = Reward("Eikthyr");
+                _game.Execute(new[] { "hit Eikthyr 9999", "wait 1.1" });
+                Assert.Equal(kill + eikthyr, ClassSystem.GetXp(P));
                 _game.Run("wait 1.1");
-                Assert.Equal(eikthyr, ClassSystem.GetXp(P));
+                Assert.Equal(kill + eikthyr, ClassSystem.GetXp(P));
 
                 ClassSystem.SetClass(P, PlayerClass.Berserker);
                 _game.Run("wait 1.1");
@@ -66,6 +71,12 @@ namespace Norns.Tests
 
                 _game.Execute(new[] { "config Balance MilestoneXpEnabled false", "globalkey defeated_gdking", "wait 1.1" });
                 Assert.Equal(eikthyr, ClassSystem.GetXp(P));
+
+                Mage(50, 4150);
+                string capped = _game.Execute(new[] { "config Balance MilestoneXpEnabled true", "biome Swamp", "wait 1.1" });
+                Assert.Equal(ClassSystem.TotalXpForLevel(ClassSystem.MaxLevel), ClassSystem.GetXp(P));
+                Assert.Contains("biome_Swamp", ClassSystem.GetMilestones(P));
+                Assert.DoesNotContain("[msg]", capped);
             }
             finally
             {
