@@ -89,22 +89,25 @@ namespace Norns.Tests
         }
 
         [Fact]
-        public void LanguageWithoutCatalogueShowsEnglishAndAutoFollowsTheGame()
+        public void LanguageSettingShowsItsCatalogueAndAutoFollowsTheGameOrFallsBackToEnglish()
         {
             _game.Reset();
             string token = Loc.Token("item_apprentice_staff_name");
             string english = Loc.T("item_apprentice_staff_name");
             try
             {
-                _game.Run("config General Language Italian");
+                _game.Execute(new[] { "config General Language Italian", "wait 1" });
                 Assert.Equal("Italian", Loc.Language);
-                Assert.Equal(english, Loc.T("item_apprentice_staff_name"));
-                Assert.Equal(english, Localization.instance.Localize(token));
+                Assert.Contains("\"Scegli il tuo filo\"", _game.Run("screen"));
+                Assert.Equal("Bastone dell'apprendista", Localization.instance.Localize(token));
 
                 _game.Execute(new[] { "config General Language Auto", "lang German" });
                 Assert.Equal("German", Loc.Language);
-                _game.Run("lang English");
-                Assert.Equal("English", Loc.Language);
+                Assert.Equal("Lehrlingsstab", Loc.T("item_apprentice_staff_name"));
+
+                _game.Run("lang Swedish");
+                Assert.Equal("Swedish", Loc.Language);
+                Assert.Equal(english, Loc.T("item_apprentice_staff_name"));
                 Assert.Equal(english, Localization.instance.Localize(token));
             }
             finally

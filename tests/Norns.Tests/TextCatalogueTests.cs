@@ -10,17 +10,15 @@ using Xunit;
 
 namespace Norns.Tests;
 
-// src/lang/English.json against every text key the plug-in asks for, and every Loc.F text against
-// the arguments its call passes.
+// src/lang/English.json against every text key the plug-in asks for, every shipped catalogue against
+// English, and every Loc.F text against the arguments its call passes.
 public class TextCatalogueTests
 {
     static readonly string Root = FindRoot();
     static readonly string Source = string.Join("\n", Directory.GetFiles(Path.Combine(Root, "src"), "*.cs")
         .OrderBy(f => f, StringComparer.Ordinal).Select(File.ReadAllText));
     // Read with Loc's own parser, so the file is also known to be in the form Loc accepts.
-    static readonly Dictionary<string, string> English = (Dictionary<string, string>)typeof(Loc)
-        .GetMethod("ParseFlatJson", BindingFlags.NonPublic | BindingFlags.Static)
-        .Invoke(null, new object[] { File.ReadAllText(Path.Combine(Root, "src", "lang", "English.json")) });
+    static readonly Dictionary<string, string> English = Catalogue("English");
 
     // A whole key in a string literal: a key prefix, and neither a piece joined with + nor interpolated.
     static readonly Regex KeyLiteral = new(@"(?<![+$]\s*)""((?:ui|msg|rune|spell|status|marker|item|piece|creature|boss|biome|class|spec|passive|resource)_[a-z0-9_]*[a-z0-9])""(?!\s*\+)");
@@ -33,6 +31,21 @@ public class TextCatalogueTests
 
     [Fact]
     public void EveryBuiltKeyIsInEnglish() => AssertAllPresent(BuiltKeys());
+
+    [Fact]
+    public void EveryShippedCatalogueHasEnglishKeysAndPlaceholders()
+    {
+        var misfits = new List<string>();
+        foreach (string language in Loc.ShippedLanguages)
+        {
+            Dictionary<string, string> catalogue = Catalogue(language);
+            misfits.AddRange(English.Keys.Except(catalogue.Keys).Concat(catalogue.Keys.Except(English.Keys)).Select(key => $"{language}: key {key}"));
+            foreach (KeyValuePair<string, string> text in catalogue)
+                if (English.TryGetValue(text.Key, out string english) && Placeholders(text.Value) != Placeholders(english))
+                    misfits.Add($"{language}: {text.Key}: {text.Value}");
+        }
+        Assert.Empty(misfits);
+    }
 
     [Fact]
     public void PlaceholdersFitTheArgumentsOfTheirCalls()
@@ -122,6 +135,14 @@ public class TextCatalogueTests
             else if (c == ',' && depth == 0) { args.Add(s[start..i]); start = i + 1; }
         }
     }
+
+    static Dictionary<string, string> Catalogue(string language) => (Dictionary<string, string>)typeof(Loc)
+        .GetMethod("ParseFlatJson", BindingFlags.NonPublic | BindingFlags.Static)
+        .Invoke(null, new object[] { File.ReadAllText(Path.Combine(Root, "src", "lang", language + ".json")) });
+
+    // Every placeholder and every lone brace of a text, in order of their spelling.
+    static string Placeholders(string text) =>
+        string.Join(" ", Regex.Matches(text, @"\{[^{}]*\}|[{}]").Select(m => m.Value).OrderBy(v => v, StringComparer.Ordinal));
 
     static string FindRoot([CallerFilePath] string file = "") =>
         Path.GetFullPath(Path.Combine(Path.GetDirectoryName(file), "..", ".."));
