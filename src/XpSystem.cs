@@ -89,12 +89,16 @@ namespace Norns
             ClassSystem.SaveMilestones(player, done);
             int xp = Mathf.Max(1, Mathf.RoundToInt(baseXp * NornsConfig.MilestoneXpMultiplier.Value));
             // Only what the level cap lets in is announced and given.
-            xp = Mathf.Min(xp, ClassSystem.TotalXpForLevel(ClassSystem.MaxLevel) - ClassSystem.GetXp(player));
+            xp = Mathf.Min(xp, RoomBelowCap(player));
             if (xp <= 0)
                 return;
             Message(player, Loc.F(messageKey, Loc.T(nameKey), xp));
             Gain(player, xp);
         }
+
+        // XP the active class can still take before the level cap.
+        private static int RoomBelowCap(Player player) =>
+            ClassSystem.TotalXpForLevel(ClassSystem.MaxLevel) - ClassSystem.GetXp(player);
 
         /// <summary>
         /// Adds XP to the active class, up to what the cap needs. Every level crossed is announced
@@ -104,13 +108,13 @@ namespace Norns
         {
             if (player == null || amount <= 0 || !ClassSystem.HasClass(player))
                 return;
-            int xp = ClassSystem.GetXp(player);
-            int cap = ClassSystem.TotalXpForLevel(ClassSystem.MaxLevel);
-            if (xp >= cap)
+            int room = RoomBelowCap(player);
+            if (room <= 0)
                 return;
 
+            int xp = ClassSystem.GetXp(player);
             int before = ClassSystem.LevelForXp(xp);
-            int gained = Mathf.Min(amount, cap - xp);
+            int gained = Mathf.Min(amount, room);
             ClassSystem.SetXp(player, xp + gained);
             int after = ClassSystem.LevelForXp(xp + gained);
             XpPopup.Add(Loc.F("ui_xp_popup_gain", gained), false);

@@ -519,7 +519,7 @@ namespace Norns.Host
                 sb.AppendLine($"specialization {ClassSystem.GetBerserkerSpecialization(p)}");
             sb.AppendLine((p.IsDead() ? "dead, " : "") + $"health {Fmt(p.GetHealth())}/{Fmt(p.GetMaxHealth())}, eitr {Fmt(p.GetEitr())}/{Fmt(p.GetMaxEitr())}, "
                           + $"stamina {Fmt(p.GetStamina())}/{Fmt(p.GetMaxStamina())}, fury {Fmt(BerserkerFury.Value)}/{Fmt(BerserkerFury.Maximum)}");
-            sb.AppendLine($"speed {Fmt(p.m_currentRunSpeed)}");
+            sb.AppendLine($"speed {Fmt(p.GetRunSpeed())}");
             List<StatusEffect> effects = p.m_seman.GetStatusEffects();
             sb.AppendLine("effects: " + (effects.Count == 0 ? "none"
                 : string.Join(", ", effects.Select(se => se.m_ttl > 0f ? $"{se.name} {Fmt(se.GetRemaningTime())}s" : se.name))));

@@ -103,8 +103,7 @@ public partial class MonsterAI : BaseAI
             m_character.m_moveDir = Vector3.zero;
             return true;
         }
-        float speed = m_character.m_runSpeed;
-        m_character.m_seman.ApplyStatusEffectSpeedMods(ref speed);
+        float speed = m_character.GetRunSpeed();
         m_character.m_moveDir = to / distance;
         transform.position += m_character.m_moveDir * Mathf.Min(speed * dt, distance - stopDistance);
         return false;

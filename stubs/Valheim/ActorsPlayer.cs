@@ -30,8 +30,6 @@ public partial class Player : Humanoid
         { KeyCode.Alpha1, KeyCode.Alpha2, KeyCode.Alpha3, KeyCode.Alpha4, KeyCode.Alpha5, KeyCode.Alpha6, KeyCode.Alpha7, KeyCode.Alpha8 };
     private float m_stamina, m_maxStamina, m_eitr, m_maxEitr;
     private float m_staminaRegenTimer, m_eitrRegenTimer, m_foodUpdateTimer;
-    // The run speed after status effects, worked out each frame as the game does while the player moves.
-    public float m_currentRunSpeed;
 
     public static List<Player> GetAllPlayers() => s_players;
 
@@ -74,9 +72,6 @@ public partial class Player : Humanoid
         if (m_dead || this != m_localPlayer) return;
         if (m_guardianPowerCooldown > 0f) m_guardianPowerCooldown -= Time.deltaTime;
         m_knownBiome.Add(Heightmap.FindBiome(transform.position));
-        float speed = m_runSpeed;
-        m_seman.ApplyStatusEffectSpeedMods(ref speed);
-        m_currentRunSpeed = speed;
         for (int i = 0; i < HotbarKeys.Length; i++)
             if (Input.GetKeyDown(HotbarKeys[i])) UseHotbarItem(i + 1);
         if (Input.GetKeyDown(KeyCode.F)) ActivateGuardianPower();

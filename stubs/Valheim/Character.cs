@@ -98,6 +98,14 @@ public partial class Character : MonoBehaviour
     public float GetRadius() => m_radius;
     public Vector3 GetLookDir() => transform.forward;
 
+    // The run speed after status effects, as the game works it out while a character moves.
+    public float GetRunSpeed()
+    {
+        float speed = m_runSpeed;
+        m_seman.ApplyStatusEffectSpeedMods(ref speed);
+        return speed;
+    }
+
     // Creatures have endless stamina and eitr; Player keeps real pools.
     public virtual bool HaveStamina(float amount = 0f) => true;
     public virtual void UseStamina(float stamina) { }

@@ -48,10 +48,10 @@ namespace Norns.Tests
             Berserker(220);
             _game.Run("spawn Deer 3 9");
 
-            float speed = P.m_currentRunSpeed;
+            float speed = P.GetRunSpeed();
             _game.Run("hit Deer 36");
             Assert.Equal((2f + 6f * 0.75f) * 1.35f, BerserkerFury.Value, 2);
-            Assert.True(P.m_currentRunSpeed > speed);
+            Assert.True(P.GetRunSpeed() > speed);
 
             float dealt = BerserkerFury.Value;
             float health = P.GetHealth();
