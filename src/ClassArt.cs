@@ -105,14 +105,18 @@ namespace Norns
                     string path = Path.Combine(artFolder, key + extension);
                     if (!File.Exists(path)) continue;
 
-                    // LoadImage resizes the texture to the image, so 2x2 is only a starting size.
+                    // The file is read before the texture exists, so a read error leaves no
+                    // texture behind. LoadImage resizes the texture to the image, so 2x2 is only
+                    // a starting size.
+                    byte[] data = File.ReadAllBytes(path);
                     Texture2D texture = new Texture2D(2, 2, TextureFormat.RGBA32, false);
-                    if (TryLoadImage(texture, File.ReadAllBytes(path)))
+                    if (TryLoadImage(texture, data))
                     {
                         texture.wrapMode = TextureWrapMode.Clamp;
                         Plugin.Log.LogInfo("Illustrazione personalizzata caricata per " + cls + ": " + path);
                         return texture;
                     }
+                    UnityEngine.Object.Destroy(texture);
                 }
 
                 return null;
@@ -350,8 +354,14 @@ namespace Norns
             {
                 Vector2 a = new Vector2(center.x + (rune[i + 0] - 0.5f) * scale, center.y + (rune[i + 1] - 0.5f) * scale);
                 Vector2 b = new Vector2(center.x + (rune[i + 2] - 0.5f) * scale, center.y + (rune[i + 3] - 0.5f) * scale);
-                RasterizeOn(halo, width, height, a, b, HaloThickness, HaloSoftness, 0.75f);
-                RasterizeOn(core, width, height, a, b, CoreThickness, CoreSoftness, 1f);
+                // The sheet tiles sideways, so a stroke is drawn again one width to either side
+                // and what crosses an edge comes back in at the other.
+                for (int tile = -1; tile <= 1; tile++)
+                {
+                    Vector2 shift = new Vector2(tile * width, 0f);
+                    RasterizeOn(halo, width, height, a + shift, b + shift, HaloThickness, HaloSoftness, 0.75f);
+                    RasterizeOn(core, width, height, a + shift, b + shift, CoreThickness, CoreSoftness, 1f);
+                }
             }
         }
 

@@ -718,6 +718,7 @@ namespace Norns
             NornsSkin.CodexCardBody.normal.textColor = NornsSkin.Parchment;
             NornsSkin.CodexSpellName.normal.textColor = NornsSkin.Parchment;
             NornsSkin.CodexStats.normal.textColor = NornsSkin.Muted;
+            NornsSkin.ClassName.normal.textColor = NornsSkin.GoldBright;
         }
 
         static string ThreadStatLine(Player player, Spell spell)

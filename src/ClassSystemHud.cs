@@ -163,11 +163,13 @@ namespace Norns
             {
                 var position = e.mousePosition - _dragOffset;
                 var halfWidth = baseWidth * _draftScale * 0.5f;
-                var halfHeight = 146f * _draftScale * 0.5f;
-                // The centre is clamped so the scaled box stays at least 8 px inside the screen.
+                var above = SlotWidth * _draftScale;
+                var below = (146f - SlotWidth) * _draftScale;
+                // The anchor is clamped so the scaled box, which spans from 96 units above it to
+                // 50 below, stays at least 8 px inside the screen.
                 // It is stored as a screen fraction so the position follows resolution changes.
                 position.x = Mathf.Clamp(position.x, halfWidth + 8f, Screen.width - halfWidth - 8f);
-                position.y = Mathf.Clamp(position.y, halfHeight + 8f, Screen.height - halfHeight - 8f);
+                position.y = Mathf.Clamp(position.y, above + 8f, Screen.height - below - 8f);
                 _draftAnchor = new Vector2(position.x / Screen.width, position.y / Screen.height);
                 e.Use();
             }

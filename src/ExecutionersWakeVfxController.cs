@@ -31,6 +31,11 @@ namespace Norns
             // The heading is flattened; a zero-length heading falls back to this transform's
             // forward.
             _forward = heading.sqrMagnitude > 0.0001f ? heading.normalized : transform.forward;
+            // OnEnable has already scaled the groups from the range before this call, so the new
+            // range is applied here as well.
+            float scale = Mathf.Max(0.35f, Range / 7f);
+            if (WakeGroup != null) WakeGroup.localScale = Vector3.one * scale;
+            if (GroundGroup != null) GroundGroup.localScale = new Vector3(scale, 1f, scale);
         }
 
         void OnEnable()

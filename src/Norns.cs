@@ -426,7 +426,7 @@ namespace Norns
         {
             float age = Time.time - _startedAt;
             float remaining = Lifetime - age;
-            transform.position = (_anchor != null ? _anchor.position : transform.position) + Vector3.up * 0.98f;
+            if (_anchor != null) transform.position = _anchor.position + Vector3.up * 0.98f;
             // Smoothstep from 0 to 1 over the first 0.38 s.
             float birth = Smooth01(age / 0.38f);
             // A small overshoot: scale peaks 4.5% above 1 at 0.31 s and is back to 1 at 0.62 s.

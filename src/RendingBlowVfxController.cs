@@ -251,6 +251,8 @@ namespace Norns
 
         private void EnsureRuntimeBeamMaterial()
         {
+            // Made once per controller; OnDestroy frees it, so a later enable reuses it.
+            if (_runtimeBeamMaterial != null) return;
             Shader shader = Shader.Find("Sprites/Default");
             // Without the shader, the lines keep their authored material and none of the runtime
             // settings below apply.
@@ -358,7 +360,9 @@ namespace Norns
             {
                 foreach (Renderer renderer in _weaponRenderers)
                 {
-                    if (renderer == null || !renderer.enabled) continue;
+                    // Inactive children are gathered too, but their empty bounds sit at the
+                    // world origin, so only active ones count.
+                    if (renderer == null || !renderer.enabled || !renderer.gameObject.activeInHierarchy) continue;
                     // Only mesh renderers count, so particle, line or trail renderers on the
                     // weapon don't stretch the bounds.
                     if (!(renderer is MeshRenderer || renderer is SkinnedMeshRenderer)) continue;

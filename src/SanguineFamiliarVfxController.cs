@@ -19,6 +19,13 @@ public sealed class SanguineFamiliarVfxController : MonoBehaviour
         _phase = Random.value * Mathf.PI * 2f;
     }
 
+    // The body goes back to rest, so the next OnEnable captures the true origin, not a bobbed one.
+    private void OnDisable()
+    {
+        if (Body != null)
+            Body.localPosition = _bodyOrigin;
+    }
+
     private void Update()
     {
         float t = Time.time + _phase;

@@ -53,7 +53,11 @@ public static class ShrineOfNorns
         PrefabManager.OnVanillaPrefabsAvailable -= Create;
         _hooked = false;
         if (_created)
+        {
+            // The piece stays registered, but Shutdown cleared the readiness: check it again.
+            PieceManager.OnPiecesRegistered += MarkRegistrationReady;
             return;
+        }
 
         try
         {

@@ -545,7 +545,7 @@ namespace Norns
             if (shader != null)
             {
                 rend.material = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
-                rend.material.color = color;
+                rend.sharedMaterial.color = color;
             }
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             rend.receiveShadows = false;
@@ -565,7 +565,7 @@ namespace Norns
             if (shader != null)
             {
                 rend.material = new Material(shader) { hideFlags = HideFlags.HideAndDontSave };
-                rend.material.color = color;
+                rend.sharedMaterial.color = color;
             }
             rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             rend.receiveShadows = false;
@@ -684,6 +684,19 @@ namespace Norns
                 // Kill on the same object, or one after its parent went away, is skipped.
                 if (o == null) continue;
                 Component component = o as Component;
+                // Materials and meshes made here with HideAndDontSave are never unloaded, so they
+                // go with their object; the shared additive material stays.
+                GameObject go = component != null ? component.gameObject : o as GameObject;
+                if (go != null)
+                    foreach (Renderer rend in go.GetComponentsInChildren<Renderer>(true))
+                    {
+                        Material material = rend.sharedMaterial;
+                        if (material != null && material != _additive && (material.hideFlags & HideFlags.DontUnloadUnusedAsset) != 0)
+                            UnityEngine.Object.Destroy(material);
+                        MeshFilter filter = rend.GetComponent<MeshFilter>();
+                        if (filter != null && filter.sharedMesh != null && (filter.sharedMesh.hideFlags & HideFlags.DontUnloadUnusedAsset) != 0)
+                            UnityEngine.Object.Destroy(filter.sharedMesh);
+                    }
                 // A component is never destroyed on its own; its whole GameObject goes. That is
                 // why routines can pass LineRenderers and Lights straight in.
                 if (component != null) UnityEngine.Object.Destroy(component.gameObject);
@@ -1443,7 +1456,7 @@ namespace Norns
                 MeshRenderer rend = shard.GetComponent<MeshRenderer>();
                 // Each shard gets its own material because its alpha changes every frame.
                 rend.material = new Material(Additive()) { hideFlags = HideFlags.HideAndDontSave };
-                rend.material.color = coreColor;
+                rend.sharedMaterial.color = coreColor;
                 rend.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
                 rend.receiveShadows = false;
                 shard.transform.position = center;
@@ -1481,7 +1494,7 @@ namespace Norns
                     shards[i].transform.rotation = Quaternion.Euler(spins[i] * k);
                     Color sc = coreColor;
                     sc.a = 1f - k;
-                    shards[i].GetComponent<MeshRenderer>().material.color = sc;
+                    shards[i].GetComponent<MeshRenderer>().sharedMaterial.color = sc;
                 }
                 // The light may be null; FireRainImpactRoutine passes none.
                 if (light != null) light.intensity = Mathf.Lerp(6f, 0f, k);
@@ -2481,8 +2494,8 @@ namespace Norns
             if (collider != null) UnityEngine.Object.Destroy(collider);
             MeshRenderer renderer = shell.GetComponent<MeshRenderer>();
             renderer.material = new Material(Additive()) { hideFlags = HideFlags.HideAndDontSave };
-            if (texture != null) renderer.material.mainTexture = texture;
-            renderer.material.color = color;
+            if (texture != null) renderer.sharedMaterial.mainTexture = texture;
+            renderer.sharedMaterial.color = color;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false;
             shell.transform.localScale = scale;
@@ -2494,7 +2507,7 @@ namespace Norns
             MeshRenderer renderer = shell != null ? shell.GetComponent<MeshRenderer>() : null;
             if (renderer == null) return;
             color.a = alpha;
-            renderer.material.color = color;
+            renderer.sharedMaterial.color = color;
         }
 
         private static void SetWardArc(LineRenderer line, Vector3 center, Vector3 right,
@@ -2544,7 +2557,7 @@ namespace Norns
             root.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer renderer = root.AddComponent<MeshRenderer>();
             renderer.material = new Material(Additive()) { hideFlags = HideFlags.HideAndDontSave };
-            renderer.material.color = color;
+            renderer.sharedMaterial.color = color;
             renderer.shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
             renderer.receiveShadows = false; return root;
         }

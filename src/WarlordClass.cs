@@ -198,20 +198,24 @@ namespace Norns
             int index = (int)kind;
             if (index < 0 || index >= LastPulse.Length) return;
             // Leaving the radius removes the status at once instead of waiting for the grace
-            // period.
+            // period. Only the standard that last kept it does so: another of the same kind may
+            // still hold the player.
             if (Vector3.Distance(local.transform.position, center) > radius)
             {
+                if (LastPulse[index] > 0f && LastCenter[index] != center) return;
                 LastPulse[index] = 0f;
                 local.m_seman.RemoveStatusEffect(status.GetStableHashCode(), true);
                 return;
             }
             // One slot per kind. Any in-range pulse of that kind keeps the status alive.
             LastPulse[index] = Time.time;
+            LastCenter[index] = center;
             if (!local.m_seman.HaveStatusEffect(status.GetStableHashCode()))
                 local.m_seman.AddStatusEffect(status.GetStableHashCode(), true);
         }
 
         private static readonly float[] LastPulse = new float[4];
+        private static readonly Vector3[] LastCenter = new Vector3[4];
         /// <summary>
         /// 1.6 s is two pulse intervals, so a single missed pulse does not drop the status.
         /// </summary>

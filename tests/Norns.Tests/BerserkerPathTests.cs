@@ -81,6 +81,23 @@ namespace Norns.Tests
         }
 
         [Fact]
+        public void ARallyStandardKeepsItsBuffWhileAnotherPulsesAfarAndDropsItOnLeaving()
+        {
+            Path(BerserkerSpecialization.Warlord, 480);
+            _game.Run("spawn Deer 20");
+            _game.GainFury(2);
+            _game.Execute(new[] { "key LeftAlt+Alpha1", "wait 0.1" });
+            bool Rallied() => P.GetSEMan().GetStatusEffects().Any(se => se.name == BerserkerSpecializationEffects.RallyName);
+            Assert.True(Rallied());
+
+            _game.Run($"peer Norns_Standard 0,0,0 {(int)WarlordClass.StandardKind.Rally} {WarlordClass.StandardRadius}");
+            Assert.True(Rallied());
+
+            _game.Execute(new[] { "move 480 430", "wait 0.9" });
+            Assert.False(Rallied());
+        }
+
+        [Fact]
         public void JotunnResistsStaggerAndPushback()
         {
             foreach (BerserkerSpecialization path in new[] { BerserkerSpecialization.None, BerserkerSpecialization.Jotunn })

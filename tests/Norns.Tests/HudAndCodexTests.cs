@@ -80,7 +80,8 @@ namespace Norns.Tests
                 _game.Run("key F7");
                 _game.Run($"drag {slot} 0 0");
                 Assert.Equal((616f * 0.5f + 8f) / Screen.width, NornsConfig.HudAnchorX.Value, 4);
-                Assert.Equal(0.08f, NornsConfig.HudAnchorY.Value, 4);
+                // The box reaches 96 units above the anchor: its top stays 8 px inside.
+                Assert.Equal((96f + 8f) / Screen.height, NornsConfig.HudAnchorY.Value, 4);
 
                 _game.Run($"scroll -100 {slot}");
                 Assert.Equal(1.8f, NornsConfig.HudScale.Value);
