@@ -70,7 +70,7 @@ namespace Norns
             // Offset 0.408 with period 0.85 puts pulses at ages 0.442, 1.292 and 2.142, capped at
             // three. The loop emits every pulse that is due, so a long frame spanning two
             // boundaries still emits both.
-            int expectedPulses = Mathf.Clamp(Mathf.FloorToInt((age + 0.408f) / 0.85f), 0, 3);
+            int expectedPulses = Mathf.Clamp(Mathf.FloorToInt((age + 0.408f) / 0.85f), 0, BerserkerClass.BloodstormPulses);
             while (_pulsesEmitted < expectedPulses)
             {
                 _pulsesEmitted++;

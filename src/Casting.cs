@@ -37,7 +37,7 @@ namespace Norns
             // Never cast while the chat box owns the keyboard.
             if (Chat.instance != null && Chat.instance.HasFocus()) return;
             // Six ability shortcut keys.
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < Spell.SlotCount; slot++)
             {
                 if (NornsConfig.AbilityShortcuts[slot] == null) continue;
                 // Only the first pressed slot in order casts on a given frame.
@@ -55,7 +55,7 @@ namespace Norns
         private static float CooldownRemaining(Player player, int slot)
         {
             // Slots outside 0–5 report no cooldown.
-            if (slot < 0 || slot >= 6) return 0f;
+            if (slot < 0 || slot >= Spell.SlotCount) return 0f;
             long until = ClassSystem.GetCooldownUntilUtc(player, slot);
             // While paused, "now" is frozen at the pause start, so the reported remaining time
             // does not count down. NotifyGameUnpaused later shifts the deadlines by the pause
@@ -345,7 +345,7 @@ namespace Norns
             if (pauseLength <= 0L) return;
             Player player = Player.m_localPlayer;
             if (player == null) return;
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < Spell.SlotCount; slot++)
             {
                 long cooldownUntilUtc = ClassSystem.GetCooldownUntilUtc(player, slot);
                 // Only deadlines still in the future at pause start are shifted. Example: a

@@ -305,7 +305,7 @@ namespace Norns
         {
             ClassSystem.GetLevelProgress(player, out int into, out int span);
             // Level 50 is the cap. A capped bar is drawn full whatever the progress values say.
-            bool capped = level >= 50;
+            bool capped = level >= ClassSystem.MaxLevel;
             GUI.Label(new Rect(rect.x, rect.y, rect.width, 30f), Loc.F("ui_codex_level", level), NornsSkin.ClassName);
 
             // The level progress bar.
@@ -340,7 +340,7 @@ namespace Norns
             MageSpecialization bound = ClassSystem.GetMageSpecialization(player);
             Color boundAccent = MageSpecializations.AccentOf(bound);
             // A bound specialization only counts as a choice at level 50 or above.
-            bool choiceMade = bound != MageSpecialization.None && level >= 50;
+            bool choiceMade = bound != MageSpecialization.None && level >= ClassSystem.MaxLevel;
 
             // Specialization status line, in the bound specialization's colour.
             NornsSkin.PassiveLine.normal.textColor = bound == MageSpecialization.None
@@ -356,10 +356,10 @@ namespace Norns
                     Loc.T("ui_codex_replaces_core"), NornsSkin.PassiveLine);
 
             // Below level 50 only the unlock note is shown. No description or buttons appear.
-            if (level < 50)
+            if (level < ClassSystem.MaxLevel)
             {
                 GUI.Label(new Rect(rect.x, rect.y + 38f, rect.width, rect.height - 38f),
-                    Loc.F("ui_codex_final_unlocks", 50),
+                    Loc.F("ui_codex_final_unlocks", ClassSystem.MaxLevel),
                     NornsSkin.CodexCardBody);
                 return;
             }
@@ -432,7 +432,7 @@ namespace Norns
             BerserkerSpecialization bound = ClassSystem.GetBerserkerSpecialization(player);
             Color boundAccent = BerserkerSpecializations.AccentOf(bound);
             bool choiceMade = bound != BerserkerSpecialization.None &&
-                              level >= 50;
+                              level >= ClassSystem.MaxLevel;
 
             NornsSkin.PassiveLine.normal.textColor = bound == BerserkerSpecialization.None
                 ? NornsSkin.GoldBright : boundAccent;
@@ -446,10 +446,10 @@ namespace Norns
                 GUI.Label(new Rect(rect.x, rect.y + 18f, rect.width, 16f),
                     Loc.T("ui_codex_replaces_core"), NornsSkin.PassiveLine);
 
-            if (level < 50)
+            if (level < ClassSystem.MaxLevel)
             {
                 GUI.Label(new Rect(rect.x, rect.y + 38f, rect.width, rect.height - 38f),
-                    Loc.F("ui_codex_final_unlocks", 50),
+                    Loc.F("ui_codex_final_unlocks", ClassSystem.MaxLevel),
                     NornsSkin.CodexCardBody);
                 return;
             }
@@ -515,7 +515,7 @@ namespace Norns
             // Counts slots that hold a spell the player has reached. The counter's total is fixed
             // at six.
             int awakened = 0;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
             {
                 Spell s = Spell.Slot(player, i);
                 if (s != null && level >= s.UnlockLevel) awakened++;
@@ -524,7 +524,7 @@ namespace Norns
             GUI.Label(new Rect(rect.x, rect.y, rect.width * 0.55f, 28f),
                 Loc.T("ui_codex_section_thread"), NornsSkin.CodexSection);
             GUI.Label(new Rect(rect.x + rect.width * 0.45f, rect.y, rect.width * 0.55f, 28f),
-                Loc.F("ui_codex_awakened_counter", awakened, 6), NornsSkin.CodexCounter);
+                Loc.F("ui_codex_awakened_counter", awakened, Spell.SlotCount), NornsSkin.CodexCounter);
 
             // Leaves room under the section header for the first node's title, which sits 30
             // pixels above its centre.
@@ -558,15 +558,15 @@ namespace Norns
                 true, accent);
 
             // Node index is i + 1 because nodes[0] holds the passive.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
             {
                 Spell spell = Spell.Slot(player, i);
                 // An empty slot is placed at level 50 and drawn as the final-thread placeholder.
-                int unlockLevel = spell != null ? spell.UnlockLevel : 50;
+                int unlockLevel = spell != null ? spell.UnlockLevel : ClassSystem.MaxLevel;
                 bool known = spell != null && level >= unlockLevel;
                 // Slot 5 is the final thread and takes the specialization colour, not the class
                 // accent.
-                bool isFinal = i >= 5;
+                bool isFinal = i >= Spell.CoreSlotCount;
                 Color nodeAccent = isFinal ? hue : accent;
 
                 DrawThreadNode(new Rect(rect.x, nodes[i + 1], rect.width, 0f), lineX,
@@ -610,10 +610,10 @@ namespace Norns
 
             // The passive sits at level 1, the very top of the rail.
             nodes[0] = HeightForLevel(1, top, bottom);
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
             {
                 Spell s = Spell.Slot(player, i);
-                int unlock = s != null ? s.UnlockLevel : 50;
+                int unlock = s != null ? s.UnlockLevel : ClassSystem.MaxLevel;
                 nodes[i + 1] = HeightForLevel(unlock, top, bottom);
             }
 
@@ -643,7 +643,7 @@ namespace Norns
         /// progress toward the next one. Hidden at the level cap.</summary>
         static void DrawThreadMarker(Player player, int level, float lineX, float y)
         {
-            if (level >= 50) return;
+            if (level >= ClassSystem.MaxLevel) return;
             ClassSystem.GetLevelProgress(player, out int into, out int span);
             // A zero span gives an empty bar instead of dividing by zero.
             float width = span > 0 ? Mathf.Clamp01(into / (float)span) : 0f;

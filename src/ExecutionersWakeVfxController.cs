@@ -4,7 +4,7 @@ using UnityEngine;
 namespace Norns
 {
     /// <summary>
-    /// 3.6 Executioner's Wake readability. The disc is an alignment marker,
+    /// Executioner's Wake readability. The disc is an alignment marker,
     /// not a damage flag.
     /// </summary>
     public sealed class ExecutionersWakeVfxController : MonoBehaviour

@@ -78,7 +78,7 @@ public static class MageSpecializations
     /// path, an out-of-range index, a null player or a null core all return core unchanged.
     /// </summary>
     public static Spell CoreSpellFor(Player player, int index, Spell core) => player != null
-        && core is not null && ClassSystem.GetLevel(player) >= 50
+        && core is not null && ClassSystem.GetLevel(player) >= ClassSystem.MaxLevel
         ? ClassSystem.GetMageSpecialization(player) switch
         {
             MageSpecialization.Void => index >= 0 && index < VoidMageClass.Spells.Length
@@ -160,7 +160,7 @@ public static class MageSpecializations
 
             if (elapsed >= nextPull)
             {
-                nextPull += BloodResolveDelay;
+                nextPull += 0.18f;
                 // Pulls here use the plain BlackHoleRadius, while damage uses the caster-modified
                 // radius.
                 ApplyVoidPullOwned(center);

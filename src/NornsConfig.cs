@@ -19,7 +19,7 @@ namespace Norns
         public static ConfigEntry<KeyCode> CodexKey;
 
         public static ConfigEntry<KeyboardShortcut> HudEditShortcut;
-        public static readonly ConfigEntry<KeyboardShortcut>[] AbilityShortcuts = new ConfigEntry<KeyboardShortcut>[6];
+        public static readonly ConfigEntry<KeyboardShortcut>[] AbilityShortcuts = new ConfigEntry<KeyboardShortcut>[Spell.SlotCount];
 
         public static ConfigEntry<bool> ShowHud;
         public static ConfigEntry<float> HudScale;
@@ -63,9 +63,9 @@ namespace Norns
             HudEditShortcut = cfg.Bind("Input", "HudEditShortcut",
                 new KeyboardShortcut(KeyCode.F7), "Opens the ability bar editor (drag, mouse wheel and rebinding).");
 
-            // The 6 must match the length of AbilityShortcuts. Keys are one-based: slot 0 is
+            // Spell.SlotCount must match the length of AbilityShortcuts. Keys are one-based: slot 0 is
             // stored as Ability1Shortcut, slot 5 as Ability6Shortcut.
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
                 AbilityShortcuts[i] = cfg.Bind("Input", string.Format("Ability{0}Shortcut", i + 1),
                     DefaultAbilityShortcut(i), string.Format("Full key combination for ability {0}.", i + 1));
 

@@ -127,15 +127,15 @@ namespace Norns
             float edge = size * 0.022f;
 
             Color[] pixels = new Color[size * size];
-            for (int y = 0; y < size; y++)
+            for (int x = 0; x < size; x++)
             {
-                for (int x = 0; x < size; x++)
+                for (int y = 0; y < size; y++)
                 {
-                    // px follows the column (y) and py the row (x). The index x*size+y writes row
-                    // x, column y in SetPixels' row-major layout, so these two lines and both
+                    // px follows the column (x) and py the row (y). The index y*size+x writes row
+                    // y, column x in SetPixels' row-major layout, so these two lines and both
                     // pixel writes must change together.
-                    float px = (y + 0.5f) - cx;
-                    float py = (x + 0.5f) - cx;
+                    float px = (x + 0.5f) - cx;
+                    float py = (y + 0.5f) - cx;
                     float tileDist = TileDistance(px, py, halfW, halfH, corner, seed, size);
                     // Fades alpha to zero over the last 1.6 px inside the outline, which
                     // antialiases the tile edge.
@@ -143,15 +143,15 @@ namespace Norns
 
                     if (tileMask <= 0.001f)
                     {
-                        pixels[x * size + y] = new Color(0f, 0f, 0f, 0f);
+                        pixels[y * size + x] = new Color(0f, 0f, 0f, 0f);
                         continue;
                     }
 
-                    float grain = Fbm(y * 0.075f, x * 0.075f, seed, 4);
+                    float grain = Fbm(x * 0.075f, y * 0.075f, seed, 4);
                     float height = Mathf.Lerp(0.26f, 0.84f, grain);
                     // Where this second noise sits near 0.5, streak is near 0. Within 0.0425 of
                     // 0.5, height is reduced by up to 30%, which draws thin dark veins.
-                    float streak = Mathf.Abs(Fbm(y * 0.045f, x * 0.045f, seed + 91, 3) * 2f - 1f);
+                    float streak = Mathf.Abs(Fbm(x * 0.045f, y * 0.045f, seed + 91, 3) * 2f - 1f);
                     height *= 1f - 0.3f * (1f - Mathf.Clamp01(streak / 0.085f));
 
                     // border runs from 0 at the outline to 1 at size*0.055 inside it (8.8 px at
@@ -205,7 +205,7 @@ namespace Norns
 
                     // Transparency comes only from the tile mask, never from the glyph.
                     color.a = tileMask;
-                    pixels[x * size + y] = color;
+                    pixels[y * size + x] = color;
                 }
             }
 
@@ -331,10 +331,9 @@ namespace Norns
         private static int StableSeed(string id)
         {
             int hash = 17;
-            string text = id;
-            for (int i = 0; i < text.Length; i++)
+            for (int i = 0; i < id.Length; i++)
             {
-                char c = text[i];
+                char c = id[i];
                 hash = hash * 31 + c;
             }
             return hash;

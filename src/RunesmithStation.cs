@@ -612,7 +612,7 @@ namespace Norns
         {
             // This matches BenchHalfWidth, so the seam spans the whole bench. The sine covers 1.2
             // periods across its 24 points, wandering ±0.055 around BenchZ.
-            var half = 0.92f;
+            var half = RunesmithStation.BenchHalfWidth;
             for (var i = 0; i < _seam.positionCount; ++i)
             {
                 // The division needs at least two points; NewLine gives the seam 24.

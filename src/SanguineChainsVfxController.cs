@@ -109,7 +109,7 @@ public sealed class SanguineChainsVfxController : MonoBehaviour
             // at 0.375 s and then every 1.5 s.
             var strain = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(elapsed / BloodMageClass.ChainInterval * Mathf.PI)), 5f);
             // Fades out between 4.5 s and 5 s, matching ChainDuration.
-            var fade = 1f - Mathf.Clamp01((elapsed - 4.5f) / 0.5f);
+            var fade = 1f - Mathf.Clamp01((elapsed - BloodMageClass.ChainDuration) / 0.5f);
             ChainLight.intensity = fade * (0.7f + strain * 1.1f);
         }
         if (Chains == null || Time.time < _nextRedraw) return;
@@ -156,7 +156,7 @@ public sealed class SanguineChainsVfxController : MonoBehaviour
 
     private static Player NearestPlayer(Vector3 position)
     {
-        Player root = null;
+        Player nearest = null;
         var distance = 6f;
         foreach (var candidate in Player.GetAllPlayers())
         {
@@ -164,8 +164,8 @@ public sealed class SanguineChainsVfxController : MonoBehaviour
             var candidateDistance = Vector3.Distance(position, candidate.transform.position);
             if (candidateDistance >= distance) continue;
             distance = candidateDistance;
-            root = candidate;
+            nearest = candidate;
         }
-        return root;
+        return nearest;
     }
 }

@@ -96,9 +96,9 @@ public static class ShrineOfNorns
             BoxCollider deck = prefab.AddComponent<BoxCollider>();
             deck.center = new Vector3(0f, 0.2f, 0f);
             deck.size = new Vector3(5.6f, 0.4f, 5.2f);
-            BoxCollider worshippers = prefab.AddComponent<BoxCollider>();
-            worshippers.center = new Vector3(0f, 2.2f, 0.3f);
-            worshippers.size = new Vector3(4.4f, 4.4f, 4.4f);
+            BoxCollider body = prefab.AddComponent<BoxCollider>();
+            body.center = new Vector3(0f, 2.2f, 0.3f);
+            body.size = new Vector3(4.4f, 4.4f, 4.4f);
 
             // Subscribed before AddPiece so the registration callback cannot be missed, and
             // removed again if Jotunn refuses the piece.
@@ -322,9 +322,9 @@ public static class ShrineOfNorns
         for (int i = 0; i < 3; ++i)
         {
             float offsetAngle = (stone.Angle + 40f + i * 130f) * Mathf.Deg2Rad;
-            Vector3 offsetting = new(Mathf.Cos(offsetAngle) * 0.52f, -0.02f,
+            Vector3 offset = new(Mathf.Cos(offsetAngle) * 0.52f, -0.02f,
                 Mathf.Sin(offsetAngle) * 0.52f);
-            AddFittedVisual(root, "Stone", $"norn_shim_{stone.Name}_{i}", basePosition + offsetting,
+            AddFittedVisual(root, "Stone", $"norn_shim_{stone.Name}_{i}", basePosition + offset,
                 Quaternion.Euler(i * 41f, i * 77f, i * 23f),
                 new Vector3(0.40f, 0.26f, 0.34f), true);
         }
@@ -332,7 +332,7 @@ public static class ShrineOfNorns
 
     internal static Vector3 IdolThreadOrigin()
     {
-        return new Vector3(0f, 1f + 2.91f + 0.0f, 0f);
+        return new Vector3(0f, 1f + 2.91f, 0f);
     }
 
     private static void BuildIdol(Transform root)
@@ -348,8 +348,8 @@ public static class ShrineOfNorns
         {
             float angle = (i * 72f + 18f) * Mathf.Deg2Rad;
             AddFittedVisual(root, "Stone", $"idol_offering_{i}", new Vector3(
-                Mathf.Cos(angle) * DeckHeight, footingTop + 0.02f,
-                Mathf.Sin(angle) * DeckHeight), Quaternion.Euler(i * 29f, i * 63f, i * 17f),
+                Mathf.Cos(angle) * 0.62f, footingTop + 0.02f,
+                Mathf.Sin(angle) * 0.62f), Quaternion.Euler(i * 29f, i * 63f, i * 17f),
                 new Vector3(0.26f, 0.20f, 0.22f), true);
         }
     }

@@ -412,7 +412,7 @@ namespace Norns
                         }
                         break;
                     case FxKind.Thornstrike:
-                        if (!PlayAuthoredWarCry(a, 3.2f, false, 0.32f))
+                        if (!PlayAuthoredWarCry(a, RuneEffects.ThornstrikeRadius, false, 0.32f))
                         {
                             Plugin.Instance.StartCoroutine(BerserkerPulseRoutine(kind, a));
                         }
@@ -580,20 +580,20 @@ namespace Norns
             // so neighbours overlap and the pool reads as one filled shape. For radius 4.7 the
             // spacing is about 0.276 and the width about 0.37.
             const int pointCount = 65;
-            const int blades = 17;
-            LineRenderer[] pool = new LineRenderer[blades];
-            float halfWidth = radius / blades;
+            const int bandCount = 17;
+            LineRenderer[] pool = new LineRenderer[bandCount];
+            float spacing = radius / bandCount;
             Vector3 origin = Effects.SurfacePoint(center);
-            for (int b = 0; b < blades; b++)
+            for (int b = 0; b < bandCount; b++)
             {
                 // The 0.42 offset keeps the first band off the centre. Band 0 sits at about 2.5%
                 // of the radius and band 16 at about 96.6%.
-                float mid = (b + 0.42f) / blades;
+                float mid = (b + 0.42f) / bandCount;
                 float distance = radius * mid;
                 // Created with alpha 0, so the pool stays invisible until the caller tints it.
-                LineRenderer blade = NewLine(pointCount, new Color(0.46f, 0.003f, 0.008f, 0f), halfWidth * 1.34f);
-                blade.name = "norns_blood_pool_band";
-                blade.endWidth = blade.startWidth;
+                LineRenderer band = NewLine(pointCount, new Color(0.46f, 0.003f, 0.008f, 0f), spacing * 1.34f);
+                band.name = "norns_blood_pool_band";
+                band.endWidth = band.startWidth;
                 Material material = Additive();
                 if (material != null)
                 {
@@ -611,7 +611,7 @@ namespace Norns
                         copy.SetInt("_DstBlend", (int)UnityEngine.Rendering.BlendMode.OneMinusSrcAlpha);
                     if (copy.HasProperty("_ZWrite")) copy.SetInt("_ZWrite", 0);
                     copy.renderQueue = (int)UnityEngine.Rendering.RenderQueue.Transparent;
-                    blade.material = copy;
+                    band.material = copy;
                 }
                 for (int i = 0; i < pointCount; i++)
                 {
@@ -628,10 +628,10 @@ namespace Norns
                     float rim = 1f + mid * edgeNoise;
                     Vector3 local = new Vector3(Mathf.Cos(angle) * distance * rim, 0f,
                         Mathf.Sin(angle) * distance * rim * 0.84f);
-                    blade.SetPosition(i, Effects.SurfacePoint(origin + local)
+                    band.SetPosition(i, Effects.SurfacePoint(origin + local)
                         + Vector3.up * 0.055f);
                 }
-                pool[b] = blade;
+                pool[b] = band;
             }
             return pool;
         }
@@ -722,7 +722,7 @@ namespace Norns
         private static bool PlayAuthoredWarCry(Vector3 position)
         {
             // The default War Cry: radius 8, anchored to the caster, full light.
-            return PlayAuthoredWarCry(position, 8f, true, 1f);
+            return PlayAuthoredWarCry(position, BerserkerClass.WarCryRadius, true, 1f);
         }
 
         private static bool PlayAuthoredWarCry(Vector3 position, float radius,
@@ -764,7 +764,7 @@ namespace Norns
                 Plugin.Log.LogError("Prefab Bloodstorm privo di controller; uso fallback.");
                 return false;
             }
-            vfx.Lifetime = 2.55f;
+            vfx.Lifetime = BerserkerClass.BloodstormDuration;
             return true;
         }
 
@@ -772,13 +772,13 @@ namespace Norns
         {
             // Bearskin has heartbeat interval 0 and intensity 0.42. Rage Unbound beats every 1.35
             // with intensity 0.78. Both run for 12.
-            return PlayAuthoredBerserkerAura("assets/mod/vfx/abilities/bearskin/norns_vfx_bearskin.prefab", position, 12f, 0f,
+            return PlayAuthoredBerserkerAura("assets/mod/vfx/abilities/bearskin/norns_vfx_bearskin.prefab", position, BerserkerClass.BearskinDuration, 0f,
                 0.42f, "Bearskin");
         }
 
         private static bool PlayAuthoredRageUnbound(Vector3 position)
         {
-            return PlayAuthoredBerserkerAura("assets/mod/vfx/abilities/rageunbound/norns_vfx_rageunbound.prefab", position, 12f,
+            return PlayAuthoredBerserkerAura("assets/mod/vfx/abilities/rageunbound/norns_vfx_rageunbound.prefab", position, BerserkerClass.RageDuration,
                 1.35f, 0.78f,
                 "Rage Unbound");
         }
@@ -826,7 +826,7 @@ namespace Norns
                 Plugin.Log.LogError("Prefab Executioner's Wake privo di controller; uso fallback.");
                 return false;
             }
-            vfx.Initialize(from, to, 7f);
+            vfx.Initialize(from, to, BerserkerSpecializations.ExecutionRange);
             return true;
         }
 
@@ -884,7 +884,7 @@ namespace Norns
                 Plugin.Log.LogError("Prefab Earthshatter impact privo di controller; uso fallback.");
                 return false;
             }
-            controller.Radius = 10f;
+            controller.Radius = BerserkerSpecializations.EarthshatterRadius;
             // The vanilla meteor hit is added only on the authored path; the fallback routine
             // spawns its own.
             Effects.InstantiateLocal("fx_goblinking_meteor_hit", impactPoint,
@@ -902,10 +902,10 @@ namespace Norns
                 host.rotation, 0f);
             if (root == null) return null;
             // Senza controller l'istanza resta ferma e segue soltanto l'alleato.
-            WarbandsOathVfxController static_vfx = root.GetComponent<WarbandsOathVfxController>();
+            WarbandsOathVfxController controller = root.GetComponent<WarbandsOathVfxController>();
             // Destroy is deferred to the end of the frame, so the controller still exists for the
             // rest of this one.
-            if (static_vfx != null) UnityEngine.Object.Destroy(static_vfx);
+            if (controller != null) UnityEngine.Object.Destroy(controller);
             // With worldPositionStays false, the local values below are relative to host, and the
             // 0.34 scale multiplies with the host's own scale.
             root.transform.SetParent(host, false);
@@ -929,8 +929,8 @@ namespace Norns
                 return false;
             }
             // Radius 15 matches the fallback pulse radius for WarbandsOath.
-            controller.Radius = 15f;
-            controller.Lifetime = 12f;
+            controller.Radius = BerserkerSpecializations.WarbandRadius;
+            controller.Lifetime = BerserkerSpecializations.WarbandDuration;
             return true;
         }
 
@@ -1103,10 +1103,10 @@ namespace Norns
                 {
                     float seed = i * 2.37f;
                     // i % 5 gives five orbit radii: 0.65, 1.27, 1.89, 2.51 and 3.13.
-                    float revolving = 0.65f + ((i % 5) * 0.62f);
+                    float orbitRadius = 0.65f + ((i % 5) * 0.62f);
                     float angle = elapsed * (13f + i * 0.16f) + seed;
-                    drops[i].transform.position = center + right * (Mathf.Cos(angle) * revolving)
-                        + forward * (Mathf.Sin(angle) * revolving)
+                    drops[i].transform.position = center + right * (Mathf.Cos(angle) * orbitRadius)
+                        + forward * (Mathf.Sin(angle) * orbitRadius)
                         + Vector3.up * (Mathf.Sin(angle * 1.7f) * 0.34f - 0.05f);
                     // This base size replaces the diameter given at creation from the first frame
                     // on.
@@ -1232,9 +1232,9 @@ namespace Norns
             Color color = kind == FxKind.WarbandsOath ? BerserkerGold
                 : kind == FxKind.Earthshatter ? new Color(0.65f, 0.82f, 0.92f)
                 : BerserkerCrimson;
-            float radius = kind == FxKind.WarCry ? 8f
-                : kind == FxKind.Earthshatter ? 10f
-                : kind == FxKind.WarbandsOath ? 15f : 3.2f;
+            float radius = kind == FxKind.WarCry ? BerserkerClass.WarCryRadius
+                : kind == FxKind.Earthshatter ? BerserkerSpecializations.EarthshatterRadius
+                : kind == FxKind.WarbandsOath ? BerserkerSpecializations.WarbandRadius : 3.2f;
             float duration = kind == FxKind.WarbandsOath ? 1.25f : 0.85f;
             if (kind == FxKind.WarCry || kind == FxKind.WarbandsOath)
             {
@@ -1467,8 +1467,8 @@ namespace Norns
                 // upward. Speed factors range from 0.6 to 1.15.
                 directions[i] = new Vector3(Mathf.Cos(a), up, Mathf.Sin(a)).normalized
                     * (0.6f + (float)rnd.NextDouble() * 0.55f);
-                spins[i] = new Vector3((float)rnd.Next(-360, 360), (float)rnd.Next(-360, 360),
-                    (float)rnd.Next(-360, 360));
+                spins[i] = new Vector3(rnd.Next(-360, 360), rnd.Next(-360, 360),
+                    rnd.Next(-360, 360));
                 shards[i] = shard;
             }
 
@@ -1633,7 +1633,7 @@ namespace Norns
                 root.GetComponent<FallOfRagnarokBoltVfxController>();
             if (vfx == null) { Kill(root); return false; }
             // Initialize takes sky first and ground second; the prefab is spawned at sky.
-            vfx.Initialize(sky, ground, 0.62f);
+            vfx.Initialize(sky, ground, MageClass.FireRainBoltTravelTime);
             return true;
         }
 
@@ -1660,7 +1660,7 @@ namespace Norns
             LineRenderer outer = NewLine(72, Ember, 0.2f);
             LineRenderer inner = NewLine(56, EmberCore, 0.08f);
             // Both rings are placed once; only their colour changes later.
-            SetCircle(outer, center, 10f, 72);
+            SetCircle(outer, center, MageClass.FireRainRadius, 72);
             SetCircle(inner, center, 7.2f, 56);
             GameObject[] embers = new GameObject[12];
             Vector3[] seeds = new Vector3[12];
@@ -1721,10 +1721,10 @@ namespace Norns
             LineRenderer marker = NewLine(40, Ember, 0.1f);
             // A target ring of radius 3.2 is drawn once at the landing point and brightens as the
             // orb falls.
-            SetCircle(marker, ground + Vector3.up * 0.1f, 3.2f, 40);
+            SetCircle(marker, ground + Vector3.up * 0.1f, MageClass.FireRainImpactRadius, 40);
             Light light = NewLight(sky, Ember, 9f, 2.3f);
             float elapsed = 0f;
-            const float duration = 0.62f;
+            const float duration = MageClass.FireRainBoltTravelTime;
             while (elapsed < duration)
             {
                 float t = elapsed / duration;
@@ -1766,7 +1766,7 @@ namespace Norns
             {
                 float t = elapsed / duration;
                 float eased = 1f - (1f - t) * (1f - t);
-                SetCircle(shock, center, Mathf.Lerp(0.35f, 3.2f, eased), 44);
+                SetCircle(shock, center, Mathf.Lerp(0.35f, MageClass.FireRainImpactRadius, eased), 44);
                 // 2.496 is 78% of the 3.2 shock radius.
                 SetCircle(rim, center, Mathf.Lerp(0.22f, 2.496f, eased), 44);
                 float fade = (1f - t);
@@ -1917,7 +1917,7 @@ namespace Norns
             // A prefab without the controller is still accepted and runs with its own timings.
             if (vfx != null)
             {
-                vfx.ActiveDuration = 6f;
+                vfx.ActiveDuration = MageSpecializations.BlackHoleDuration;
                 vfx.ResidualDuration = 1.2f;
             }
             return true;
@@ -1943,9 +1943,9 @@ namespace Norns
                 Kill(root);
                 return false;
             }
-            vfx.Radius = 8f;
-            vfx.PulseCount = 5;
-            vfx.PulseInterval = 0.68f;
+            vfx.Radius = MageSpecializations.BloodRiteRadius;
+            vfx.PulseCount = MageSpecializations.BloodRitePulses;
+            vfx.PulseInterval = MageSpecializations.BloodRiteInterval;
             return true;
         }
 
@@ -1993,7 +1993,7 @@ namespace Norns
             Light light = NewLight(center + Vector3.up * 2.25f,
                 new Color(0.48f, 0.14f, 0.86f), 8f, 0.72f);
             float elapsed = 0f;
-            const float duration = 6f;
+            const float duration = MageSpecializations.BlackHoleDuration;
             while (elapsed < duration)
             {
                 float intro = Mathf.Clamp01(elapsed / 0.35f);
@@ -2074,7 +2074,7 @@ namespace Norns
 
             // Targets are taken once at the start, so enemies entering later get no vein. The 8
             // matches the authored Radius.
-            List<Character> targets = Effects.EnemiesInRange(center, 8f, null);
+            List<Character> targets = Effects.EnemiesInRange(center, MageSpecializations.BloodRiteRadius, null);
             // At most 14 are kept, in the order returned.
             if (targets.Count > maximumTargets)
                 targets.RemoveRange(maximumTargets, targets.Count - maximumTargets);
@@ -2093,20 +2093,20 @@ namespace Norns
             float elapsed = 0f;
             while (elapsed < duration)
             {
-                float end = Mathf.Clamp01((duration - elapsed) / 0.45f);
+                float fadeOut = Mathf.Clamp01((duration - elapsed) / 0.45f);
                 // Battito: un picco stretto ogni 1,36 s, poi quiete.
                 float beat = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(elapsed * Mathf.PI / 0.68f)), 5f);
                 // beat example: at 0.34 it is 1, at 0.2 about 0.32, and it stays 0 for 0.68 of
                 // every 1.36.
                 Vector3 heartCenter = center + Vector3.up * (1f + beat * 0.1f);
                 heart.transform.position = heartCenter;
-                heart.transform.localScale = Vector3.one * (0.34f + beat * 0.24f) * end;
+                heart.transform.localScale = Vector3.one * (0.34f + beat * 0.24f) * fadeOut;
                 float appear = Mathf.SmoothStep(0f, 1f, Mathf.Clamp01(elapsed / 0.38f));
                 for (int b = 0; b < pool.Length; b++)
                 {
                     Color poolColor = b % 4 == 0 ? new Color(0.66f, 0.008f, 0.012f)
                         : new Color(0.4f, 0.002f, 0.006f);
-                    Tint(pool[b], poolColor, appear * end * (0.82f + beat * 0.12f));
+                    Tint(pool[b], poolColor, appear * fadeOut * (0.82f + beat * 0.12f));
                 }
                 for (int v = 0; v < veins.Length; v++)
                 {
@@ -2118,15 +2118,14 @@ namespace Norns
                         continue;
                     }
                     Vector3 victim = targets[v].GetCenterPoint();
-                    Vector3 cardiac = heartCenter;
-                    Vector3 axis = (cardiac - victim).normalized;
+                    Vector3 axis = (heartCenter - victim).normalized;
                     // The wobble runs sideways to the vein. For a vein pointing straight up, the
                     // cross product is zero and the vein stays straight.
                     Vector3 perpendicular = Vector3.Cross(axis, Vector3.up);
                     for (int i = 0; i < veins[v].positionCount; i++)
                     {
                         float t = (float)i / (veins[v].positionCount - 1);
-                        Vector3 point = Vector3.Lerp(victim, cardiac, t);
+                        Vector3 point = Vector3.Lerp(victim, heartCenter, t);
                         // The last sine is zero at both ends, so the vein always touches the
                         // victim and the heart.
                         point += perpendicular
@@ -2134,11 +2133,11 @@ namespace Norns
                             * Mathf.Sin(t * Mathf.PI);
                         veins[v].SetPosition(i, point);
                     }
-                    Color vein = v % 3 == 0 ? new Color(1f, 0.15f, 0.13f)
+                    Color veinColor = v % 3 == 0 ? new Color(1f, 0.15f, 0.13f)
                         : new Color(0.55f, 0.02f, 0.03f);
-                    Tint(veins[v], vein, end * (0.42f + beat * 0.48f));
+                    Tint(veins[v], veinColor, fadeOut * (0.42f + beat * 0.48f));
                 }
-                light.intensity = end * (0.65f + beat * 1.35f);
+                light.intensity = fadeOut * (0.65f + beat * 1.35f);
                 elapsed += Time.deltaTime;
                 yield return null;
             }
@@ -2182,7 +2181,7 @@ namespace Norns
                 for (int i = 0; i < 28; i++)
                 {
                     // 28 and 27 must match the point count given to NewLine.
-                    float t = (float)i / 27f;
+                    float t = i / 27f;
                     float angle = elapsed * 11f + t * Mathf.PI * 5f;
                     float radius = Mathf.Sin(t * Mathf.PI) * 0.2f;
                     // The column is 6.5 tall, winds 2.5 turns, and narrows to zero width at both
@@ -2252,15 +2251,15 @@ namespace Norns
                 ruptureSteps[b] = new Vector3[segments];
                 float angle = b * Mathf.PI * 2f / blades + ((float)rnd.NextDouble() - 0.5f) * 0.22f;
                 // Each crack reaches 58% to 98% of 10.
-                float radius = 10f * (0.58f + (float)rnd.NextDouble() * 0.4f);
+                float radius = BerserkerSpecializations.EarthshatterRadius * (0.58f + (float)rnd.NextDouble() * 0.4f);
                 for (int i = 0; i < segments; i++)
                 {
                     float t = (float)i / (segments - 1);
                     float curve = Mathf.Sin(i * 2.13f + b) * 0.12f
                         + ((float)rnd.NextDouble() - 0.5f) * 0.08f;
-                    float blade = angle + curve;
-                    Vector3 distant = center + new Vector3(Mathf.Cos(blade), 0f,
-                        Mathf.Sin(blade)) * (radius * t);
+                    float pointAngle = angle + curve;
+                    Vector3 distant = center + new Vector3(Mathf.Cos(pointAngle), 0f,
+                        Mathf.Sin(pointAngle)) * (radius * t);
                     // Crack points are computed once here; during the effect they are only
                     // revealed.
                     ruptureSteps[b][i] = Effects.SurfacePoint(distant) + Vector3.up * 0.055f;
@@ -2300,7 +2299,7 @@ namespace Norns
                 // Cubic ease-out over 0.42, so the ring is at full size well before the effect
                 // ends at 1.05.
                 float grow = 1f - Mathf.Pow(1f - Mathf.Clamp01(elapsed / 0.42f), 3f);
-                float radius = Mathf.Lerp(0.25f, 10f, grow);
+                float radius = Mathf.Lerp(0.25f, BerserkerSpecializations.EarthshatterRadius, grow);
                 SetCircle(shock[0], center, radius, 81);
                 SetCircle(shock[1], center + Vector3.up * 0.025f, radius * 0.92f, 81);
                 float fade = Mathf.Sin(t * Mathf.PI) * (1f - t * 0.35f);
@@ -2322,10 +2321,10 @@ namespace Norns
                     Tint(rupture[b], b % 4 == 0
                         ? new Color(1f, 0.72f, 0.16f)
                         : new Color(0.94f, 0.16f, 0.035f),
-                        Mathf.Clamp01((1.05f - elapsed) / 0.38f) * 0.9f);
+                        Mathf.Clamp01((duration - elapsed) / 0.38f) * 0.9f);
                 }
 
-                float shardFade = Mathf.Clamp01((1.05f - elapsed) / 0.3f);
+                float shardFade = Mathf.Clamp01((duration - elapsed) / 0.3f);
                 for (int s = 0; s < shards.Length; s++)
                 {
                     // Each shard's direction acts as a velocity, with a pull of 7.4 × elapsed².
@@ -2339,8 +2338,8 @@ namespace Norns
                 // The core spreads to 6.5 wide and flattens from 0.77 to 0.12 high.
                 core.transform.localScale = new Vector3(
                     1f + grow * 5.5f, 0.12f + (1f - grow) * 0.65f,
-                    1f + grow * 5.5f) * Mathf.Clamp01((1.05f - elapsed) / 0.52f);
-                light.intensity = Mathf.Clamp01((1.05f - elapsed) / 0.45f) * 2.8f;
+                    1f + grow * 5.5f) * Mathf.Clamp01((duration - elapsed) / 0.52f);
+                light.intensity = Mathf.Clamp01((duration - elapsed) / 0.45f) * 2.8f;
                 elapsed += Time.deltaTime;
                 yield return null;
             }
@@ -2414,7 +2413,7 @@ namespace Norns
                     c % 2 == 0 ? 13f : -15f);
             }
             Light light = NewLight(position, new Color(0.55f, 0.78f, 1f), 8f, 0.9f);
-            const float duration = 20f;
+            const float duration = MageClass.WardDuration;
             float elapsed = 0f;
             while (elapsed < duration)
             {

@@ -55,7 +55,7 @@ namespace Norns
             BaseDamage = VoidRiftDamage,
             CastTrigger = "staff_lightningshot",
             Describe = level => Loc.F("spell_void_rift_desc", VoidRiftRange, VoidRiftDuration, 
-                Progression.Dmg(VoidRiftDamage, level), 0.85f),
+                Progression.Dmg(VoidRiftDamage, level), VoidRiftTickInterval),
             Cast = CastVoidRift
         };
 
@@ -79,7 +79,7 @@ namespace Norns
         {
             Id = "void_portal",
             UnlockLevel = 50,
-            Cooldown = 180f,
+            Cooldown = VoidPortal.Cooldown,
             ResourceCost = 55f,
             CastTime = 1.6f,
             HoldChannelPose = true,
@@ -89,7 +89,7 @@ namespace Norns
             CastTrigger = "staff_trollsummon",
             BlockReason = VoidPortal.BlockReason,
             Describe = _ => Loc.F("spell_void_portal_desc",
-                60f),
+                VoidPortal.Duration),
             Cast = (player, level) => { VoidPortal.Place(player); }
         };
 
@@ -155,9 +155,8 @@ namespace Norns
             Vector3 end = start + direction * VoidRiftRange;
 
             SpellFx.PlayShared(FxKind.VoidRift, start, end);
-            var pc = (MonoBehaviour)Plugin.Instance;
             // The rift routine stops by itself if the player is destroyed or dies.
-            pc.StartCoroutine(VoidRiftRoutine(player, level, start, end));
+            Plugin.Instance.StartCoroutine(VoidRiftRoutine(player, level, start, end));
         }
 
         private static IEnumerator VoidRiftRoutine(Player player, int level,
@@ -245,8 +244,7 @@ namespace Norns
 
             SpellFx.PlayShared(FxKind.TimeDilation, center, center);
 
-            var pc = (MonoBehaviour)Plugin.Instance;
-            pc.StartCoroutine(TimeDilationRoutine(player, center));
+            Plugin.Instance.StartCoroutine(TimeDilationRoutine(player, center));
         }
 
         private static IEnumerator TimeDilationRoutine(Player player, Vector3 center)
