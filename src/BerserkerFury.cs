@@ -126,7 +126,7 @@ namespace Norns
             if (BerserkerClass.IsRageUnbound(player)) { lifeSteal = BerserkerClass.RageLifeSteal; }
             if (BerserkerSpecializationEffects.IsBloodlust(player))
             {
-                lifeSteal = Mathf.Max(lifeSteal, 0.25f);
+                lifeSteal = Mathf.Max(lifeSteal, BerserkerSpecializationEffects.BloodlustLifeSteal);
             }
             if (lifeSteal > 0f)
             {

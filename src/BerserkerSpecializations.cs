@@ -94,7 +94,7 @@ public static class BerserkerSpecializationEffects
     public static bool IsSpecialized(Player player, BerserkerSpecialization thread) =>
         player != null &&
         ClassSystem.GetClass(player) == PlayerClass.Berserker &&
-        ClassSystem.GetLevel(player) >= 50 &&
+        ClassSystem.GetLevel(player) >= ClassSystem.MaxLevel &&
         ClassSystem.GetBerserkerSpecialization(player) == thread;
 
     /// <summary>
@@ -124,13 +124,13 @@ public static class BerserkerSpecializationEffects
     public static void BeginMountainform(Player player)
     {
         EnsureState(player);
-        _mountainUntil = Time.time + BloodlustDuration;
+        _mountainUntil = Time.time + JotunnClass.MountainDuration;
     }
 
     public static void BeginJotunnForm(Player player)
     {
         EnsureState(player);
-        _jotunnFormUntil = Time.time + WarlordAuraRadius;
+        _jotunnFormUntil = Time.time + JotunnClass.FormDuration;
     }
 
     private static void ApplyMountainSlow(Player player)
@@ -188,7 +188,7 @@ public static class BerserkerSpecializationEffects
 
     public static float OutgoingStaggerMultiplier(Player player)
     {
-        return IsJotunnForm(player) ? 2f : 1f;
+        return IsJotunnForm(player) ? JotunnClass.FormStaggerMultiplier : 1f;
     }
 
     /// <summary>
@@ -257,18 +257,18 @@ public static class BerserkerSpecializationEffects
         maim.m_nameHash = MaimName.GetStableHashCode();
         maim.m_name = Loc.Token("status_maimed_name");
         maim.m_tooltip = Loc.Token("status_maimed_tooltip");
-        maim.m_ttl = 5f;
+        maim.m_ttl = RavagerClass.MaimDuration;
         maim.m_speedModifier = -MaimSlow;
         register(maim);
 
-        var warlordGrasp = ScriptableObject.CreateInstance<SE_Stats>();
-        warlordGrasp.name = GraspName;
-        warlordGrasp.m_nameHash = GraspName.GetStableHashCode();
-        warlordGrasp.m_name = Loc.Token("status_titans_grasp_name");
-        warlordGrasp.m_tooltip = Loc.Token("status_titans_grasp_tooltip");
-        warlordGrasp.m_ttl = 4f;
-        warlordGrasp.m_speedModifier = -GraspSlow;
-        register(warlordGrasp);
+        var grasp = ScriptableObject.CreateInstance<SE_Stats>();
+        grasp.name = GraspName;
+        grasp.m_nameHash = GraspName.GetStableHashCode();
+        grasp.m_name = Loc.Token("status_titans_grasp_name");
+        grasp.m_tooltip = Loc.Token("status_titans_grasp_tooltip");
+        grasp.m_ttl = JotunnClass.GraspSlowDuration;
+        grasp.m_speedModifier = -GraspSlow;
+        register(grasp);
 
         var mountain = ScriptableObject.CreateInstance<SE_Stats>();
         mountain.name = MountainSlowName;
@@ -279,7 +279,7 @@ public static class BerserkerSpecializationEffects
         // the timer ends.
         mountain.m_ttl = 0f;
         mountain.m_icon = SpellIcons.StatusFor(JotunnClass.Mountainform);
-        mountain.m_speedModifier = -0.25f;
+        mountain.m_speedModifier = -JotunnClass.MountainSlow;
         register(mountain);
 
         var rallyStatus = ScriptableObject.CreateInstance<SE_Stats>();
@@ -340,14 +340,14 @@ public static class BerserkerSpecializationEffects
             register(aura);
         }
 
-        var kill = ScriptableObject.CreateInstance<SE_Stats>();
-        kill.name = SunderedName;
-        kill.m_nameHash = SunderedName.GetStableHashCode();
-        kill.m_name = Loc.Token("status_sundered_name");
-        kill.m_tooltip = Loc.Token("status_sundered_tooltip");
-        kill.m_ttl = 2.2f;
-        kill.m_speedModifier = -SunderedSlow;
-        register(kill);
+        var sundered = ScriptableObject.CreateInstance<SE_Stats>();
+        sundered.name = SunderedName;
+        sundered.m_nameHash = SunderedName.GetStableHashCode();
+        sundered.m_name = Loc.Token("status_sundered_name");
+        sundered.m_tooltip = Loc.Token("status_sundered_tooltip");
+        sundered.m_ttl = 2.2f;
+        sundered.m_speedModifier = -SunderedSlow;
+        register(sundered);
     }
 }
 
@@ -394,23 +394,23 @@ public static class BerserkerSpecializations
     private static readonly Spell RavagerSpell = new Spell
     {
         Id = "executioners_wake", UnlockLevel = 50, Cooldown = 60f,
-        Resource = AbilityResource.Fury, ResourceCost = 70f, CastTime = 0f, BaseDamage = 70f,
+        Resource = AbilityResource.Fury, ResourceCost = 70f, CastTime = 0f, BaseDamage = ExecutionDamage,
         CastTrigger = null,
-        Describe = l => Loc.F("spell_executioners_wake_desc", Progression.Dmg(70f, l), 50f, 2.2f),
+        Describe = l => Loc.F("spell_executioners_wake_desc", Progression.Dmg(ExecutionDamage, l), 50f, ExecutionLowHealthMultiplier),
         Cast = CastExecutionersWake
     };
     private static readonly Spell JotunnSpell = new Spell
     {
         Id = "earthshatter", UnlockLevel = 50, Cooldown = 70f,
-        Resource = AbilityResource.Fury, ResourceCost = 80f, CastTime = 0f, BaseDamage = 75f,
+        Resource = AbilityResource.Fury, ResourceCost = 80f, CastTime = 0f, BaseDamage = EarthshatterDamage,
         CastTrigger = null,
-        Describe = l => Loc.F("spell_earthshatter_desc", 16f, Progression.Dmg(75f, l), 10f),
+        Describe = l => Loc.F("spell_earthshatter_desc", EarthshatterRange, Progression.Dmg(EarthshatterDamage, l), EarthshatterRadius),
         Cast = CastEarthshatter
     };
     private static readonly Spell WarlordSpell = new Spell
     {
         Id = "warbands_oath", UnlockLevel = 50, Cooldown = 120f,
-        Resource = AbilityResource.Fury, ResourceCost = 60f, CastTime = 0f, BaseDamage = 6f,
+        Resource = AbilityResource.Fury, ResourceCost = 60f, CastTime = 0f, BaseDamage = WarbandSpiritDamage,
         CastEmote = "roar", CastTrigger = "gpower",
         Describe = l => Loc.F("spell_warbands_oath_desc", WarbandSpiritCount, WarbandDuration),
         Cast = CastWarbandsOath
@@ -434,7 +434,7 @@ public static class BerserkerSpecializations
     {
         // Below level 50, or with no spell or player, the core spell is returned unchanged. An
         // index outside the path's spell table also falls back to it.
-        if (core == null || player == null || ClassSystem.GetLevel(player) < 50)
+        if (core == null || player == null || ClassSystem.GetLevel(player) < ClassSystem.MaxLevel)
             return core;
         return ClassSystem.GetBerserkerSpecialization(player) switch
         {
@@ -619,7 +619,7 @@ public static class BerserkerSpecializations
         SpellFx.PlayShared(FxKind.Earthshatter, impact, impact);
         float damage = Progression.Dmg(EarthshatterDamage, level);
         foreach (Character enemy in Effects.EnemiesInRange(impact, EarthshatterRadius, player))
-            Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, null, EarthshatterDamage, 1f, 0f);
+            Effects.DealDamage(player, enemy, new HitData.DamageTypes { m_blunt = damage }, null, 75f, 1f, 0f);
     }
 
     private static void MoveEarthshatterBody(Player player, Vector3 position)

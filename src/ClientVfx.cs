@@ -114,8 +114,8 @@ namespace Norns
 
             float local = Time.time - _startedAt - _delay;
             if (local < 0f) return;
-            float holdStart = RevealDuration + HoldDuration;
-            float end = holdStart + FadeDuration;
+            float fadeStart = RevealDuration + HoldDuration;
+            float end = fadeStart + FadeDuration;
             if (!_sourcePlayed)
             {
                 _sourcePlayed = true;
@@ -124,14 +124,14 @@ namespace Norns
 
             // The path is rebuilt at most every 32 ms and only until the hold ends, so the bolt
             // stops jittering and keeps its last shape while fading.
-            if (local <= holdStart && local >= _nextRepathAt)
+            if (local <= fadeStart && local >= _nextRepathAt)
             {
                 RebuildPath(local);
                 _nextRepathAt = local + RepathInterval;
             }
 
             float reveal = Smooth01(local / RevealDuration);
-            float fade = local <= holdStart ? 1f : 1f - Smooth01((local - holdStart) / FadeDuration);
+            float fade = local <= fadeStart ? 1f : 1f - Smooth01((local - fadeStart) / FadeDuration);
             float strobe = 0.88f + Mathf.Sin(local * 91f + _seed * 0.001f) * 0.08f + Mathf.Sin(local * 143f + 1.7f) * 0.04f;
             DrawMainLines(reveal, fade, strobe);
             DrawBranches(reveal, fade);
@@ -158,7 +158,7 @@ namespace Norns
             _repath++;
             // Sideways amplitude is 7.5% of the bolt length, clamped. A 4 m bolt gets 0.3 m, and
             // anything over about 11.5 m is capped at 0.86 m.
-            float path = Mathf.Clamp(_length * 0.075f, 0.18f, 0.86f);
+            float amplitude = Mathf.Clamp(_length * 0.075f, 0.18f, 0.86f);
             for (int i = 0; i < PointCount; i++)
             {
                 float t = i / (PointCount - 1f);
@@ -170,8 +170,8 @@ namespace Norns
                 float n3 = Mathf.Sin(t * 27.1f + _seed * 0.00047f + _repath * 1.19f);
                 float lateral = n1 * 0.68f + n2 * 0.32f;
                 _points[i] = Vector3.Lerp(_from, _to, t)
-                    + _side * (lateral * path * envelope)
-                    + _up * (n3 * path * 0.58f * envelope);
+                    + _side * (lateral * amplitude * envelope)
+                    + _up * (n3 * amplitude * 0.58f * envelope);
             }
             _points[0] = _from;
             _points[PointCount - 1] = _to;

@@ -81,7 +81,7 @@ public static class MageSpecializationEffects
         bleed.m_nameHash = BleedName.GetStableHashCode();
         bleed.m_name = Loc.Token("status_hemorrhage_name");
         bleed.m_tooltip = Loc.Token("status_hemorrhage_tooltip");
-        bleed.m_ttl = 6f;
+        bleed.m_ttl = BloodMageClass.BleedDuration;
         ItemManager.Instance.AddStatusEffect(new Jotunn.Entities.CustomStatusEffect(bleed, false));
         NecromancerClass.RegisterStatusEffects(status => ItemManager.Instance.AddStatusEffect(
             new Jotunn.Entities.CustomStatusEffect(status, false)));
@@ -134,7 +134,7 @@ public static class MageSpecializationEffects
     {
         Player player = Player.m_localPlayer;
         // The accelerated-time effect reaches allies within 8 m of the broadcast centre.
-        if (player == null || Vector3.Distance(player.transform.position, center) > 8f)
+        if (player == null || Vector3.Distance(player.transform.position, center) > VoidMageClass.TimeDilationRadius)
         {
             return;
         }
@@ -260,7 +260,7 @@ public static class MageSpecializationEffects
     {
         return player != null
             && ClassSystem.GetClass(player) == PlayerClass.Mage
-            && ClassSystem.GetLevel(player) >= 50
+            && ClassSystem.GetLevel(player) >= ClassSystem.MaxLevel
             && ClassSystem.GetMageSpecialization(player) == specialization;
     }
 

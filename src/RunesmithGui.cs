@@ -159,11 +159,11 @@ namespace Norns
             // Example with a 1016 px wide band: the stone is 305 wide, the sockets share 693, and
             // each socket is (693 - 20) / 3, about 224.3.
             float socketTotal = rect.width - stoneWidth - 18f;
-            float socket = (socketTotal - gap * 2f) / 3f;
+            float socketWidth = (socketTotal - gap * 2f) / RuneSystem.SocketCount;
 
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < RuneSystem.SocketCount; slot++)
             {
-                Rect socketRect = new Rect(rect.x + slot * (socket + gap), rect.y, socket, rect.height);
+                Rect socketRect = new Rect(rect.x + slot * (socketWidth + gap), rect.y, socketWidth, rect.height);
                 DrawSocket(socketRect, player, slot, accent);
             }
 
@@ -232,11 +232,11 @@ namespace Norns
                     groups++;
                 }
             }
-            float rows = runes.Count * 50f + groups * 28f + 8f;
+            float contentHeight = runes.Count * 50f + groups * 28f + 8f;
 
             Rect outer = new Rect(rect.x + 1f, rect.y + 1f, rect.width - 2f, rect.height - 2f);
             // Leaves 18 px for the vertical scrollbar, which is always shown.
-            Rect view = new Rect(0f, 0f, outer.width - 18f, rows);
+            Rect view = new Rect(0f, 0f, outer.width - 18f, contentHeight);
             _scroll = GUI.BeginScrollView(outer, _scroll, view, false, true);
 
             float y = 4f;
@@ -379,7 +379,7 @@ namespace Norns
             Label(new Rect(rect.x, y, rect.width, 20f), Loc.T("ui_anvil_carving_cost"), NornsSkin.CodexStats, NornsSkin.GoldBright);
             y += 22f;
 
-            Inventory inventory = ((Humanoid)player).GetInventory();
+            Inventory inventory = player.GetInventory();
             foreach (RuneRequirement requirement in rune.Requirements)
             {
                 int have = RuneSystem.CountItem(inventory, requirement.Prefab);

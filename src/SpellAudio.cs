@@ -436,12 +436,12 @@ public static class SpellAudio
                 case FxKind.VoidPortal:
                 {
                     float depth = kind == FxKind.TimeDilation ? .55f : kind == FxKind.VoidRift ? .92f : kind == FxKind.VoidPortal ? 1.75f : 1.35f;
-                    // Round(5.882353f) evaluates to 6. The Max(0, Sin) pulse below then gives
-                    // VoidRift three pulses, VoidPortal (3) two, and VoidBlink (1) one.
-                    float pitchRange = kind == FxKind.VoidPortal ? 3f : kind == FxKind.VoidRift ? Mathf.Round(5.882353f) : 1f;
+                    // The Max(0, Sin) pulse below gives VoidRift (6) three pulses, VoidPortal (3)
+                    // two, and VoidBlink (1) one.
+                    float pulseHalfPeriods = kind == FxKind.VoidPortal ? 3f : kind == FxKind.VoidRift ? 6f : 1f;
                     phase += Mathf.Lerp(126f * depth, 31f, Mathf.Sqrt(t)) / SampleRate;
                     phase2 += Mathf.Lerp(340f, 74f * depth, t) / SampleRate;
-                    float pulse = kind == FxKind.TimeDilation ? .62f + Mathf.Sin(t * Mathf.PI * 8f) * .22f : Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * pitchRange)), 2.5f);
+                    float pulse = kind == FxKind.TimeDilation ? .62f + Mathf.Sin(t * Mathf.PI * 8f) * .22f : Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * pulseHalfPeriods)), 2.5f);
                     float gate = Envelope(t, .018f, kind == FxKind.TimeDilation ? .72f : 1.6f);
                     y = ((float)Math.Sin(phase * Math.PI * 2.0) * .42f + (float)Math.Sin(phase2 * Math.PI * 2.0) * .16f + noise * .28f + grit * pulse * .13f) * gate * (.48f + pulse * .52f);
                     break;
@@ -477,7 +477,7 @@ public static class SpellAudio
                 case FxKind.SanguineChains:
                     // Six half-periods give three throbs over the 4.9 s clip, about one every 1.63
                     // s.
-                    float pulses = Mathf.Round(6f);
+                    float pulses = 6f;
                     float throb = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * pulses)), 4f);
                     phase += Mathf.Lerp(96f, 58f, t) / SampleRate;
                     phase2 += 143f / SampleRate;
@@ -575,12 +575,12 @@ public static class SpellAudio
                     break;
                 case FxKind.MusterAssault:
                 case FxKind.SunderingStrike:
-                    bool aMuster = kind == FxKind.MusterAssault;
-                    phase += Mathf.Lerp(aMuster ? 92f : 118f, aMuster ? 42f : 48f, Mathf.Sqrt(t)) / SampleRate;
-                    phase2 += Mathf.Lerp(520f, aMuster ? 210f : 270f, t) / SampleRate;
-                    float aImpact = Mathf.Exp(-Mathf.Pow((t - (aMuster ? 0.28f : 0.20f)) / 0.055f, 2f));
+                    bool isMuster = kind == FxKind.MusterAssault;
+                    phase += Mathf.Lerp(isMuster ? 92f : 118f, isMuster ? 42f : 48f, Mathf.Sqrt(t)) / SampleRate;
+                    phase2 += Mathf.Lerp(520f, isMuster ? 210f : 270f, t) / SampleRate;
+                    float aImpact = Mathf.Exp(-Mathf.Pow((t - (isMuster ? 0.28f : 0.20f)) / 0.055f, 2f));
                     float aResolve = Mathf.Sin(Mathf.Clamp01((t - .12f) / .72f) * Mathf.PI);
-                    y = ((float)Math.Sin(phase * Math.PI * 2.0) * .42f + (float)Math.Sin(phase2 * Math.PI * 2.0) * (.08f + aImpact * .24f) + noise * (.18f + aResolve * .24f) + grit * aImpact * .18f) * Envelope(t, .02f, aMuster ? .85f : 1.15f);
+                    y = ((float)Math.Sin(phase * Math.PI * 2.0) * .42f + (float)Math.Sin(phase2 * Math.PI * 2.0) * (.08f + aImpact * .24f) + noise * (.18f + aResolve * .24f) + grit * aImpact * .18f) * Envelope(t, .02f, isMuster ? .85f : 1.15f);
                     break;
                 case FxKind.WarCry:
                 case FxKind.SlaughterSpread:
@@ -641,10 +641,10 @@ public static class SpellAudio
                 case FxKind.ExecutionersWake:
                 case FxKind.Eviscerate:
                 case FxKind.Maim:
-                    float killerDepth = kind == FxKind.ExecutionersWake ? 3f : 1f;
+                    float climaxHalfPeriods = kind == FxKind.ExecutionersWake ? 3f : 1f;
                     // ExecutionersWake gets two climaxes from sin(3πt), and the other two kinds
                     // get one.
-                    float slaughterClimax = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * killerDepth)), 5f);
+                    float slaughterClimax = Mathf.Pow(Mathf.Max(0f, Mathf.Sin(t * Mathf.PI * climaxHalfPeriods)), 5f);
                     phase += Mathf.Lerp(164f, 58f, t) / SampleRate;
                     phase2 += Mathf.Lerp(960f, 240f, Mathf.Sqrt(t)) / SampleRate;
                     y = ((float)Math.Sin(phase * Math.PI * 2.0) * .34f + (float)Math.Sin(phase2 * Math.PI * 2.0) * .26f * slaughterClimax + noise * .24f + grit * (.05f + slaughterClimax * .22f)) * (.28f + slaughterClimax * .72f) * Envelope(t, .015f, 1.55f);
@@ -706,7 +706,7 @@ public static class SpellAudio
     private static ClipData BuildBlackHoleImplosion()
     {
         // 29988 samples is .68 s at 44.1 kHz, matching the duration passed to CreateClip below.
-        int count = Mathf.CeilToInt(29988);
+        int count = 29988;
         float[] samples = new float[count];
         var random = new System.Random(19331);
         double phase1 = 0;
