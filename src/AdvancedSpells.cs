@@ -64,7 +64,7 @@ namespace Norns
             // The 25 in the tooltip matches the 1.25 regen multiplier below, so change both
             // together.
             status.m_tooltip = Loc.Formatted("passive_seidr_blood_tooltip", 25f);
-            status.m_eitrRegenMultiplier = 1.25f;
+            status.m_eitrRegenMultiplier = MageClass.EitrRegenMultiplier;
             _passiveTemplate = status;
             return status;
         }
@@ -84,7 +84,7 @@ namespace Norns
             status.m_icon = SpellIcons.StatusNamed("wrathbound");
             status.m_tooltip = Loc.Token("status_wrathbound_tooltip");
             status.m_tickInterval = 1f;
-            status.m_healthPerTick = 2f;
+            status.m_healthPerTick = BerserkerClass.WrathboundRegenPerTick;
             status.m_healthRegenMultiplier = 1.6f;
             status.m_staminaRegenMultiplier = 1.4f;
             _wrathboundTemplate = status;
@@ -105,7 +105,7 @@ namespace Norns
             int hash = WrathboundSeName.GetStableHashCode();
             bool active = player.m_seman.HaveStatusEffect(hash);
             // isteresi: s'attiva a 50 di furia, si spegne sotto 40
-            float threshold = active ? 40f : 50f;
+            float threshold = active ? BerserkerClass.RegenFuryThreshold - BerserkerClass.RegenFuryHysteresis : BerserkerClass.RegenFuryThreshold;
             // A dead player, or a player of any other class, loses the buff at once whatever their
             // fury.
             if (ClassSystem.GetClass(player) == PlayerClass.Berserker && !player.IsDead() && BerserkerFury.Value >= threshold)
@@ -132,11 +132,11 @@ namespace Norns
             ward.name = WardSeName;
             ward.m_nameHash = WardSeName.GetStableHashCode();
             ward.m_name = Loc.Token("status_runic_ward_name");
-            ward.m_ttl = 20f;
+            ward.m_ttl = MageClass.WardDuration;
             ward.m_icon = SpellIcons.StatusFor(MageClass.Spells[3]);
             // The tooltip figures 50 and 20 mirror m_addArmor and m_ttl, so keep them in step.
             ward.m_tooltip = Loc.Formatted("status_runic_ward_tooltip", 50f, 20f);
-            ward.m_addArmor = 50f;
+            ward.m_addArmor = MageClass.WardArmor;
             ward.m_eitrRegenMultiplier = 3f;
             _wardTemplate = ward;
             return ward;
@@ -211,7 +211,7 @@ namespace Norns
 
         public static void ApplyRending(Player player)
         {
-            ApplyMarker(player, RendingSeName, BerserkerClass.Spells[0], 8f, Loc.Token("marker_rending_blow"));
+            ApplyMarker(player, RendingSeName, BerserkerClass.Spells[0], BerserkerClass.RendingWindow, Loc.Token("marker_rending_blow"));
         }
 
         public static void RemoveRending(Player player)
@@ -221,15 +221,15 @@ namespace Norns
 
         public static void ApplyBearskin(Player player)
         {
-            ApplyMarker(player, BearskinSeName, BerserkerClass.Spells[3], 12f, Loc.Formatted("marker_bearskin", 40f));
+            ApplyMarker(player, BearskinSeName, BerserkerClass.Spells[3], BerserkerClass.BearskinDuration, Loc.Formatted("marker_bearskin", BerserkerClass.BearskinDamageReduction * 100f));
         }
 
         public static void ApplyRageUnbound(Player player)
         {
-            ApplyMarker(player, RageSeName, BerserkerClass.Spells[4], 12f, Loc.Token("marker_rage_unbound"));
+            ApplyMarker(player, RageSeName, BerserkerClass.Spells[4], BerserkerClass.RageDuration, Loc.Token("marker_rage_unbound"));
         }
 
-        // L2 «Warlord» Berserker specialization marker.
+        // «Warlord» Berserker specialization marker.
         // Re-applying while it's still active refreshes the duration (AddStatusEffect).
         public static void ApplyWarband(Player player)
         {
@@ -237,34 +237,34 @@ namespace Norns
                 player,
                 WarbandSeName,
                 BerserkerSpecializations.SpellFor(BerserkerSpecialization.Warlord),
-                12f,
-                Loc.Formatted("marker_warbands_oath", 3));
+                BerserkerSpecializations.WarbandDuration,
+                Loc.Formatted("marker_warbands_oath", BerserkerSpecializations.WarbandSpiritCount));
         }
 
         public static void ApplyFireRain(Player player)
         {
-            ApplyMarker(player, FireRainSeName, MageClass.Spells[4], 5.13f, Loc.Token("marker_fall_of_ragnarok"));
+            ApplyMarker(player, FireRainSeName, MageClass.Spells[4], MageClass.FireRainDuration, Loc.Token("marker_fall_of_ragnarok"));
         }
 
         public static void ApplyBlackHole(Player player)
         {
-            ApplyMarker(player, BlackHoleSeName, MageSpecializations.SpellFor(MageSpecialization.Void), 6f, Loc.Token("marker_black_hole"));
+            ApplyMarker(player, BlackHoleSeName, MageSpecializations.SpellFor(MageSpecialization.Void), MageSpecializations.BlackHoleDuration, Loc.Token("marker_black_hole"));
         }
 
-        // L2 Blood spec implosion marker, lasting 2.9s.
+        // Blood spec implosion marker, lasting 2.9s.
         public static void ApplyBloodHarvest(Player player)
         {
-            ApplyMarker(player, BloodHarvestSeName, MageSpecializations.SpellFor(MageSpecialization.Blood), 2.9f, Loc.Token("marker_blood_harvest"));
+            ApplyMarker(player, BloodHarvestSeName, MageSpecializations.SpellFor(MageSpecialization.Blood), MageSpecializations.BloodRiteDuration, Loc.Token("marker_blood_harvest"));
         }
 
         public static void ApplySanguineChains(Player player)
         {
-            ApplyMarker(player, SanguineChainsSeName, BloodMageClass.SanguineChains, 4.5f, Loc.Token("marker_sanguine_chains"));
+            ApplyMarker(player, SanguineChainsSeName, BloodMageClass.SanguineChains, BloodMageClass.ChainDuration, Loc.Token("marker_sanguine_chains"));
         }
 
         public static void ApplyCrimsonBulwark(Player player)
         {
-            ApplyMarker(player, CrimsonBulwarkSeName, BloodMageClass.CrimsonBulwark, 20f, Loc.Formatted("marker_crimson_bulwark", 50f));
+            ApplyMarker(player, CrimsonBulwarkSeName, BloodMageClass.CrimsonBulwark, BloodMageClass.BulwarkDuration, Loc.Formatted("marker_crimson_bulwark", BloodMageClass.BulwarkHealingBonus * 100f));
         }
 
         public static void RemoveCrimsonBulwark(Player player)
@@ -274,32 +274,32 @@ namespace Norns
 
         public static void ApplyBloodlust(Player player)
         {
-            ApplyMarker(player, BloodlustSeName, RavagerClass.Bloodlust, 12f, Loc.Formatted("marker_bloodlust", 25f));
+            ApplyMarker(player, BloodlustSeName, RavagerClass.Bloodlust, BerserkerSpecializationEffects.BloodlustDuration, Loc.Formatted("marker_bloodlust", BerserkerSpecializationEffects.BloodlustLifeSteal * 100f));
         }
 
         public static void ApplySlaughter(Player player)
         {
-            ApplyMarker(player, SlaughterSeName, RavagerClass.Slaughter, 12f, Loc.Token("marker_slaughter"));
+            ApplyMarker(player, SlaughterSeName, RavagerClass.Slaughter, BerserkerSpecializationEffects.SlaughterDuration, Loc.Token("marker_slaughter"));
         }
 
         public static void ApplyMountainform(Player player)
         {
-            ApplyMarker(player, MountainSeName, JotunnClass.Mountainform, 12f, Loc.Formatted("marker_mountainform", 50f));
+            ApplyMarker(player, MountainSeName, JotunnClass.Mountainform, JotunnClass.MountainDuration, Loc.Formatted("marker_mountainform", JotunnClass.MountainDamageReduction * 100f));
         }
 
         public static void ApplyJotunnForm(Player player)
         {
-            ApplyMarker(player, JotunnFormSeName, JotunnClass.JotunnForm, 15f, Loc.Token("marker_jotunn_form"));
+            ApplyMarker(player, JotunnFormSeName, JotunnClass.JotunnForm, JotunnClass.FormDuration, Loc.Token("marker_jotunn_form"));
         }
 
         public static void ApplyMuster(Player player)
         {
-            ApplyMarker(player, MusterSeName, WarlordClass.Muster, 15f, Loc.Token("marker_muster"));
+            ApplyMarker(player, MusterSeName, WarlordClass.Muster, WarlordClass.MusterDuration, Loc.Token("marker_muster"));
         }
 
         public static void ApplyArmyOfTheDead(Player player)
         {
-            ApplyMarker(player, ArmySeName, MageSpecializations.SpellFor(MageSpecialization.Dark), 40f, Loc.Token("marker_army_of_the_dead"));
+            ApplyMarker(player, ArmySeName, MageSpecializations.SpellFor(MageSpecialization.Dark), NecromancerClass.ArmyDuration, Loc.Token("marker_army_of_the_dead"));
         }
 
         /// <summary>

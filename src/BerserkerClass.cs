@@ -304,7 +304,7 @@ namespace Norns
             foreach (Character c in Effects.EnemiesInRange(center, WarCryRadius, player))
             {
                 Effects.DealDamage(player, c, new HitData.DamageTypes { m_blunt = 1f },
-                    null, RageBurstDamage, WarCryStagger);
+                    null, 40f, WarCryStagger);
             }
             BerserkerFury.AddFromWarCry(WarCryFuryGain);
         }
@@ -346,7 +346,7 @@ namespace Norns
 
                 // The spin makes 4 full turns (1440°) over the duration, measured from the facing
                 // at cast time.
-                float sweepRotations = (float)BloodstormSpins * (elapsed / BloodstormDuration);
+                float sweepRotations = BloodstormSpins * (elapsed / BloodstormDuration);
                 player.transform.rotation = startRotation
                     * Quaternion.Euler(0f, sweepRotations * 360f, 0f);
 

@@ -59,7 +59,7 @@ public static class MageClass
     public static string PassiveDescription(int level)
     {
         return Loc.F("passive_seidr_blood_desc",
-            EitrReserve(level), ChainRange);
+            EitrReserve(level), 25f);
     }
 
     /// <summary>
@@ -86,7 +86,7 @@ public static class MageClass
 
     public static string DescribeSpecializedBolt(string id, int level)
     {
-        return Loc.F("spell_" + id + "_desc", DisplayDamage(ChainRange, level));
+        return Loc.F("spell_" + id + "_desc", DisplayDamage(25f, level));
     }
 
     private static float DisplayDamage(float baseDamage, int level)
@@ -122,7 +122,7 @@ public static class MageClass
         }
 
         float damage = MageSpecializationEffects.ModifyDamage(player,
-            Progression.Dmg(ChainRange, level));
+            Progression.Dmg(25f, level));
         // Base impact radius is 2.2. A Dark mage gets 2.42 before rune scaling.
         float radius = MageSpecializationEffects.Radius(player, 2.2f);
         IReadOnlyList<Character> hit = Effects.EnemiesInRange(point, radius, player);
@@ -147,7 +147,7 @@ public static class MageClass
 
             Effects.DealDamage(player, enemy,
                 new HitData.DamageTypes { m_fire = damage },
-                "Burning", FireRainRadius);
+                "Burning", 10f);
             break;
         }
     }
@@ -165,7 +165,7 @@ public static class MageClass
         {
             Effects.DealDamage(player, enemy,
                 new HitData.DamageTypes { m_frost = nova },
-                "Frost", ChainRange);
+                "Frost", 25f);
         }
     }
 
@@ -365,10 +365,10 @@ public static class MageClass
             HoldChannelPose = true,
             ChannelFx = FxKind.FireballCharge,
             ChannelCancelFx = FxKind.FireballChargeCancel,
-            BaseDamage = ChainRange,
+            BaseDamage = 25f,
             CastTrigger = "staff_fireball0",
             Describe = level => Loc.F("spell_fireball_desc",
-                DisplayDamage(ChainRange, level)),
+                DisplayDamage(25f, level)),
             Cast = CastFireball
         },
         new Spell
@@ -396,7 +396,7 @@ public static class MageClass
             ChannelFx = FxKind.ArcLightningCharge,
             ChannelCancelFx = FxKind.ArcLightningChargeCancel,
             Describe = level => Loc.F("spell_arc_lightning_desc", ChainTargets,
-                DisplayDamage(FireRainDamage, level)),
+                DisplayDamage(55f, level)),
             Cast = CastArcLightning
         },
         new Spell

@@ -132,7 +132,7 @@ namespace Norns
         /// </summary>
         private static Transform FindVisualAnchor(GameObject prefab, Renderer[] renderers)
         {
-            Transform prefabRoot = prefab.transform;
+            Transform fallback = prefab.transform;
             foreach (Transform candidate in prefab.GetComponentsInChildren<Transform>(true))
             {
                 if (!candidate.name.Equals("attach", System.StringComparison.OrdinalIgnoreCase)) continue;
@@ -140,9 +140,9 @@ namespace Norns
                 {
                     if (renderer != null && renderer.transform.IsChildOf(candidate)) return candidate;
                 }
-                prefabRoot = candidate;
+                fallback = candidate;
             }
-            return prefabRoot;
+            return fallback;
         }
 
         private static Frame MeasureFrame(Transform anchor, Renderer[] renderers)
@@ -450,9 +450,9 @@ namespace Norns
                 Vector3 f3 = Vector3.Lerp(frontCenter,front[i],.76f) + forward*offset;
                 Vector3 f4 = Vector3.Lerp(frontCenter,front[i+1],.76f) + forward*offset;
                 Vector3[] outer = {f1,f2,f3,f4};
-                List<int> o = new List<int>{0,1,2,1,3,2}; List<int> revised=new List<int>();
-                for(int t=0;t+2<o.Count;t+=3) AddTriangleFacing(revised,outer,o[t],o[t+1],o[t+2],forward);
-                AddMesh(root,name+"_front_"+i,outer,new Vector2[4],revised.ToArray(),material);
+                List<int> outCandidate = new List<int>{0,1,2,1,3,2}; List<int> outerRevised=new List<int>();
+                for(int t=0;t+2<outCandidate.Count;t+=3) AddTriangleFacing(outerRevised,outer,outCandidate[t],outCandidate[t+1],outCandidate[t+2],forward);
+                AddMesh(root,name+"_front_"+i,outer,new Vector2[4],outerRevised.ToArray(),material);
 
                 Vector3 b1 = back[i] - forward*offset, b2 = back[i+1] - forward*offset;
                 Vector3 b3 = Vector3.Lerp(backCenter,back[i],.76f) - forward*offset;
@@ -726,15 +726,15 @@ namespace Norns
         private static float EndRadius(List<Vector3> samples, Bounds bounds, int axis, bool high)
         {
             if(samples.Count==0) return 0f;
-            float min=Component(bounds.min,axis), max=Component(bounds.max,axis); float cut=Mathf.Lerp(min,max,high?.72f:.28f); float max2=0f;
+            float min=Component(bounds.min,axis), max=Component(bounds.max,axis); float cut=Mathf.Lerp(min,max,high?.72f:.28f); float largest=0f;
             foreach(Vector3 point in samples)
             {
                 float p=Component(point,axis);
                 if((high && p<cut) || (!high && p>cut)) continue;
                 Vector3 radial=point-bounds.center-Axis(axis)*(p-Component(bounds.center,axis));
-                max2=Mathf.Max(max2,radial.magnitude);
+                largest=Mathf.Max(largest,radial.magnitude);
             }
-            return max2;
+            return largest;
         }
 
         private static void AddFacet(List<Vector3> vertices, List<int> triangles, Vector3 a, Vector3 b, Vector3 c)

@@ -57,7 +57,7 @@ namespace Norns
         {
             Id = "eviscerate", UnlockLevel = 10, Cooldown = 5f, Resource = AbilityResource.Fury, ResourceCost = 16f, CastTime = 0f, BaseDamage = EviscerateDamage,
             CastTrigger = null,
-            Describe = lvl => Loc.F("spell_eviscerate_desc", EviscerateRange, Progression.Dmg(EviscerateDamage, lvl), Progression.Dmg(EviscerateWoundTickDamage, lvl), EviscerateWoundInterval, EviscerateWoundDuration, 30.000002f),
+            Describe = lvl => Loc.F("spell_eviscerate_desc", EviscerateRange, Progression.Dmg(EviscerateDamage, lvl), Progression.Dmg(EviscerateWoundTickDamage, lvl), EviscerateWoundInterval, EviscerateWoundDuration, BerserkerSpecializationEffects.RendVulnerability * 100f),
             Cast = CastEviscerate
         };
         // Maim (lv20).
@@ -65,7 +65,7 @@ namespace Norns
         {
             Id = "maim", UnlockLevel = 20, Cooldown = 14f, Resource = AbilityResource.Fury, ResourceCost = 28f, CastTime = 0f, BaseDamage = MaimDamage,
             CastTrigger = null,
-            Describe = lvl => Loc.F("spell_maim_desc", MaimRange, Progression.Dmg(MaimDamage, lvl), 40f, MaimDuration),
+            Describe = lvl => Loc.F("spell_maim_desc", MaimRange, Progression.Dmg(MaimDamage, lvl), BerserkerSpecializationEffects.MaimSlow * 100f, MaimDuration),
             Cast = CastMaim
         };
         // Flensing Storm (lv30).
@@ -82,7 +82,7 @@ namespace Norns
             Id = "bloodlust", UnlockLevel = 40, Cooldown = 55f, Resource = AbilityResource.Fury, ResourceCost = 50f, CastTime = 0f, BaseDamage = 0f,
             CastEmote = "flex",
             CastTrigger = "gpower",
-            Describe = lvl => Loc.F("spell_bloodlust_desc", 12f, 25f),
+            Describe = lvl => Loc.F("spell_bloodlust_desc", BerserkerSpecializationEffects.BloodlustDuration, BerserkerSpecializationEffects.BloodlustLifeSteal * 100f),
             Cast = CastBloodlust
         };
         // Slaughter (lv50): 1.5s channel (see `CastTime`/`ChannelEmote`).
@@ -91,7 +91,7 @@ namespace Norns
             Id = "slaughter", UnlockLevel = 50, Cooldown = 100f, Resource = AbilityResource.Fury, ResourceCost = 100f, CastTime = 1.5f, BaseDamage = 0f,
             ChannelEmote = "challenge",
             CastTrigger = "gpower",
-            Describe = lvl => Loc.F("spell_slaughter_desc", 12f, 6f),
+            Describe = lvl => Loc.F("spell_slaughter_desc", BerserkerSpecializationEffects.SlaughterDuration, BerserkerSpecializationEffects.SlaughterSpreadRadius),
             Cast = CastSlaughter
         };
 
@@ -319,7 +319,7 @@ namespace Norns
             int level = ClassSystem.GetLevel(player);
             Vector3 position = fallen.transform.position;
             SpellFx.PlayShared(FxKind.SlaughterSpread, position, position);
-            foreach (Character target in Effects.EnemiesInRange(position, 6f, player))
+            foreach (Character target in Effects.EnemiesInRange(position, BerserkerSpecializationEffects.SlaughterSpreadRadius, player))
                 OpenWound(player, target, level, WoundProfile.Flensing);
         }
 

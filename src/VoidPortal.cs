@@ -61,9 +61,9 @@ namespace Norns
                 }
                 // Strip the linking, build-piece and damage components; only VoidPortalBehaviour
                 // drives this object.
-                foreach (TeleportWorld target in _prefab.GetComponentsInChildren<TeleportWorld>(true))
+                foreach (TeleportWorld teleport in _prefab.GetComponentsInChildren<TeleportWorld>(true))
                 {
-                    UnityEngine.Object.DestroyImmediate(target);
+                    UnityEngine.Object.DestroyImmediate(teleport);
                 }
                 foreach (Piece piece in _prefab.GetComponentsInChildren<Piece>(true))
                 {
