@@ -1676,11 +1676,10 @@ namespace Norns
             }
             Light light = NewLight(center + Vector3.up * 2f, Ember, 24f, 1.5f);
             float elapsed = 0f;
-            // 5.13 appears three times in this loop, and all must change together.
-            while (elapsed < 5.13f)
+            while (elapsed < MageClass.FireRainDuration)
             {
                 float appear = Mathf.Clamp01(elapsed / 0.28f);
-                float leave = Mathf.Clamp01((5.13f - elapsed) / 0.55f);
+                float leave = Mathf.Clamp01((MageClass.FireRainDuration - elapsed) / 0.55f);
                 float fade = appear * leave;
                 float glow = 0.76f + Mathf.Sin(elapsed * 4.5f) * 0.18f;
                 Tint(outer, Ember, fade * glow);
