@@ -79,8 +79,8 @@ namespace Norns
                 + Mathf.Sin(elapsed * 4.77f + 0.8f) * 0.007f;
             // Sawtooth with a 0.5 s period. Each cycle starts with a kick decaying as (1-t)^5, at
             // most a 1.4% size change, and it fades out as implode rises.
-            var spawnTremor = Mathf.Repeat(elapsed, 0.5f) / 0.5f;
-            var tremor = Mathf.Pow(1f - spawnTremor, 5f) * attack * (1f - implode) * 0.014f;
+            var tremorPhase = Mathf.Repeat(elapsed, 0.5f) / 0.5f;
+            var tremor = Mathf.Pow(1f - tremorPhase, 5f) * attack * (1f - implode) * 0.014f;
             var groundAttack = Smooth01(elapsed / 0.42f);
             // Floored at 0.001 so the groups never reach zero scale once releaseStart reaches 1.
             var groundScale = Mathf.Max(0.001f, Mathf.Lerp(0.1f, 1f, groundAttack) * (1f - releaseStart));

@@ -103,7 +103,7 @@ namespace Norns
             // The hit box spans from 96 × scale above the anchor to 50 × scale below it. At
             // 1920×1080 with anchor (0.5, 0.82) and scale 1, that is x 652–1268, y 789.6–935.6.
             var bounds = new Rect(anchor.x - baseWidth * scale * 0.5f, anchor.y - SlotWidth * scale,
-                baseWidth * scale, (146f) * scale);
+                baseWidth * scale, 146f * scale);
 
             if (IsEditing)
             {
@@ -126,11 +126,11 @@ namespace Norns
             var top = anchor.y - SlotHeight * 0.5f;
             DrawHeader(player, cls, level, new Rect(left, top - 48f, baseWidth, 46f), accent);
 
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
             {
                 var rect = new Rect(left + i * (SlotWidth + SlotGap), top, SlotWidth, SlotHeight);
                 // Only the sixth slot takes the specialization colour.
-                var slotAccent = i == 5 && roster[i] != null ? SpecializationAccent(player, accent) : accent;
+                var slotAccent = i == Spell.CoreSlotCount && roster[i] != null ? SpecializationAccent(player, accent) : accent;
                 DrawSlot(rect, i, i < roster.Length ? roster[i] : null, level, slotAccent);
             }
 
@@ -206,7 +206,7 @@ namespace Norns
             // 780 that is (780 - 28 - 42) / 7 ≈ 101.4 each.
             var buttonWidth = (panel.width - 28f - gap * 6f) / 7f;
             var x = panel.x + 14f;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < Spell.SlotCount; i++)
             {
                 var label = _capturingSlot == i ? Loc.F("ui_hud_editor_capturing", i + 1) : Loc.F("ui_hud_editor_slot", i + 1, NornsConfig.ShortcutLabel(i));
                 if (GUI.Button(new Rect(x, panel.y + 61f, buttonWidth, 32f), label, NornsSkin.Tab)) _capturingSlot = i;
@@ -252,7 +252,7 @@ namespace Norns
             // Restores the default layout and every slot's default key, then saves straight away.
             _draftAnchor = new Vector2(0.5f, 0.82f);
             _draftScale = 1f;
-            for (int i = 0; i < 6; i++) NornsConfig.AbilityShortcuts[i].Value = NornsConfig.DefaultAbilityShortcut(i);
+            for (int i = 0; i < Spell.SlotCount; i++) NornsConfig.AbilityShortcuts[i].Value = NornsConfig.DefaultAbilityShortcut(i);
             SaveLayout();
         }
 
@@ -272,7 +272,7 @@ namespace Norns
         {
             ClassSystem.GetLevelProgress(player, out var current, out var needed);
             // At level 50 the bar is shown full and the label replaces the progress numbers.
-            var cap = level >= 50;
+            var cap = level >= ClassSystem.MaxLevel;
             var specialization = SpecializationLabel(player);
             GUI.Label(new Rect(rect.x + 2f, rect.y, rect.width * 0.72f, 20f),
                 Loc.F("ui_hud_class_line", ClassSystem.NameOf(cls).ToUpperInvariant(), specialization, level), NornsSkin.HudClass);
@@ -294,11 +294,11 @@ namespace Norns
                 NornsSkin.Fill(gaugeRect, NornsSkin.Solid(Color.white), new Color(0.025f, 0.006f, 0.004f, 0.96f));
                 var inner = new Rect(gaugeRect.x + 2f, gaugeRect.y + 2f, gaugeRect.width - 4f, gaugeRect.height - 4f);
                 NornsSkin.Fill(inner, NornsSkin.Solid(Color.white), new Color(0.18f, 0.012f, 0.006f, 0.88f));
-                var fracture = BerserkerFury.Normalized;
-                if (fracture > 0f)
+                var furyFraction = BerserkerFury.Normalized;
+                if (furyFraction > 0f)
                 {
-                    var glow = Color.Lerp(new Color(0.82f, 0.055f, 0.012f), new Color(1f, 0.58f, 0.08f), fracture);
-                    var filled = new Rect(inner.x, inner.y, inner.width * fracture, inner.height);
+                    var glow = Color.Lerp(new Color(0.82f, 0.055f, 0.012f), new Color(1f, 0.58f, 0.08f), furyFraction);
+                    var filled = new Rect(inner.x, inner.y, inner.width * furyFraction, inner.height);
                     NornsSkin.Fill(filled, NornsSkin.Solid(Color.white), glow);
                     NornsSkin.Fill(new Rect(filled.x, filled.y, filled.width, filled.height * 0.34f), NornsSkin.Solid(Color.white), new Color(1f, 0.72f, 0.28f, 0.22f));
                 }
@@ -308,7 +308,7 @@ namespace Norns
                 NornsSkin.Frame(new Rect(gaugeRect.x + 1f, gaugeRect.y + 1f, gaugeRect.width - 2f, gaugeRect.height - 2f), new Color(1f, 0.72f, 0.24f, 0.32f), 1f);
                 // HudSlotSub is a shared style, so each label sets its colour just before drawing.
                 NornsSkin.HudSlotSub.normal.textColor = new Color(1f, 0.9f, 0.68f);
-                var status = Loc.F("ui_hud_fury", BerserkerFury.Value, 100f);
+                var status = Loc.F("ui_hud_fury", BerserkerFury.Value, BerserkerFury.Maximum);
                 GUI.Label(gaugeRect, status, NornsSkin.HudSlotSub);
             }
         }

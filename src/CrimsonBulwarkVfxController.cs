@@ -33,8 +33,8 @@ public sealed class CrimsonBulwarkVfxController : MonoBehaviour
         if (BarrierLight == null) return;
         var age = Time.time - _startedAt;
         var grow = Mathf.Clamp01(age / 0.35f);
-        // 20 s is BulwarkDuration written as a literal; the light ignores an early shield break.
-        var fade = 1f - Mathf.Clamp01((age - 20f) / 0.8f);
+        // 20 s is BulwarkDuration; the light ignores an early shield break.
+        var fade = 1f - Mathf.Clamp01((age - BloodMageClass.BulwarkDuration) / 0.8f);
         var pulse = Mathf.Sin(age * 2.4f) * 0.14f;
         BarrierLight.intensity = grow * fade * (0.85f + pulse);
     }

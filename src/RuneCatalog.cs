@@ -259,7 +259,7 @@ namespace Norns
             runes.Add(new RuneDefinition                                                     // ᛇ Eihwaz — Tier 3 Maggiore
             {
                 Id = "mage_eihwaz", Class = PlayerClass.Mage, Rank = RuneRank.Major, Tier = 3, Glyph = RuneGlyph.Eihwaz,
-                Major = RuneMajor.YewWard, EffectArgs = new object[] { 2.5f, 30.000002f },
+                Major = RuneMajor.YewWard, EffectArgs = new object[] { 2.5f, RuneEffects.YewWardReduction * 100f },
                 Requirements = new[]
                 {
                     new RuneRequirement("TrophyBonemass", 1), new RuneRequirement("WitheredBone", 5),
@@ -289,7 +289,7 @@ namespace Norns
             runes.Add(new RuneDefinition                                                     // ᛁ Isaz — Tier 4 Maggiore
             {
                 Id = "mage_isaz", Class = PlayerClass.Mage, Rank = RuneRank.Major, Tier = 4, Glyph = RuneGlyph.Isaz,
-                Major = RuneMajor.RimeChain, EffectArgs = new object[] { 30.000002f, 4f },
+                Major = RuneMajor.RimeChain, EffectArgs = new object[] { RuneEffects.RimeChainSlow * 100f, 4f },
                 Requirements = new[]
                 {
                     new RuneRequirement("TrophyDragonQueen", 1), new RuneRequirement("DragonTear", 2),
@@ -468,7 +468,7 @@ namespace Norns
             runes.Add(new RuneDefinition                                                     // ᚾ Naudiz (Tier 2 Maggiore)
             {
                 Id = "berserker_naudiz", Class = PlayerClass.Berserker, Rank = RuneRank.Major, Tier = 2, Glyph = RuneGlyph.Naudiz,
-                Major = RuneMajor.BornOfNeed, EffectArgs = new object[] { 40f, 25f, 15.000001f },
+                Major = RuneMajor.BornOfNeed, EffectArgs = new object[] { 40f, 25f, RuneEffects.BornOfNeedMitigation * 100f },
                 Requirements = new[]
                 {
                     new RuneRequirement("TrophyTheElder", 1), new RuneRequirement("AncientSeed", 2),
@@ -498,7 +498,7 @@ namespace Norns
             runes.Add(new RuneDefinition                                                     // ᛏ Tiwaz (Tier 3 Maggiore)
             {
                 Id = "berserker_tiwaz", Class = PlayerClass.Berserker, Rank = RuneRank.Major, Tier = 3, Glyph = RuneGlyph.Tiwaz,
-                Major = RuneMajor.TyrsBargain, EffectArgs = new object[] { 30.000002f, 4f },
+                Major = RuneMajor.TyrsBargain, EffectArgs = new object[] { RuneEffects.TyrsBargainDiscount * 100f, 4f },
                 Requirements = new[]
                 {
                     new RuneRequirement("TrophyBonemass", 1), new RuneRequirement("WitheredBone", 5),

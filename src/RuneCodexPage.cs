@@ -229,10 +229,10 @@ namespace Norns
             float majorWidth = (rect.width - 20f) * 0.40f;
             float minorWidth = ((rect.width - 20f) - majorWidth) * 0.5f;
             float x = rect.x;
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < RuneSystem.SocketCount; slot++)
             {
                 // Slot 0 gets the major width.
-                float cellWidth = slot == 0 ? majorWidth : minorWidth;
+                float cellWidth = slot == RuneSystem.MajorSlot ? majorWidth : minorWidth;
                 DrawSocket(new Rect(x, rect.y, cellWidth, rect.height), player, slot, accent, interactive);
                 x += cellWidth + 10f;
             }

@@ -84,8 +84,8 @@ namespace Norns
             if (taunterZ.IsNone()) return;
             // Taunts enemies this client owns, then broadcasts so other clients taunt the enemies
             // they own.
-            Effects.TauntOwned(pos, 14f, taunterZ);
-            Network.BroadcastTaunt(pos, 14f, taunterZ);
+            Effects.TauntOwned(pos, WarbandSpirit.TauntRadius, taunterZ);
+            Network.BroadcastTaunt(pos, WarbandSpirit.TauntRadius, taunterZ);
         }
 
         private void AttachVisual()

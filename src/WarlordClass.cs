@@ -314,7 +314,7 @@ namespace Norns
         private static void ClearAuraStatus(Player local)
         {
             if (local?.m_seman == null) return;
-            for (int t = 1; t <= 4; t++)
+            for (int t = 1; t <= BerserkerSpecializationEffects.WarlordAuraTiers; t++)
             {
                 string status = BerserkerSpecializationEffects.WarlordAuraStatus(t);
                 if (!string.IsNullOrEmpty(status))
@@ -337,9 +337,9 @@ namespace Norns
         public static readonly Spell RallyStandard = new Spell
         {
             Id = "rally_standard", UnlockLevel = 10, Cooldown = StandardDuration + 4f,
-            Resource = AbilityResource.Fury, ResourceCost = 15f + 3f, CastTime = 0f, BaseDamage = 0f,
+            Resource = AbilityResource.Fury, ResourceCost = 18f, CastTime = 0f, BaseDamage = 0f,
             CastEmote = "challenge", CastTrigger = "gpower",
-            Describe = _ => Loc.F("spell_rally_standard_desc", StandardDuration, StandardRadius, 14.999998f),
+            Describe = _ => Loc.F("spell_rally_standard_desc", StandardDuration, StandardRadius, (BerserkerSpecializationEffects.RallyDamageBonus - 1f) * 100f),
             Cast = (p, _) => PlantStandard(p, StandardKind.Rally, StandardDuration),
         };
 
@@ -349,9 +349,9 @@ namespace Norns
         public static readonly Spell WardingStandard = new Spell
         {
             Id = "warding_standard", UnlockLevel = 20, Cooldown = StandardDuration + 10f,
-            Resource = AbilityResource.Fury, ResourceCost = 25f + 3f, CastTime = 0f, BaseDamage = 0f,
+            Resource = AbilityResource.Fury, ResourceCost = 28f, CastTime = 0f, BaseDamage = 0f,
             CastEmote = "challenge", CastTrigger = "gpower",
-            Describe = _ => Loc.F("spell_warding_standard_desc", StandardDuration, StandardRadius, StandardDuration + 16f),
+            Describe = _ => Loc.F("spell_warding_standard_desc", StandardDuration, StandardRadius, BerserkerSpecializationEffects.WardingArmor),
             Cast = (p, _) => PlantStandard(p, StandardKind.Warding, StandardDuration),
         };
 
@@ -361,10 +361,10 @@ namespace Norns
         public static readonly Spell SunderingStandard = new Spell
         {
             Id = "sundering_standard", UnlockLevel = 30, Cooldown = SunderingDuration + 14f,
-            Resource = AbilityResource.Fury, ResourceCost = 35f + 5f, CastTime = 0f, BaseDamage = SunderingImpactDamage,
+            Resource = AbilityResource.Fury, ResourceCost = 40f, CastTime = 0f, BaseDamage = SunderingImpactDamage,
             CastEmote = "challenge", CastTrigger = "gpower",
             Describe = lvl => Loc.F("spell_sundering_standard_desc", SunderingDuration, StandardRadius,
-                30.000002f, Progression.Dmg(SunderingImpactDamage, lvl),
+                BerserkerSpecializationEffects.SunderedSlow * 100f, Progression.Dmg(SunderingImpactDamage, lvl),
                 Progression.Dmg(SunderingTickDamage, lvl), PulseInterval, SunderingCastRange),
             Cast = CastSundering,
         };
@@ -375,10 +375,10 @@ namespace Norns
         public static readonly Spell TheWarbandStands = new Spell
         {
             Id = "the_warband_stands", UnlockLevel = 40, Cooldown = WarbandStandsDuration + 48f,
-            Resource = AbilityResource.Fury, ResourceCost = 45f + 10f, CastTime = 0f, BaseDamage = 0f,
+            Resource = AbilityResource.Fury, ResourceCost = 55f, CastTime = 0f, BaseDamage = 0f,
             CastEmote = "roar", CastTrigger = "gpower",
             Describe = _ => Loc.F("spell_the_warband_stands_desc", WarbandStandsDuration, WarbandStandsRadius,
-                WarbandStandsDuration + 6f),
+                BerserkerSpecializationEffects.WarbandStandsArmor),
             Cast = (p, _) => PlantStandard(p, StandardKind.WarbandStands, WarbandStandsDuration, WarbandStandsRadius),
         };
 
