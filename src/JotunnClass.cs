@@ -19,9 +19,9 @@ namespace Norns
             Resource = AbilityResource.Fury,
             ResourceCost = 18f,
             CastTime = 0f,
-            BaseDamage = 32f,
+            BaseDamage = TremorDamage,
             CastTrigger = null,
-            Describe = lvl => Loc.F("spell_tremor_desc", Progression.Dmg(32f, lvl), TremorRadius),
+            Describe = lvl => Loc.F("spell_tremor_desc", Progression.Dmg(TremorDamage, lvl), TremorRadius),
             Cast = CastTremor
         };
 
@@ -37,9 +37,9 @@ namespace Norns
             Resource = AbilityResource.Fury,
             ResourceCost = 30f,
             CastTime = 0f,
-            BaseDamage = 46f,
+            BaseDamage = SlamDamage,
             CastTrigger = null,
-            Describe = lvl => Loc.F("spell_seismic_slam_desc", SlamRange, Progression.Dmg(46f, lvl)),
+            Describe = lvl => Loc.F("spell_seismic_slam_desc", SlamRange, Progression.Dmg(SlamDamage, lvl)),
             Cast = CastSeismicSlam
         };
 
@@ -54,9 +54,9 @@ namespace Norns
             Resource = AbilityResource.Fury,
             ResourceCost = 40f,
             CastTime = 0f,
-            BaseDamage = 24f,
+            BaseDamage = GraspDamage,
             CastTrigger = null,
-            Describe = lvl => Loc.F("spell_titans_grasp_desc", GraspRadius, Progression.Dmg(24f, lvl), GraspSlowDuration),
+            Describe = lvl => Loc.F("spell_titans_grasp_desc", GraspRadius, Progression.Dmg(GraspDamage, lvl), GraspSlowDuration),
             Cast = CastTitansGrasp
         };
 
@@ -90,7 +90,7 @@ namespace Norns
             Resource = AbilityResource.Fury,
             ResourceCost = 100f,
             CastTime = 1.5f,
-            BaseDamage = 20f,
+            BaseDamage = FormShockwaveDamage,
             ChannelEmote = "challenge",
             CastTrigger = "gpower",
             Describe = lvl => Loc.F("spell_jotunn_form_desc", FormDuration, FormShockwaveRadius, Progression.Dmg(FormShockwaveDamage, lvl), FormStaggerMultiplier),
@@ -127,8 +127,8 @@ namespace Norns
         public const float FormStaggerMultiplier = 2f;
 
         /// <summary>
-        /// The casts use these values, while the Spell entries above repeat the same numbers in
-        /// BaseDamage and Describe. Change them together so the tooltip and the hit stay equal.
+        /// The casts and the Spell entries above (BaseDamage and Describe) share these values, so
+        /// the tooltip and the hit stay equal.
         /// </summary>
         private const float TremorDamage = 32f;
         private const float SlamDamage = 46f;
