@@ -75,9 +75,9 @@ public sealed class BloodHarvestChargeVfxController : MonoBehaviour
         {
             var item = Active[i];
             if (item == null) { Active.RemoveAt(i); continue; }
-            var candidate = Vector3.Distance(item.transform.position, position);
-            if (candidate >= distance) continue;
-            distance = candidate;
+            var itemDistance = Vector3.Distance(item.transform.position, position);
+            if (itemDistance >= distance) continue;
+            distance = itemDistance;
             nearest = item;
         }
         nearest?.Cancel();
@@ -85,7 +85,7 @@ public sealed class BloodHarvestChargeVfxController : MonoBehaviour
 
     private static Transform FindNearestRightHand(Vector3 position)
     {
-        Player root = null;
+        Player nearest = null;
         var distance = 4f;
         foreach (var candidate in Player.GetAllPlayers())
         {
@@ -93,10 +93,10 @@ public sealed class BloodHarvestChargeVfxController : MonoBehaviour
             var candidateDistance = Vector3.Distance(position, candidate.transform.position);
             if (candidateDistance >= distance) continue;
             distance = candidateDistance;
-            root = candidate;
+            nearest = candidate;
         }
-        if (root == null) return null;
-        var animator = root.GetComponentInChildren<Animator>();
+        if (nearest == null) return null;
+        var animator = nearest.GetComponentInChildren<Animator>();
         return animator != null && animator.isHuman ? animator.GetBoneTransform(HumanBodyBones.RightHand) : null;
     }
 

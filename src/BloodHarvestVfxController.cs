@@ -85,10 +85,10 @@ namespace Norns
             {
                 var anchor = GroundAnchors[index];
                 if (anchor == null) continue;
-                var localOffset = anchor.position - transform.position;
-                var localForward = anchor.forward;
-                Effects.TrySurfaceFrame(transform.position + localOffset, out var groundPoint, out var normal);
-                var projectedForward = Vector3.ProjectOnPlane(localForward, normal);
+                var offset = anchor.position - transform.position;
+                var anchorForward = anchor.forward;
+                Effects.TrySurfaceFrame(transform.position + offset, out var groundPoint, out var normal);
+                var projectedForward = Vector3.ProjectOnPlane(anchorForward, normal);
                 // The fallbacks try the anchor's forward, then the effect's forward, then a vector
                 // across the normal, so LookRotation never receives a zero direction.
                 if (projectedForward.sqrMagnitude < 0.001f) projectedForward = Vector3.ProjectOnPlane(transform.forward, normal);

@@ -258,7 +258,7 @@ namespace Norns
         {
             // Slots 0-5 only. Out-of-range slots, missing values and unparsable values all read as
             // 0.
-            if (slot < 0 || slot >= 6)
+            if (slot < 0 || slot >= Spell.SlotCount)
                 return 0L;
 
             if (!TryGet(player, KeyCooldownPrefix + slot, out string value))
@@ -271,7 +271,7 @@ namespace Norns
 
         public static void SetCooldownUntilUtc(Player player, int slot, long unixMilliseconds)
         {
-            if (player == null || slot < 0 || slot >= 6)
+            if (player == null || slot < 0 || slot >= Spell.SlotCount)
                 return;
 
             Set(player, KeyCooldownPrefix + slot, unixMilliseconds.ToString());

@@ -131,21 +131,21 @@ namespace Norns
             // Health is divided by the level bonus so stars don't raise the base twice. The floor
             // of 1 keeps the square root at least 1.
             float healthContribution = Mathf.Max(1f, maxHealth / (displayLevel + 1));
-            int x;
-            if (!FixedBaseRewards.TryGetValue(prefab, out x))
+            int baseReward;
+            if (!FixedBaseRewards.TryGetValue(prefab, out baseReward))
             {
-                x = Mathf.CeilToInt(Mathf.Sqrt(healthContribution) * BiomeCoefficient(biome));
+                baseReward = Mathf.CeilToInt(Mathf.Sqrt(healthContribution) * BiomeCoefficient(biome));
             }
             // The clamps apply to fixed rewards too. Bosses get at least 100, others at least 2,
             // and both at most 600.
-            x = boss ? Mathf.Clamp(x, 100, 600)
-                     : Mathf.Clamp(x, 2, 600);
+            baseReward = boss ? Mathf.Clamp(baseReward, 100, 600)
+                     : Mathf.Clamp(baseReward, 2, 600);
 
-            float level = 1f + 0.75f * displayLevel;
+            float levelMultiplier = 1f + 0.75f * displayLevel;
             // Example: maxHealth 1800 at level 3 in BlackForest gives 1800/3 = 600, ceil(24.49 ×
             // 2.7) = 67, and 67 × 2.5 = 167.5, which rounds to 168. A multiplier of up to 4 can
             // hit the 1500 cap.
-            return Mathf.Clamp(Mathf.RoundToInt(x * level), 0, MaximumKillReward);
+            return Mathf.Clamp(Mathf.RoundToInt(baseReward * levelMultiplier), 0, MaximumKillReward);
         }
 
         private static float BiomeCoefficient(Heightmap.Biome biome)

@@ -43,9 +43,9 @@ namespace Norns
             _startedAt = Time.time;
             _initialized = true;
 
-            Vector3 velocity = (_to - _from).normalized;
+            Vector3 direction = (_to - _from).normalized;
             TravelGroup.position = _from;
-            TravelGroup.rotation = Quaternion.LookRotation(velocity, Vector3.up);
+            TravelGroup.rotation = Quaternion.LookRotation(direction, Vector3.up);
             // The warning lies flat, 0.07 units above the target point.
             GroundWarningGroup.position = _to + Vector3.up * 0.07f;
             GroundWarningGroup.rotation = Quaternion.Euler(90f, 0f, 0f);

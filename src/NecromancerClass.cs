@@ -128,7 +128,7 @@ namespace Norns
         {
             // L'impatto è ritardato al tempo di volo del proiettile (SpellFx.BoltTravelTime).
             Vector3 from = Effects.CastOrigin(player);
-            Vector3 point = Effects.AimPoint(player, ArmyDuration);
+            Vector3 point = Effects.AimPoint(player, 40f);
             SpellFx.PlayShared(FxKind.WitherBolt, from, point);
             Plugin.Instance.StartCoroutine(WitherImpact(player, level, from, point));
         }
@@ -142,7 +142,7 @@ namespace Norns
             foreach (var e in Effects.EnemiesInRange(point, radius, player))
             {
                 Effects.DealDamage(player, e, new HitData.DamageTypes { m_damage = damage },
-                    WitheredName, 1f * 0f, 1f, 0f);
+                    WitheredName, 0f, 1f, 0f);
                 break;
             }
         }
@@ -293,7 +293,7 @@ namespace Norns
         // ---------- status effects ----------
         public static void RegisterStatusEffects(System.Action<StatusEffect> register)
         {
-            register(NewStatus(NecromancerClass.WitheredName, "withered", 6f, -0.18f));
+            register(NewStatus(NecromancerClass.WitheredName, "withered", 6f, -WitherSlow));
             register(NewStatus(NecromancerClass.GraveChillName, "grave_chill", ChillDuration, -ChillSlow));
             register(NewStatus(NecromancerClass.DeathSentenceName, "death_sentence", SentenceDuration, 0f));
         }

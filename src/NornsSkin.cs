@@ -376,7 +376,7 @@ namespace Norns
                     float a = 1f - Mathf.SmoothStep(0.86f, 1f, dist);
                     px[y * S + x] = new Color(1f, 1f, 1f, a);
                 }
-            _disc = New(S, 64);
+            _disc = New(S, S);
             _disc.SetPixels(px);
             _disc.Apply();
             return _disc;

@@ -100,9 +100,9 @@ namespace Norns
         /// <summary>
         /// Sized to the three rune slots that Ensure reads.
         /// </summary>
-        private static readonly ConditionalEntry[] Conditionals = new ConditionalEntry[3];
+        private static readonly ConditionalEntry[] Conditionals = new ConditionalEntry[RuneSystem.SocketCount];
         private static int _conditionalCount;
-        private static readonly RiderEntry[] Riders = new RiderEntry[3];
+        private static readonly RiderEntry[] Riders = new RiderEntry[RuneSystem.SocketCount];
         private static int _riderCount;
 
         // ---- Per-character rune state ----
@@ -163,7 +163,7 @@ namespace Norns
 
             // Each slot adds at most one rider and at most one conditional entry. Three slots
             // therefore never overflow the three-element Riders and Conditionals arrays.
-            for (int slot = 0; slot < 3; slot++)
+            for (int slot = 0; slot < RuneSystem.SocketCount; slot++)
             {
                 RuneDefinition rune = RuneSystem.Socketed(player, slot);
                 if (rune == null)
@@ -203,7 +203,7 @@ namespace Norns
         private static int _liveRevision = -1;
         private static Player _livePlayer;
         private static RuneModifiers _live;
-        private static readonly RuneRider[] LiveRiders = new RuneRider[3];
+        private static readonly RuneRider[] LiveRiders = new RuneRider[RuneSystem.SocketCount];
         private static int _liveRiderCount;
         private static void EnsureLive(Player player)
         {
@@ -332,7 +332,7 @@ namespace Norns
         public static float Cooldown(Player player, float cooldown)
         {
             EnsureLive(player);
-            return Mathf.Max(0.0f, cooldown * Mathf.Max(BornOfNeedDamage, 1.0f + _live.Cooldown));
+            return Mathf.Max(0.0f, cooldown * Mathf.Max(0.25f, 1.0f + _live.Cooldown));
         }
 
         // Dawnbreak makes the cast instant.
@@ -349,13 +349,13 @@ namespace Norns
             {
                 return 0.0f;
             }
-            return Mathf.Max(0.05f, castTime * Mathf.Max(BornOfNeedDamage, 1.0f + _live.CastTime));
+            return Mathf.Max(0.05f, castTime * Mathf.Max(0.25f, 1.0f + _live.CastTime));
         }
 
         public static float Radius(Player player, float radius)
         {
             EnsureLive(player);
-            return radius * Mathf.Max(BornOfNeedDamage, 1.0f + _live.Radius);
+            return radius * Mathf.Max(0.25f, 1.0f + _live.Radius);
         }
 
         public static float FuryGain(Player player, float gain)
@@ -472,7 +472,7 @@ namespace Norns
                 _yewWardPlayer = player;
                 _yewWardUntil = Time.time + YewWardDuration;
                 // The marker shows the reduction as a percentage, 30.
-                PassiveEffects.ApplyRuneMarker(player, RuneSystem.Socketed(player, 0),
+                PassiveEffects.ApplyRuneMarker(player, RuneSystem.Socketed(player, RuneSystem.MajorSlot),
                     YewWardDuration, Loc.Formatted("marker_yew_ward", YewWardReduction * 100.0f));
             }
             // Tyr's Bargain takes a sliver of health on every cast, never below 1.
@@ -501,7 +501,7 @@ namespace Norns
             // Example: 1.2 s becomes 1200 ms.
             long ms = (long)(seconds * 1000.0f);
             long nowMs = System.DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
-            for (int slot = 0; slot < 6; slot++)
+            for (int slot = 0; slot < Spell.SlotCount; slot++)
             {
                 if (slot == exceptSlot)
                 {
@@ -866,7 +866,7 @@ namespace Norns
             {
                 yield break;
             }
-            PassiveEffects.ApplyRuneMarker(player, RuneSystem.Socketed(player, 0),
+            PassiveEffects.ApplyRuneMarker(player, RuneSystem.Socketed(player, RuneSystem.MajorSlot),
                 SeedImmunity, Loc.Formatted("marker_seed_of_embers", SeedImmunity));
             XpSystem.Message(player, Loc.T("msg_rune_seed_of_embers"));
         }
@@ -991,7 +991,7 @@ namespace Norns
         private static RuneDefinition PassiveIconSource(Player player)
         {
             // The icon comes from the first socketed rune in slot order.
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < RuneSystem.SocketCount; i++)
             {
                 RuneDefinition rune = RuneSystem.Socketed(player, i);
                 if (rune != null)
