@@ -126,7 +126,7 @@ public sealed class SanguineChainsVfxController : MonoBehaviour
             if (chain == null) continue;
             var target = i < _bound.Count ? _bound[i] : null;
             var active = target != null && !target.IsDead() &&
-                         Vector3.Distance(casterPoint, target.transform.position) <= BloodMageClass.ChainRange + 4f;
+                         Vector3.Distance(casterPoint, target.transform.position) <= BloodMageClass.ChainBreakRange;
             chain.enabled = active;
             if (ChainImpacts != null && i < ChainImpacts.Length && ChainImpacts[i] != null)
             {
